@@ -21,6 +21,8 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan
 
         public static DamageAPI.ModdedDamageType burn;
 
+        public static DamageAPI.ModdedDamageType perfect;
+
         public static void Init()
         {
             // Reserve order has no meaning of its own; each field keeps whatever value it is given
@@ -30,6 +32,7 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan
             ogi = DamageAPI.ReserveDamageType();
             amaterasu = DamageAPI.ReserveDamageType();
             burn = DamageAPI.ReserveDamageType();
+            perfect = DamageAPI.ReserveDamageType();
         }
 
         /// <summary>
@@ -64,6 +67,26 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan
         public static void MarkAmaterasu(BlastAttack attack)
         {
             DamageAPI.AddModdedDamageType(attack, amaterasu);
+        }
+
+        public static void MarkAmaterasu(BulletAttack attack)
+        {
+            DamageAPI.AddModdedDamageType(attack, amaterasu);
+        }
+
+        public static void MarkPerfect(OverlapAttack attack)
+        {
+            DamageAPI.AddModdedDamageType(attack, perfect);
+        }
+
+        public static void MarkPerfect(BlastAttack attack)
+        {
+            DamageAPI.AddModdedDamageType(attack, perfect);
+        }
+
+        public static void MarkPerfect(BulletAttack attack)
+        {
+            DamageAPI.AddModdedDamageType(attack, perfect);
         }
 
         /// <summary>

@@ -13,7 +13,7 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.Bonds
     /// Sasuke raises his own signals. Range checks compare squared distances, so 40 m is tested
     /// against 1600.
     /// </summary>
-    internal static class SasukeKizuna
+    internal static partial class SasukeKizuna
     {
         const int manifestationsPerKirin = 1, kirinBoltsPerManifestation = 4, manifestationsPerSageArt = 2;
         const float ogiRange = 40f, ogiShare = 0.5f, itachiRange = 40f,
@@ -67,6 +67,8 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.Bonds
 
             // Zabuza's demon: harm dealt by Sasuke's arm pays back as health
             GlobalEventManager.onServerDamageDealt += OnServerDamageDealt;
+
+            InitArrivals();
         }
 
         // true while a bonded Zabuza in demon form stands within range

@@ -88,7 +88,7 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.Boss
                 RgStrike.Shake(landing, 3f, 0.5f, 80f);
                 if (NetworkServer.active)
                 {
-                    RgStrike.Blast(characterBody, landing, 8f, 1.5f, 2400f, 600f);
+                    RgStrike.Blast(characterBody, landing, 8f, 1.5f, 2400f, 600f, DamageTypeCombo.GenericSpecial);
                 }
             }
 

@@ -62,7 +62,7 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.Boss
                 RgVfx.Warn(RgVfx.Shape.Circle, ground, Vector3.forward, 4f,
                     rocksTime, RgVfx.violet);
                 RgVfx.Fly(RgVfx.Look.Rock, ground + Vector3.up * 40f, ground + Vector3.up * 2f,
-                    rocksTime, 7f);
+                    rocksTime, 7f, 0f);
                 // The real rock appears only after rocksTime, when the flying visual reaches the
                 // ground.
                 RgStrike.After(rocksTime, () =>
@@ -191,7 +191,7 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.Boss
             // The sound and shake above play on every peer; the arrow visual and the damage run on
             // the server only.
             if (!NetworkServer.active) return;
-            RgVfx.Fly(RgVfx.Look.Arrow, from, far, 0.3f, 2.5f);
+            RgVfx.Fly(RgVfx.Look.Arrow, from, far, 0.3f, 2.5f, 0f);
             // The reach goes 6 m past the arena edge, or 60 m when there is no arena.
             float reach = arena != null ? arena.radius + 6f : 60f;
             HashSet<HealthComponent> struck = new HashSet<HealthComponent>();

@@ -131,7 +131,7 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.Boss
         }
 
         // A little at a time.
-        protected void Turn(Vector3 point, float most)
+        protected void Turn(Vector3 point, float most = 180f)
         {
             Vector3 way = RgStrike.Flat(point - transform.position);
             if (characterDirection && way.sqrMagnitude > 0.01f)

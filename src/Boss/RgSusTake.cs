@@ -136,8 +136,8 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.Boss {
             arrow = null;
             Vector3 end = start + way * 90f;
             Vector3 drawn = Chest;
-            LightningBolt.Create(drawn, end + Vector3.up * 2f, width: 1.4f, fade: 0.6f, sound: true, respawn: true);
-            LightningBolt.Create(drawn, end + Vector3.up * 2f, width: 0.6f, fade: 0.7f, sound: true, respawn: false);
+            LightningBolt.Create(drawn, end + Vector3.up * 2f, 1.4f, 0.6f, true, true);
+            LightningBolt.Create(drawn, end + Vector3.up * 2f, 0.6f, 0.7f, true, false);
             if (NetworkServer.active) {
                 RgVfx.Fly(RgVfx.Look.Arrow, drawn + way * 20f * 0.5f, end + Vector3.up * 2f,
                     0.3f, arrowScale, 0f);
