@@ -80,8 +80,7 @@ namespace Example
                     break;
                 case "aim": p.aim = new Vector3(F(a[1]), F(a[2]), F(a[3])).normalized; break;
                 case "aimat":
-                    var at = bodies[a[1]];
-                    p.aim = (at.corePosition - Player.inputBank.aimOrigin).normalized;
+                    p.aim = (bodies[a[1]].corePosition - Player.inputBank.aimOrigin).normalized;
                     break;
                 case "move": p.move = new Vector3(F(a[1]), 0f, F(a[2])); break;
                 case "press": Hold(a[1], true); World.Step(); Hold(a[1], false); break;
@@ -99,6 +98,32 @@ namespace Example
                     var wall = new GameObject("Wall") { layer = Layers.World };
                     wall.transform.position = new Vector3(F(a[1]), F(a[4]) / 2f, F(a[2]));
                     wall.AddComponent<BoxCollider>().size = new Vector3(F(a[3]), F(a[4]), 1f);
+                    break;
+                case "lobby":
+                    // The character select shows his display model on a mannequin slot.
+                    var display = SurvivorCatalog.FindSurvivorDefFromBody(BodyCatalog.FindBodyPrefab(Survivor)).displayPrefab;
+                    var slot = new GameObject("MannequinSlot").AddComponent<RoR2.SurvivorMannequins.SurvivorMannequinSlotController>();
+                    slot.networkUser = Game.Player.networkUser;
+                    Object.Instantiate(display, slot.transform);
+                    World.Run(0.5f);
+                    break;
+                case "damage":
+                    // damage <id> <amount>: the world hurts a body (a fall, a trap)
+                    bodies[a[1]].healthComponent.TakeDamage(new DamageInfo { damage = F(a[2]), position = bodies[a[1]].corePosition, procCoefficient = 0f });
+                    World.Step();
+                    break;
+                case "stage": Game.NextStage(); break;
+                case "config":
+                    // config <section>/<key> = <value>: edits the mod's config file and reloads it
+                    var setting = string.Join(" ", a.Skip(1)).Split('=');
+                    var path = setting[0].Trim().Split('/');
+                    var file = Game.plugins[0].Config;
+                    var text = File.ReadAllLines(file.ConfigFilePath).ToList();
+                    int line = text.FindIndex(text.IndexOf("[" + path[0] + "]") + 1, l => l.StartsWith(path[1] + " ="));
+                    text[line] = path[1] + " = " + setting[1].Trim();
+                    File.WriteAllLines(file.ConfigFilePath, text);
+                    file.Reload();
+                    output.WriteLine($"> {setting[0].Trim()} = {setting[1].Trim()}");
                     break;
                 case "wait": World.Run(F(a[1])); break;
                 case "endrun": Game.EndRun(a.Length > 1 && a[1] == "win"); output.WriteLine("> run ended"); break;
@@ -141,7 +166,7 @@ namespace Example
         public static string Hud(CharacterBody body)
         {
             if (!body) return "> no body";
-            return $"> HUD {body.name}: pips {SasukeRinneganMod.Modules.PipHud.Text(body)}";
+            return $"> HUD {body.name}: pips {SasukeRinneganMod.Modules.PipHud.Text(body)} | {SasukeRinneganMod.Ogi.OgiHud.Text(body)}";
         }
     }
 }

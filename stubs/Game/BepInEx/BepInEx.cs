@@ -26,19 +26,17 @@ namespace BepInEx
         public string DependencyGUID { get; }
         public DependencyFlags Flags { get; }
         public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency) { this.DependencyGUID = DependencyGUID; this.Flags = Flags; }
-        public BepInDependency(string DependencyGUID, string MinimumDependencyVersion) : this(DependencyGUID) { }
     }
 
     public class PluginInfo
     {
         public BepInPlugin Metadata { get; internal set; }
         public string Location { get; internal set; }
-        public object Instance { get; internal set; }
     }
 
     public static class Paths
     {
-        public static string BepInExRootPath => Path.Combine(Path.GetTempPath(), "standin-bepinex");
+        public static string BepInExRootPath { get; set; } = Path.Combine(Path.GetTempPath(), "standin-bepinex-" + System.Diagnostics.Process.GetCurrentProcess().Id);
         public static string ConfigPath => Path.Combine(BepInExRootPath, "config");
     }
 
@@ -48,7 +46,7 @@ namespace BepInEx
         private ConfigFile config;
         private ManualLogSource logger;
         private BepInPlugin Meta => (BepInPlugin)Attribute.GetCustomAttribute(GetType(), typeof(BepInPlugin)) ?? new BepInPlugin(GetType().FullName, GetType().Name, "0.0.0");
-        public PluginInfo Info => info ??= new PluginInfo { Metadata = Meta, Location = GetType().Assembly.Location, Instance = this };
+        public PluginInfo Info => info ??= new PluginInfo { Metadata = Meta, Location = GetType().Assembly.Location };
         public ConfigFile Config => config ??= new ConfigFile(Path.Combine(Paths.ConfigPath, Meta.GUID + ".cfg"), true);
         protected ManualLogSource Logger => logger ??= new ManualLogSource(Meta.Name);
     }

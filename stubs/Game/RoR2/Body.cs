@@ -115,14 +115,14 @@ namespace RoR2
             if (healthComponent) healthComponent.FillIfUnset();
         }
 
-        internal void FindHurtBoxes()
+        void FindHurtBoxes(bool makeDefault = false)
         {
             Transform model = modelLocator ? modelLocator.modelTransform : null;
             hurtBoxGroup = model ? model.GetComponent<HurtBoxGroup>() : null;
             if (!hurtBoxGroup) hurtBoxGroup = GetComponentsInChildren<HurtBoxGroup>(true).FirstOrDefault();
             _mainHurtBox = hurtBoxGroup ? hurtBoxGroup.mainHurtBox : null;
             if (!_mainHurtBox) foreach (var box in GetComponentsInChildren<HurtBox>(true)) { _mainHurtBox = box; break; }
-            if (!_mainHurtBox && StandIn.World.IsLive(gameObject)) _mainHurtBox = HurtBox.CreateDefault(this);
+            if (!_mainHurtBox && makeDefault) _mainHurtBox = HurtBox.CreateDefault(this);
             foreach (var box in GetComponentsInChildren<HurtBox>(true)) if (!box.healthComponent) box.healthComponent = healthComponent;
         }
 
@@ -131,7 +131,7 @@ namespace RoR2
 
         void Start()
         {
-            FindHurtBoxes();
+            FindHurtBoxes(true);
             RecalculateStats();
             if (healthComponent) healthComponent.FillIfUnset();
             onBodyStartGlobal?.Invoke(this);
@@ -194,9 +194,7 @@ namespace RoR2
         bool Has(BuffDef def) => def && buffs.TryGetValue(def, out int n) && n > 0;
 
         public bool HasBuff(BuffDef buffDef) => Has(buffDef);
-        public bool HasBuff(BuffIndex buffIndex) => Has(BuffCatalog.GetBuffDef(buffIndex));
         public int GetBuffCount(BuffDef buffDef) => buffDef && buffs.TryGetValue(buffDef, out int n) ? n : 0;
-        public int GetBuffCount(BuffIndex buffIndex) => GetBuffCount(BuffCatalog.GetBuffDef(buffIndex));
 
         public void AddBuff(BuffDef buffDef)
         {
@@ -205,10 +203,8 @@ namespace RoR2
             if (n > 0 && !buffDef.canStack) return;
             SetCount(buffDef, n + 1, "+");
         }
-        public void AddBuff(BuffIndex buffIndex) => AddBuff(BuffCatalog.GetBuffDef(buffIndex));
 
         public void RemoveBuff(BuffDef buffDef) => RemoveBuffCore(buffDef, false);
-        public void RemoveBuff(BuffIndex buffIndex) => RemoveBuff(BuffCatalog.GetBuffDef(buffIndex));
 
         void RemoveBuffCore(BuffDef buffDef, bool expired)
         {
@@ -253,7 +249,6 @@ namespace RoR2
             timedBuffs.Add(new TimedBuff { def = buffDef, timer = duration });
             AddBuff(buffDef);
         }
-        public void AddTimedBuff(BuffIndex buffIndex, float duration) => AddTimedBuff(BuffCatalog.GetBuffDef(buffIndex), duration);
 
         internal void OnInventoryChanged() => RecalculateStats();
 

@@ -28,7 +28,6 @@ namespace RoR2
         public CameraState currentCameraState;
         private CameraState lerpCameraState;
         private ICameraStateProvider overrideCam;
-        private float overrideBlend;
         public bool hasOverride => overrideCam != null;
 
         private void OnEnable() => readOnlyInstancesList.Add(this);
@@ -39,7 +38,6 @@ namespace RoR2
             if (newOverrideCam == overrideCam) return;
             lerpCameraState = currentCameraState;
             overrideCam = newOverrideCam;
-            overrideBlend = lerpDuration;
         }
 
         public bool IsOverrideCam(ICameraStateProvider testOverrideCam) => overrideCam == testOverrideCam;

@@ -113,7 +113,6 @@ namespace RoR2
 
     public class UserProfile
     {
-        public string name = "StandIn";
         public readonly List<string> achievementsList = new List<string>();
         public readonly List<UnlockableDef> unlockables = new List<UnlockableDef>();
         public bool HasAchievement(string achievementName) => achievementsList.Contains(achievementName);
@@ -144,7 +143,7 @@ namespace RoR2
 
         internal void SetBody(CharacterBody body)
         {
-            if (cachedBody == body) return;
+            if (ReferenceEquals(cachedBody, body)) return;
             cachedBody = body;
             onBodyChanged?.Invoke();
         }

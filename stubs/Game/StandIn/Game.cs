@@ -361,6 +361,14 @@ namespace StandIn
             if (skins && skinChoices.TryGetValue(bodyName, out int s)) skins.pendingSkinIndex = s;
         }
 
+        // Forgets the local user's achievements and unlocks and the loadout/skin choices (a fresh profile).
+        public static void ResetProfile()
+        {
+            LocalUserManager.GetFirstLocalUser().userProfile = new UserProfile();
+            skillChoices.Clear();
+            skinChoices.Clear();
+        }
+
         // Runs a console command line (e.g. "rgboss_pattern Rocks") from the local user.
         public static void RunCommand(string commandLine)
         {
