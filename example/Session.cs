@@ -108,8 +108,9 @@ namespace Example
                     World.Run(0.5f);
                     break;
                 case "damage":
-                    // damage <id> <amount>: the world hurts a body (a fall, a trap)
-                    bodies[a[1]].healthComponent.TakeDamage(new DamageInfo { damage = F(a[2]), position = bodies[a[1]].corePosition, procCoefficient = 0f });
+                    // damage <id> <amount> [attacker id]: the world (a fall, a trap), or another body's plain hit, hurts a body
+                    bodies[a[1]].healthComponent.TakeDamage(new DamageInfo { damage = F(a[2]), position = bodies[a[1]].corePosition, procCoefficient = 0f,
+                        attacker = a.Length > 3 ? bodies[a[3]].gameObject : null });
                     World.Step();
                     break;
                 case "stage": Game.NextStage(); break;
@@ -125,11 +126,47 @@ namespace Example
                     file.Reload();
                     output.WriteLine($"> {setting[0].Trim()} = {setting[1].Trim()}");
                     break;
+                case "boss":
+                    // boss <x> <z>: the companion library brings in the rival registered as "SixPaths"
+                    var at = new Vector3(F(a[1]), 0f, F(a[2]));
+                    var boss = KizunaMod.KizunaRivals.Spawn("SixPaths", at);
+                    if (boss) bodies["boss"] = boss;
+                    output.WriteLine(boss ? $"> boss: {boss.name} at {at}" : "> no rival registered");
+                    break;
+                case "give":
+                    // give <id> <item> [count]
+                    var item = ItemCatalog.GetItemDef(ItemCatalog.FindItemIndex(a[2]));
+                    if (item) bodies[a[1]].inventory.GiveItem(item, a.Length > 3 ? int.Parse(a[3]) : 1);
+                    else output.WriteLine($"> no item named {a[2]}");
+                    break;
                 case "wait": World.Run(F(a[1])); break;
                 case "endrun": Game.EndRun(a.Length > 1 && a[1] == "win"); output.WriteLine("> run ended"); break;
                 case "status": foreach (var body in Live()) output.WriteLine(Status(body)); break;
                 case "hud": output.WriteLine(Hud(Player)); break;
                 case "print": foreach (var l in Events.lines) output.WriteLine(l); break;
+                case "combo":
+                    // combo <name> <partner id|-> <target id>: the companion library starts a duo combo on the target
+                    var mate = bodies.TryGetValue(a[2], out var mateBody) ? mateBody : null;
+                    output.WriteLine($"> combo {a[1]}: {(KizunaMod.Kizuna.StartCombo(a[1], Player, mate, bodies[a[3]].footPosition) ? "started" : "not started")}");
+                    break;
+                case "signal":
+                    // signal <name> <source id> [value]: a partner's mod raises a bond signal
+                    var source = bodies[a[2]];
+                    KizunaMod.Kizuna.Raise(a[1], new KizunaMod.Kizuna.Signal { source = source, point = source.corePosition, value = a.Length > 3 ? F(a[3]) : 0f });
+                    break;
+                case "check":
+                    // check <key> <id>: a partner's mod's named check now holds for that body (and no other)
+                    var holds = bodies[a[2]];
+                    KizunaMod.Kizuna.RegisterCheck(a[1], b => b == holds);
+                    break;
+                case "place": KizunaMod.Kizuna.Place(a[1], bodies[a[2]], new Vector3(F(a[3]), F(a[4]), F(a[5]))); break; // place <key> <owner id> <x> <y> <z>
+                case "together":
+                    // together <id> <partner body> <x> <z>: he respawns with a bonded partner; their shared entrance is awaited
+                    KizunaMod.KizunaEntrance.Expect(Survivor);
+                    SpawnPlayer(Player ? Player.footPosition : Vector3.zero);
+                    Command(new[] { "spawn", a[1], a[2], a[3], a[4], "player" });
+                    break;
+                case "valley": KizunaMod.KizunaValley.Play(a[1], a.Length > 2 && a[2] == "right", Vector3.zero); World.Run(4.5f); break; // valley <key> [right]
                 default: output.WriteLine($"! unknown command {a[0]}"); break;
             }
         }

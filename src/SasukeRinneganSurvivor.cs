@@ -212,11 +212,13 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan
             AdditionalBodySetup();
 
             InitializeOgi();
+            PerfectSusanoo.PerfectContent.Init(this, bodyPrefab, assetBundle, ogi);
 
             AddHooks();
 
             // The kizuna bonds.
             SasukeKizuna.Init();
+            Boss.RinneganBoss.Init(bodyPrefab, assetBundle); //the rival boss and his items, cloned from the finished body
         }
 
         private void AdditionalBodySetup()
@@ -270,6 +272,18 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan
             {
                 CreateHitboxTransform("ChidoriHitbox", new Vector3(0f, 1.1f, 1.2f), new Vector3(3.4f, 3f, 3.4f)),
             });
+
+            // The Perfect Susanoo's sword sweeps from the ground to its chest and out to its tip, about 7 ahead and to
+            // either side; its rushes reach the 3.5 the Chidori rush stops short of its target, and a little past.
+            SasukeRinneganMod.Modules.Prefabs.SetupHitBoxGroup(characterModelObject, "PerfectSlashGroup", new[]
+            {
+                CreateHitboxTransform("PerfectSlashHitbox", new Vector3(0f, 3f, 3.5f), new Vector3(14f, 6f, 7f)),
+            });
+
+            SasukeRinneganMod.Modules.Prefabs.SetupHitBoxGroup(characterModelObject, "PerfectRushGroup", new[]
+            {
+                CreateHitboxTransform("PerfectRushHitbox", new Vector3(0f, 1.5f, 2f), new Vector3(5f, 4f, 4f)),
+            });
         }
 
         private Transform CreateHitboxTransform(string name, Vector3 localPosition, Vector3 size)
@@ -289,13 +303,14 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan
 
         public override void InitializeEntityStateMachines()
         {
-            // The main "Body" machine plus the Weapon, Slide, Tensei and Ogi machines the skills run on.
+            // The main "Body" machine plus the Weapon, Slide, Tensei and Ogi machines the skills run on, and Flight for the Perfect Susanoo.
             SasukeRinneganMod.Modules.Prefabs.ClearEntityStateMachines(bodyPrefab);
             SasukeRinneganMod.Modules.Prefabs.AddMainEntityStateMachine(bodyPrefab, "Body", typeof(SasukeRinneganMain), typeof(SpawnTeleporterState));
             SasukeRinneganMod.Modules.Prefabs.AddEntityStateMachine(bodyPrefab, "Weapon");
             SasukeRinneganMod.Modules.Prefabs.AddEntityStateMachine(bodyPrefab, "Slide");
             SasukeRinneganMod.Modules.Prefabs.AddEntityStateMachine(bodyPrefab, "Tensei");
             SasukeRinneganMod.Modules.Prefabs.AddEntityStateMachine(bodyPrefab, "Ogi");
+            SasukeRinneganMod.Modules.Prefabs.AddEntityStateMachine(bodyPrefab, "Flight");
         }
 
         //set up every skill on your survivor

@@ -53,6 +53,7 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.Bonds
             Kizuna.Share("SasukeRinnegan.BlackFlames", SasukeAssets.amaterasuBurnPrefab);
 
             RinneganValley.Register();
+            RinneganGift.Init();
 
             Kizuna.On("NarutoSixPaths.Ogi", OnSixPathsOgi);
 

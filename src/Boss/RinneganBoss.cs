@@ -58,6 +58,7 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.Boss
             AddTokens();
             RgStrike.Init();
             RgVfx.Init(bundle);
+            RinneganItems.Init(bundle);
             RgRock.CreatePrefabs();
             CreateBody(sasukeBodyPrefab);
             CreateMaster();

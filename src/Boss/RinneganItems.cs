@@ -65,6 +65,19 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.Boss
         /// </summary>
         private const float meteorGap = 0.25f;
 
+        /// <summary>Sets both items up: their defs with a rock pickup, the boss's drop table, their words and the kill hooks.</summary>
+        public static void Init(AssetBundle bundle)
+        {
+            chibaku = CreateItem("SasukeRinneganChibakuTensei", "CHIBAKU", Icon(bundle, "texSasukeRinneganSpecialIcon", "texSasukeRinneganPassiveIcon"),
+                RockPickup("SasukeRinneganChibakuPickup", 1f), ItemTag.Damage, ItemTag.OnKillEffect);
+            devastation = CreateItem("SasukeRinneganPlanetaryDevastation", "DEVASTATION", Icon(bundle, "texSasukeRinneganPerfectSpecialIcon", "texSasukeRinneganSpecialIcon"),
+                RockPickup("SasukeRinneganDevastationPickup", 1.4f), ItemTag.Damage, ItemTag.OnKillEffect);
+            dropTable = Table("SasukeRinneganBossDropTable", chibaku, devastation);
+            AddTokens();
+            CharacterBody.onInventoryChangedGlobal += OnInventoryChanged;
+            GlobalEventManager.onCharacterDeathGlobal += OnCharacterDeath;
+        }
+
         // -- the art --------------------------------------------------------------------------
 
         private static Sprite Icon(AssetBundle bundle, string name, string fallback)

@@ -17,7 +17,7 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.PerfectSusanoo
         public override BodyIndex LookUpRequiredBodyIndex()
         {
             // This has to be the survivor's body prefab name, or the achievement never tracks.
-            return BodyCatalog.FindBodyIndex("QuaneniaSasukeRinneganBody");
+            return BodyCatalog.FindBodyIndex("SasukeRinneganBody");
         }
 
         public override void OnBodyRequirementMet()

@@ -125,6 +125,12 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.SkillStates
 				{
 					landing = groundHit.point;
 				}
+				// A bonded Minato's kunai under the crosshair is where the blink lands.
+				if (Bonds.SasukeKizuna.KunaiUnderCrosshair(base.characterBody, aimRay, out var kunai, out var minato))
+				{
+					landing = kunai;
+					Bonds.SasukeKizuna.SwappedWithKunai(base.characterBody, minato, kunai);
+				}
 				destination = Placement.Fit(base.characterBody, landing, base.characterBody.corePosition + aimRay.direction * 0.5f);
 				discharge = destination;
 				facing = aimRay.direction;

@@ -20,9 +20,15 @@ namespace KizunaMod
         public static void RegisterMastery(string bodyName, bool side, Action<CharacterBody, int> addLevels)
         {
             masteries.Add((bodyName, side, addLevels));
+            Hook();
+        }
+
+        static void Hook()
+        {
             if (hooked) return;
             hooked = true;
             GlobalEventManager.onCharacterDeathGlobal += OnDeath;
+            Stage.onServerStageBegin += stage => KizunaArena.current = null; // an arena lasts one stage
         }
 
         // Host entry: spawns the rival registered under key at a point as the game would (a live master
@@ -34,17 +40,20 @@ namespace KizunaMod
             CharacterMaster master = UnityEngine.Object.Instantiate(rival.master).GetComponent<CharacterMaster>();
             master.teamIndex = TeamIndex.Monster;
             spawned[master] = rival.side;
+            Hook();
             CharacterBody body = master.SpawnBody(at, Quaternion.identity);
             Events.Log("kizuna", $"rival {key} spawns at {at}");
             return body;
         }
 
-        // A defeated rival gives one mastery level to every live body registered for mastery on its side.
+        // A defeated rival drops one roll of his boss drop table where he fell (a pickup of the item's model), and
+        // gives one mastery level to every live body registered for mastery on its side.
         static void OnDeath(DamageReport report)
         {
             CharacterMaster master = report?.victimBody ? report.victimBody.master : null;
             if (!master || !spawned.TryGetValue(master, out bool side)) return;
             spawned.Remove(master);
+            Drop(report.victimBody);
             foreach (var (bodyName, masterySide, addLevels) in masteries)
             {
                 if (masterySide != side) continue;
@@ -56,13 +65,33 @@ namespace KizunaMod
                     }
             }
         }
+
+        static void Drop(CharacterBody victim)
+        {
+            DeathRewards rewards = victim.GetComponent<DeathRewards>();
+            if (!rewards) return;
+            Events.Log("kizuna", $"rival rewards {rewards.goldReward} gold, {rewards.expReward} exp");
+            if (!(rewards.bossDropTable is ExplicitPickupDropTable table)) return;
+            float total = 0f;
+            foreach (var entry in table.pickupEntries) if (entry.pickupDef) total += entry.pickupWeight;
+            if (total <= 0f) return;
+            float roll = UnityEngine.Random.Range(0f, total);
+            foreach (var entry in table.pickupEntries)
+            {
+                if (!entry.pickupDef || (roll -= entry.pickupWeight) > 0f) continue;
+                GameObject model = entry.pickupDef is ItemDef item ? item.pickupModelPrefab : null;
+                GameObject pickup = model ? UnityEngine.Object.Instantiate(model, victim.footPosition + Vector3.up, Quaternion.identity) : null;
+                Events.Log("drop", $"{victim.name} drops {entry.pickupDef.name} ({table.name}) as {(pickup ? pickup.name : "nothing")} at {victim.footPosition}");
+                return;
+            }
+        }
     }
 
-    // On the rival body: phase 1 until health falls to half, then the transition state on "Body"
-    // (changing) until PhaseTwo() (or longestChange seconds), then phase 2.
-    public class KizunaRivalBoss : MonoBehaviour
+    // On the rival body: phase 1 can't kill him (its hits are non-lethal) and ends when its bar is spent, then the
+    // transition state on "Body" (changing) until PhaseTwo() (or longestChange seconds), then phase 2 on a fresh bar
+    // phaseTwoHealth times as long, which can kill him.
+    public class KizunaRivalBoss : MonoBehaviour, IOnIncomingDamageServerReceiver
     {
-        const float phaseOneEnd = 0.5f;
         public SerializableEntityStateType transitionState;
         public string phaseTwoNameToken, phaseTwoSubtitleToken;
         public float phaseTwoHealth = 1f, longestChange = 15f, paceBoost = 1f;
@@ -78,7 +107,7 @@ namespace KizunaMod
         {
             HealthComponent health = body ? body.healthComponent : null;
             if (!health || !health.alive) return;
-            if (phase == 1 && !changing && health.fullHealth > 0f && health.health / health.fullHealth <= phaseOneEnd)
+            if (phase == 1 && !changing && health.health <= 1f)
             {
                 changing = true;
                 changeAt = Time.fixedTime;
@@ -105,9 +134,17 @@ namespace KizunaMod
             {
                 if (!string.IsNullOrEmpty(phaseTwoNameToken)) body.baseNameToken = phaseTwoNameToken;
                 if (!string.IsNullOrEmpty(phaseTwoSubtitleToken)) body.subtitleNameToken = phaseTwoSubtitleToken;
-                if (body.healthComponent) body.healthComponent.Heal(body.healthComponent.fullHealth * phaseTwoHealth, default(ProcChainMask), false);
+                body.baseMaxHealth *= phaseTwoHealth;
+                body.levelMaxHealth *= phaseTwoHealth;
+                body.RecalculateStats();
+                if (body.healthComponent) body.healthComponent.Heal(body.healthComponent.fullHealth, default(ProcChainMask), false);
             }
             Events.Log("kizuna", $"rival {name} phase two");
+        }
+
+        public void OnIncomingDamageServer(DamageInfo info)
+        {
+            if (phase == 1) info.damageType.damageType |= DamageType.NonLethal;
         }
     }
 

@@ -81,6 +81,8 @@ namespace RoR2.CharacterAI
             {
                 var chosen = ChooseDriver(b, enemy);
                 if (chosen != skillDriverEvaluation && chosen) chosen.timesSelected++;
+                if (chosen != skillDriverEvaluation && chosen && chosen.skillSlot != SkillSlot.None)
+                    StandIn.Events.Log("ai", $"{b.name} picks {chosen.customName} ({(enemy ? (enemy.corePosition - b.corePosition).magnitude : 0f):0.#} m)");
                 skillDriverEvaluation = chosen;
                 driverTimer = chosen && chosen.driverUpdateTimerOverride >= 0f ? chosen.driverUpdateTimerOverride : defaultDriverUpdateInterval;
             }

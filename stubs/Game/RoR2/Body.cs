@@ -250,7 +250,12 @@ namespace RoR2
             AddBuff(buffDef);
         }
 
-        internal void OnInventoryChanged() => RecalculateStats();
+        public static event Action<CharacterBody> onInventoryChangedGlobal;
+        internal void OnInventoryChanged()
+        {
+            RecalculateStats();
+            onInventoryChangedGlobal?.Invoke(this);
+        }
 
         public T AddItemBehavior<T>(int stack) where T : ItemBehavior
         {

@@ -69,6 +69,12 @@ namespace RoR2
             for (int i = 0; i < list.Count; i++) list[i].itemIndex = (ItemIndex)i;
             defs = list.ToArray();
         }
+        public static ItemDef GetItemDef(ItemIndex itemIndex) => (int)itemIndex >= 0 && (int)itemIndex < defs.Length ? defs[(int)itemIndex] : null;
+        public static ItemIndex FindItemIndex(string itemName)
+        {
+            foreach (var d in defs) if (d && d.name == itemName) return d.itemIndex;
+            return ItemIndex.None;
+        }
     }
 
     public partial class Inventory : MonoBehaviour

@@ -115,11 +115,14 @@ namespace StandIn
         }
 
         // The vanilla bodies the host offers (the game's own are not here): a basic monster to fight and Mithrix's last phase,
-        // each a plain body (capsule, motor, health, default hurt box, "Body" machine on GenericCharacterMain) with an AI master.
+        // and the bond partners of other character mods (by their body names), each a plain body (capsule, motor, health,
+        // stun on hurt, default hurt box, "Body" machine on GenericCharacterMain) with an AI master.
         private static ContentPack VanillaPack()
         {
             var pack = new ContentPack { identifier = "StandIn.Vanilla" };
-            foreach (var (name, health, damage) in new[] { ("BeetleBody", 80f, 12f), ("BrotherHurtBody", 1400f, 16f) })
+            foreach (var (name, health, damage) in new[] { ("BeetleBody", 80f, 12f), ("BrotherHurtBody", 1400f, 16f), ("ZabuzaBody", 500f, 12f), ("MinatoBody", 500f, 12f),
+                ("SasukeMangekyouBody", 500f, 12f), ("SasukeShippudenBody", 500f, 12f), ("NarutoShippudenBody", 500f, 12f),
+                ("NarutoSageBody", 500f, 12f), ("NarutoSixPathsBody", 500f, 12f) })
             {
                 var body = new GameObject(name);
                 var capsule = body.AddComponent<CapsuleCollider>();
@@ -131,15 +134,18 @@ namespace StandIn
                 characterBody.levelMaxHealth = health * 0.3f;
                 characterBody.baseDamage = damage;
                 characterBody.levelDamage = damage * 0.2f;
+                characterBody.isChampion = name == "BrotherHurtBody"; // Mithrix is a champion in the game's data
                 body.AddComponent<TeamComponent>();
                 body.AddComponent<HealthComponent>();
                 body.AddComponent<InputBankTest>();
                 body.AddComponent<SkillLocator>();
+                body.AddComponent<KinematicCharacterController.KinematicCharacterMotor>().Capsule = capsule;
                 body.AddComponent<CharacterMotor>();
                 body.AddComponent<CharacterDirection>();
                 var machine = body.AddComponent<EntityStateMachine>();
                 machine.customName = "Body";
                 machine.initialStateType = machine.mainStateType = new EntityStates.SerializableEntityStateType(typeof(EntityStates.GenericCharacterMain));
+                body.AddComponent<SetStateOnHurt>().targetStateMachine = machine;
                 body.AddComponent<CharacterDeathBehavior>().deathStateMachine = machine;
                 pack.bodyPrefabs.Add(body);
 
