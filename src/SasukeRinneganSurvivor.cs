@@ -303,7 +303,7 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan
 
         public override void InitializeEntityStateMachines()
         {
-            // The main "Body" machine plus the Weapon, Slide, Tensei and Ogi machines the skills run on, and Flight for the Perfect Susanoo.
+            // The main "Body" machine plus the Weapon, Slide, Tensei and Ogi machines the skills run on, and Flight.
             SasukeRinneganMod.Modules.Prefabs.ClearEntityStateMachines(bodyPrefab);
             SasukeRinneganMod.Modules.Prefabs.AddMainEntityStateMachine(bodyPrefab, "Body", typeof(SasukeRinneganMain), typeof(SpawnTeleporterState));
             SasukeRinneganMod.Modules.Prefabs.AddEntityStateMachine(bodyPrefab, "Weapon");

@@ -30,8 +30,10 @@ namespace Tests
         [Fact]
         public void Primary_TheStepAdvancesOnlyWithinTheGrace()
         {
-            Play("wait 8", "spawn b1 BeetleBody 0 3", "spawn b2 BeetleBody 1 3", "aimat b1", "press primary", "wait 0.5", "press primary", "wait 0.05");
-            Assert.Equal(1, Swing());
+            // The grace runs from the end of a swing, not from the press: 0.3 s after a 0.6 s swing still goes on.
+            Play("wait 8", "spawn b1 BeetleBody 0 3", "spawn b2 BeetleBody 1 3", "aimat b1", "press primary", "wait 0.5", "press primary", "wait 0.9",
+                "press primary", "wait 0.05");
+            Assert.Equal(2, Swing());
             Play("wait 1.5", "press primary", "wait 0.05");
             Assert.Equal(0, Swing());
         }
