@@ -1,24 +1,5 @@
-namespace UnityEngine { internal static class NsUnityEngine { } }
-namespace UnityEngine.Networking { internal static class NsNetworking { } }
-namespace UnityEngine.AddressableAssets { internal static class NsAddressables { } }
-namespace RoR2 { internal static class NsRoR2 { } }
-namespace RoR2.Projectile { internal static class NsProjectile { } }
-namespace RoR2.Audio { internal static class NsAudio { } }
-namespace RoR2.CharacterAI { internal static class NsAI { } }
-namespace RoR2.Skills { internal static class NsSkills { } }
-namespace RoR2.Networking { internal static class NsNet { } }
-namespace RoR2.WwiseUtils { internal static class NsWwise { } }
-namespace RoR2.SurvivorMannequins { internal static class NsMannequin { } }
-namespace RoR2.ContentManagement { internal static class NsContent { } }
-namespace RoR2.Achievements { internal static class NsAch { } }
-namespace EntityStates { internal static class NsStates { } }
+// Stand-in for game namespaces the mod imports but uses no type from.
+namespace RoR2.Networking { internal static class NsNetworking { } }
 namespace EntityStates.Huntress { internal static class NsHuntress { } }
-namespace EntityStates.BeetleQueenMonster { internal static class NsBQ { } }
-namespace EntityStates.Commando { internal static class NsCommando { } }
-namespace R2API { internal static class NsR2 { } }
-namespace KinematicCharacterController { internal static class NsKcc { } }
+namespace EntityStates.BeetleQueenMonster { internal static class NsBeetleQueen { } }
 namespace HG { internal static class NsHG { } }
-namespace Rewired { internal static class NsRewired { } }
-namespace BepInEx { internal static class NsBepInEx { } }
-namespace BepInEx.Configuration { internal static class NsConfig { } }
-namespace On.RoR2 { internal static class NsOn { } }
