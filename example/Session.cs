@@ -143,7 +143,6 @@ namespace Example
                 case "endrun": Game.EndRun(a.Length > 1 && a[1] == "win"); output.WriteLine("> run ended"); break;
                 case "status": foreach (var body in Live()) output.WriteLine(Status(body)); break;
                 case "hud": output.WriteLine(Hud(Player)); break;
-                case "print": foreach (var l in Events.lines) output.WriteLine(l); break;
                 case "combo":
                     // combo <name> <partner id|-> <target id>: the companion library starts a duo combo on the target
                     var mate = bodies.TryGetValue(a[2], out var mateBody) ? mateBody : null;
