@@ -114,6 +114,7 @@ namespace Example
                     World.Step();
                     break;
                 case "stage": Game.NextStage(); break;
+                case "console": RoR2.Console.instance.SubmitCmd(Game.Player.networkUser, string.Join(" ", a.Skip(1))); break;
                 case "config":
                     // config <section>/<key> = <value>: edits the mod's config file and reloads it
                     var setting = string.Join(" ", a.Skip(1)).Split('=');

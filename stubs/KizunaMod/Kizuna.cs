@@ -112,9 +112,6 @@ namespace KizunaMod
         }
 
         // Host entry: what a partner's half reads back from Publish (null once destroyed).
-        public static Transform Published(GameObject owner, string key) =>
-            published.TryGetValue((owner, key), out var t) && t ? t : null;
-
         public static Vector3 Ground(Vector3 point, float above, float below) =>
             Physics.Raycast(point + Vector3.up * above, Vector3.down, out RaycastHit hit, above + below,
                 LayerIndex.world.mask, QueryTriggerInteraction.Ignore) ? hit.point : point;

@@ -59,8 +59,6 @@ namespace BepInEx.Logging
         public string SourceName { get; }
         public ManualLogSource(string sourceName) { SourceName = sourceName; }
         public void LogInfo(object data) => StandIn.Events.Log("log", $"[Info:{SourceName}] {data}");
-        public void LogMessage(object data) => StandIn.Events.Log("log", $"[Message:{SourceName}] {data}");
-        public void LogDebug(object data) => StandIn.Events.Log("log", $"[Debug:{SourceName}] {data}");
         public void LogWarning(object data) => StandIn.Events.Log("log", $"[Warning:{SourceName}] {data}");
         public void LogError(object data) => StandIn.Events.Log("log", $"[Error:{SourceName}] {data}");
     }
@@ -81,8 +79,6 @@ namespace BepInEx.Configuration
         public KeyboardShortcut(KeyCode mainKey, params KeyCode[] modifiers) { MainKey = mainKey; Modifiers = modifiers ?? Array.Empty<KeyCode>(); }
         private bool ModifiersHeld() => (Modifiers ?? Array.Empty<KeyCode>()).All(Input.GetKey);
         public bool IsDown() => MainKey != KeyCode.None && Input.GetKeyDown(MainKey) && ModifiersHeld();
-        public bool IsPressed() => MainKey != KeyCode.None && Input.GetKey(MainKey) && ModifiersHeld();
-        public bool IsUp() => MainKey != KeyCode.None && Input.GetKeyUp(MainKey) && ModifiersHeld();
         public override string ToString() => MainKey == KeyCode.None ? "Not set" : string.Join(" + ", new[] { MainKey }.Concat(Modifiers ?? Array.Empty<KeyCode>()));
         public static KeyboardShortcut Deserialize(string text)
         {

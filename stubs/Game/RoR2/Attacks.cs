@@ -80,7 +80,6 @@ namespace RoR2
 
     internal static class AttackUtil
     {
-        internal static CharacterBody BodyOf(GameObject g) => g ? g.GetComponent<CharacterBody>() : null;
 
         internal static void Deal(HealthComponent victim, DamageInfo info, HashSet<DamageAPI.ModdedDamageType> tags, GameObject hitEffectPrefab)
         {
@@ -198,7 +197,6 @@ namespace RoR2
         public readonly List<HealthComponent> ignoredHealthComponentList = new List<HealthComponent>();
         internal readonly HashSet<DamageAPI.ModdedDamageType> moddedDamageTypes = new HashSet<DamageAPI.ModdedDamageType>();
 
-        public void ResetIgnoredHealthComponents() => ignoredHealthComponentList.Clear();
 
         static bool Inside(HurtBox box, Transform hitBox)
         {

@@ -191,20 +191,6 @@ namespace RoR2
             StandIn.Events.Log("heal", $"{name} +{healed:0.##} hp {health:0.##}/{fullHealth:0.##}");
             return healed;
         }
-
-        public void Suicide(GameObject killerOverride = null, GameObject inflictorOverride = null, DamageTypeCombo damageType = default)
-        {
-            if (!alive) return;
-            TakeDamage(new DamageInfo
-            {
-                attacker = killerOverride,
-                inflictor = inflictorOverride,
-                damage = health * 10f + fullHealth,
-                position = transform.position,
-                procCoefficient = 0f,
-                damageType = damageType | DamageType.BypassArmor,
-            });
-        }
     }
 
     public partial class GlobalEventManager : MonoBehaviour

@@ -26,6 +26,5 @@ namespace RoR2
             return token;
         }
 
-        public static string GetStringFormatted(string token, params object[] args) => string.Format(GetString(token), args);
     }
 }

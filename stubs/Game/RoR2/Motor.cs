@@ -205,11 +205,10 @@ namespace RoR2
             public bool wasDown;
             public bool hasPressBeenClaimed;
             public bool justPressed => down && !wasDown;
-            public bool justReleased => !down && wasDown;
             public void PushState(bool newState) { if (!newState) hasPressBeenClaimed = false; wasDown = down; down = newState; }
         }
 
-        public ButtonState skill1, skill2, skill3, skill4, jump, sprint, interact, activateEquipment;
+        public ButtonState skill1, skill2, skill3, skill4, jump, sprint, interact;
         public Vector3 moveVector;
         Vector3 _aim = Vector3.forward;
         public Vector3 aimDirection

@@ -14,7 +14,6 @@ namespace RoR2.Skills
         public string skillName;
         public string skillNameToken;
         public string skillDescriptionToken;
-        public string[] keywordTokens = Array.Empty<string>();
         public Sprite icon;
         public string activationStateMachineName = "Weapon";
         public SerializableEntityStateType activationState;
@@ -151,7 +150,6 @@ namespace RoR2
         public float rechargeStopwatch;
         public int maxStock => skillDef ? Mathf.Max(0, skillDef.baseMaxStock) : 0;
         public float finalRechargeInterval => skillDef ? Mathf.Max(0f, skillDef.baseRechargeInterval) : 0f;
-        public float cooldownRemaining => stock >= maxStock ? 0f : Mathf.Max(0f, finalRechargeInterval - rechargeStopwatch);
         public bool mustKeyPress => skillDef && skillDef.mustKeyPress;
 
         private void Awake()
@@ -266,7 +264,6 @@ namespace RoR2
 
         public GenericSkill primary, secondary, utility, special;
         public PassiveSkill passiveSkill;
-        public GenericSkill[] allSkills => GetComponents<GenericSkill>();
 
         public GenericSkill GetSkill(SkillSlot slot)
         {
@@ -288,12 +285,6 @@ namespace RoR2
             if (skillComponent == utility) return SkillSlot.Utility;
             if (skillComponent == special) return SkillSlot.Special;
             return SkillSlot.None;
-        }
-
-        public GenericSkill FindSkill(string skillName)
-        {
-            foreach (var s in allSkills) if (s.skillName == skillName) return s;
-            return null;
         }
     }
 }

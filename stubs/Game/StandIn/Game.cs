@@ -374,12 +374,5 @@ namespace StandIn
             skillChoices.Clear();
             skinChoices.Clear();
         }
-
-        // Runs a console command line (e.g. "rgboss_pattern Rocks") from the local user.
-        public static void RunCommand(string commandLine)
-        {
-            if (!RoR2.Console.instance) new GameObject("Console").AddComponent<RoR2.Console>();
-            RoR2.Console.instance.SubmitCmd(Player.networkUser, commandLine);
-        }
     }
 }

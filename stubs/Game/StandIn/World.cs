@@ -119,10 +119,10 @@ namespace StandIn
     // The host's keyboard: Press/Release drive Input.GetKey/GetKeyDown/GetKeyUp.
     public static class Keys
     {
-        internal static readonly HashSet<KeyCode> held = new HashSet<KeyCode>(), down = new HashSet<KeyCode>(), up = new HashSet<KeyCode>();
+        internal static readonly HashSet<KeyCode> held = new HashSet<KeyCode>(), down = new HashSet<KeyCode>();
         public static void Press(KeyCode key) { if (held.Add(key)) down.Add(key); }
-        public static void Release(KeyCode key) { if (held.Remove(key)) up.Add(key); }
-        internal static void EndStep() { down.Clear(); up.Clear(); }
+        public static void Release(KeyCode key) => held.Remove(key);
+        internal static void EndStep() => down.Clear();
         internal static void Clear() { held.Clear(); EndStep(); }
     }
 

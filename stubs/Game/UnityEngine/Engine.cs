@@ -63,7 +63,6 @@ namespace UnityEngine
     {
         public static bool GetKey(KeyCode key) => Keys.held.Contains(key);
         public static bool GetKeyDown(KeyCode key) => Keys.down.Contains(key);
-        public static bool GetKeyUp(KeyCode key) => Keys.up.Contains(key);
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
