@@ -45,7 +45,7 @@ namespace Tests
             Assert.Contains("Body: ChidoriGather -> ChidoriRush", tap);
             Assert.Matches(@"-> BeetleBody\(Clone\): [\d.]+ \[Stun1s/Secondary modded 1\]", tap);
             Assert.DoesNotContain("SasukeRinneganAmaterasu", tap);
-            var hold = Play("spawn b3 BeetleBody 0 12", "spawn b4 BeetleBody 1 13", "aimat b3", "hold secondary", "wait 1", "release secondary", "wait 0.5");
+            var hold = Play("spawn b3 BeetleBody 8 12", "spawn b4 BeetleBody 9 13", "aimat b3", "hold secondary", "wait 1", "release secondary", "wait 0.5");
             Assert.Contains("Body: ChidoriGather -> EntonGather", hold);
             Assert.Contains("Body: EntonGather -> ChidoriRush", hold);
             Assert.Matches(@"-> BeetleBody\(Clone\): [\d.]+ \[Stun1s/Secondary modded 1,4\]", hold);

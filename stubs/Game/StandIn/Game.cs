@@ -343,6 +343,8 @@ namespace StandIn
 
             var body = master.SpawnBody(position, Quaternion.identity);
             if (!body) return null;
+            // The position is where the body stands: its feet go there.
+            body.transform.position += position - body.footPosition;
             var machine = EntityStateMachine.FindByCustomName(body.gameObject, "Body");
             if (machine && !machine.HasPendingState() && body.preferredInitialStateType.stateType != null)
                 machine.SetNextState(EntityStateCatalog.InstantiateState(body.preferredInitialStateType));
