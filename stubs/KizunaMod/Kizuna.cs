@@ -22,7 +22,6 @@ namespace KizunaMod
         static readonly Dictionary<string, GameObject> shared = new Dictionary<string, GameObject>();
         static readonly Dictionary<string, List<Action<Signal>>> handlers = new Dictionary<string, List<Action<Signal>>>();
         static readonly Dictionary<(string key, CharacterBody owner), List<Vector3>> places = new Dictionary<(string, CharacterBody), List<Vector3>>();
-        static readonly Dictionary<(GameObject owner, string key), Transform> published = new Dictionary<(GameObject, string), Transform>();
 
         // The body name of a live clone or a prefab ("SasukeRinneganBody(Clone)" -> "SasukeRinneganBody").
         internal static string NameOf(CharacterBody body)
@@ -105,13 +104,9 @@ namespace KizunaMod
             list.Add(point);
         }
 
-        public static void Publish(GameObject owner, string key, Transform t)
-        {
-            published[(owner, key)] = t;
+        public static void Publish(GameObject owner, string key, Transform t) =>
             Events.Log("kizuna", $"publish {key} by {(owner ? owner.name : "none")}");
-        }
 
-        // Host entry: what a partner's half reads back from Publish (null once destroyed).
         public static Vector3 Ground(Vector3 point, float above, float below) =>
             Physics.Raycast(point + Vector3.up * above, Vector3.down, out RaycastHit hit, above + below,
                 LayerIndex.world.mask, QueryTriggerInteraction.Ignore) ? hit.point : point;

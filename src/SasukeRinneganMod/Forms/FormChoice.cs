@@ -31,16 +31,9 @@ namespace SasukeRinneganMod.Forms
             row.skillName = bodyPrefab.name + "Ogi";
             SkillFamily family = row.skillFamily;
             family.name = bodyPrefab.name + "OgiFamily";
-            family.variants = new SkillFamily.Variant[choices.Length];
-            for (int i = 0; i < choices.Length; i++)
-            {
-                family.variants[i] = new SkillFamily.Variant
-                {
-                    skillDef = choices[i],
-                    unlockableDef = unlockables != null && i < unlockables.Length ? unlockables[i] : null,
-                    viewableNode = new ViewablesCatalog.Node(choices[i].skillNameToken, false, null)
-                };
-            }
+            Skills.AddSkillsToFamily(family, choices);
+            for (int i = 0; unlockables != null && i < unlockables.Length && i < choices.Length; i++)
+                family.variants[i].unlockableDef = unlockables[i];
         }
 
         // True when the body's loadout put this choice in its row.

@@ -22,7 +22,6 @@ namespace SasukeRinneganMod.Forms
 
         private CharacterBody body;
         private EntityStateMachine machine;
-        private Type exitType;
         private bool shown;     // look and skills are the form's (every peer)
         private bool held;      // the server holds the form: buff on, gauge draining
         private bool dry;       // the server drained the gauge to nothing
@@ -100,9 +99,7 @@ namespace SasukeRinneganMod.Forms
 
         private static FormDefinition Find(CharacterBody body)
         {
-            if (!body || body.bodyIndex == BodyIndex.None) return null;
-            string name = BodyCatalog.GetBodyName(body.bodyIndex);
-            return name != null && definitions.TryGetValue(name, out FormDefinition definition) ? definition : null;
+            return OgiController.ByBodyName(definitions, body);
         }
 
         private void Awake()
@@ -136,9 +133,9 @@ namespace SasukeRinneganMod.Forms
                 if (pressed || empty) leaving = true;
                 // Never in the middle of one of the form's own moves.
                 if (!leaving || Busy()) return;
-                if (exitType == null) exitType = definition.exitState().GetType();
-                if (machine.state == null || machine.state.GetType() != exitType)
-                    machine.SetInterruptState(definition.exitState(), InterruptPriority.Skill);
+                EntityState exit = definition.exitState();
+                if (machine.state == null || machine.state.GetType() != exit.GetType())
+                    machine.SetInterruptState(exit, InterruptPriority.Skill);
                 return;
             }
 

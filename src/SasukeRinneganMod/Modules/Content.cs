@@ -75,11 +75,9 @@ namespace SasukeRinneganMod.Modules
             return buffDef;
         }
 
-        public static EffectDef CreateAndAddEffectDef(GameObject effectPrefab)
+        public static void CreateAndAddEffectDef(GameObject effectPrefab)
         {
-            EffectDef effectDef = new EffectDef(effectPrefab);
-            if (First(effectPrefab)) pack.effectDefs.Add(new[] { effectDef });
-            return effectDef;
+            if (First(effectPrefab)) pack.effectDefs.Add(new[] { new EffectDef(effectPrefab) });
         }
 
         // (the name keeps its old spelling; every caller uses it)

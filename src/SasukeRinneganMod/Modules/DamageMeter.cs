@@ -15,9 +15,6 @@ namespace SasukeRinneganMod.Modules
         // Extra lines for the stage's report; read (and so reset) once per report.
         public static Func<string> stageNote;
 
-        // The last stage's report.
-        public static string lastReport { get; private set; } = "";
-
         private const string plain = "skills";
 
         private static string title;
@@ -49,8 +46,8 @@ namespace SasukeRinneganMod.Modules
             hits[label] = count + 1;
         }
 
-        // Writes the stage so far as a report (also kept in lastReport) and starts counting anew.
-        public static string Report()
+        // Writes the stage so far as a report and starts counting anew.
+        private static void Report()
         {
             float total = 0f;
             foreach (float sum in dealt.Values) total += sum;
@@ -66,10 +63,8 @@ namespace SasukeRinneganMod.Modules
             }
             if (stageNote != null) text.Append(stageNote());
 
-            lastReport = text.ToString();
-            Log.Info(lastReport);
+            Log.Info(text.ToString());
             Clear();
-            return lastReport;
         }
 
         private static void Clear()

@@ -50,13 +50,12 @@ namespace SasukeRinneganMod.Modules
             return material;
         }
 
-        public static Material SetEmission(Material material, float emission, Color emissionColor)
+        public static void SetEmission(Material material, float emission, Color emissionColor)
         {
-            if (!material) return material;
+            if (!material) return;
             material.EnableKeyword("_EMISSION");
             material.SetColor("_EmColor", emissionColor);
             material.SetFloat("_EmPower", emission);
-            return material;
         }
     }
 }

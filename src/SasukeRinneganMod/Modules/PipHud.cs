@@ -26,7 +26,7 @@ namespace SasukeRinneganMod.Modules
         }
 
         // The source for this body, or null when it has no pips.
-        public static Source SourceOf(CharacterBody body)
+        private static Source SourceOf(CharacterBody body)
         {
             if (!body) return null;
             foreach (Source source in sources)

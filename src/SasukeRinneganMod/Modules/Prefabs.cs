@@ -5,6 +5,7 @@ using R2API;
 using RoR2;
 using RoR2.CharacterAI;
 using UnityEngine;
+using UnityEngine.Networking;
 
 namespace SasukeRinneganMod.Modules
 {
@@ -14,9 +15,7 @@ namespace SasukeRinneganMod.Modules
         // A master with nothing on it but what drives the body: the caller adds the skill drivers.
         public static GameObject CreateBlankMasterPrefab(GameObject bodyPrefab, string masterName)
         {
-            GameObject blank = new GameObject(masterName);
-            GameObject master = PrefabAPI.InstantiateClone(blank, masterName, true);
-            UnityEngine.Object.Destroy(blank);
+            GameObject master = NewPrefab(masterName, true);
 
             CharacterMaster characterMaster = master.AddComponent<CharacterMaster>();
             characterMaster.bodyPrefab = bodyPrefab;
@@ -35,6 +34,16 @@ namespace SasukeRinneganMod.Modules
 
             Content.AddMasterPrefab(master);
             return master;
+        }
+
+        // A new prefab (never a scene object): built on a blank, then the blank goes.
+        internal static GameObject NewPrefab(string name, bool network)
+        {
+            GameObject blank = new GameObject(name);
+            if (network) blank.AddComponent<NetworkIdentity>();
+            GameObject prefab = PrefabAPI.InstantiateClone(blank, name, network);
+            UnityEngine.Object.Destroy(blank);
+            return prefab;
         }
 
         // The boxes become hit boxes of one named group on the model, as the attacks look them up.

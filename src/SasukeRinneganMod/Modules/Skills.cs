@@ -62,7 +62,7 @@ namespace SasukeRinneganMod.Modules
         }
 
         // Each skill becomes one more variant; the first one added is the default.
-        private static void AddSkillsToFamily(SkillFamily skillFamily, SkillDef[] skillDefs)
+        internal static void AddSkillsToFamily(SkillFamily skillFamily, SkillDef[] skillDefs)
         {
             foreach (SkillDef skillDef in skillDefs)
             {
@@ -159,9 +159,6 @@ namespace SasukeRinneganMod.Modules
             this.skillIcon = skillIcon;
             this.activationState = activationState;
             this.activationStateMachineName = activationStateMachineName;
-            interruptPriority = InterruptPriority.Any;
-            isCombatSkill = true;
-            baseRechargeInterval = 0f;
             cancelSprintingOnActivation = !agile;
         }
     }

@@ -1,8 +1,6 @@
 namespace SasukeRinneganMod.Ogi
 {
-    /// <summary>
-    /// State that can be told to run again through Again.
-    /// </summary>
+    // An Ogi state: a press of the key while it runs is passed on to it (see OgiController).
     public interface IOgiState
     {
         void Again();

@@ -24,9 +24,15 @@ namespace SasukeRinneganMod.Ogi
         // The definition for this body, by its catalog name; null for bodies without an Ogi.
         internal static OgiDefinition Of(CharacterBody body)
         {
+            return ByBodyName(definitions, body);
+        }
+
+        // The definition registered under the body's catalog name, or null (also used for the forms).
+        internal static T ByBodyName<T>(Dictionary<string, T> registered, CharacterBody body) where T : class
+        {
             if (!body || body.bodyIndex == BodyIndex.None) return null;
             string name = BodyCatalog.GetBodyName(body.bodyIndex);
-            return name != null && definitions.TryGetValue(name, out OgiDefinition definition) ? definition : null;
+            return name != null && registered.TryGetValue(name, out T definition) ? definition : null;
         }
 
         // The whole gauge units held, read from the buff so clients see it too.

@@ -19,25 +19,14 @@ namespace BepInEx
         public BepInPlugin(string GUID, string Name, string Version) { this.GUID = GUID; this.Name = Name; this.Version = new Version(Version); }
     }
 
-    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
-    public class BepInDependency : Attribute
-    {
-        [Flags] public enum DependencyFlags { HardDependency = 1, SoftDependency = 2 }
-        public string DependencyGUID { get; }
-        public DependencyFlags Flags { get; }
-        public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency) { this.DependencyGUID = DependencyGUID; this.Flags = Flags; }
-    }
-
     public class PluginInfo
     {
-        public BepInPlugin Metadata { get; internal set; }
         public string Location { get; internal set; }
     }
 
     public static class Paths
     {
-        public static string BepInExRootPath { get; set; } = Path.Combine(Path.GetTempPath(), "standin-bepinex-" + System.Diagnostics.Process.GetCurrentProcess().Id);
-        public static string ConfigPath => Path.Combine(BepInExRootPath, "config");
+        public static readonly string ConfigPath = Path.Combine(Path.GetTempPath(), "standin-bepinex-" + System.Diagnostics.Process.GetCurrentProcess().Id, "config");
     }
 
     public abstract class BaseUnityPlugin : MonoBehaviour
@@ -46,7 +35,7 @@ namespace BepInEx
         private ConfigFile config;
         private ManualLogSource logger;
         private BepInPlugin Meta => (BepInPlugin)Attribute.GetCustomAttribute(GetType(), typeof(BepInPlugin)) ?? new BepInPlugin(GetType().FullName, GetType().Name, "0.0.0");
-        public PluginInfo Info => info ??= new PluginInfo { Metadata = Meta, Location = GetType().Assembly.Location };
+        public PluginInfo Info => info ??= new PluginInfo { Location = GetType().Assembly.Location };
         public ConfigFile Config => config ??= new ConfigFile(Path.Combine(Paths.ConfigPath, Meta.GUID + ".cfg"), true);
         protected ManualLogSource Logger => logger ??= new ManualLogSource(Meta.Name);
     }
@@ -125,7 +114,6 @@ namespace BepInEx.Configuration
     public sealed class ConfigEntry<T> : ConfigEntryBase
     {
         private T value;
-        public event EventHandler SettingChanged;
         internal ConfigEntry(ConfigFile file, string section, string key, T defaultValue, ConfigDescription description)
             : base(file, section, key, typeof(T), defaultValue, description) { value = defaultValue; }
         public T Value
@@ -135,7 +123,6 @@ namespace BepInEx.Configuration
             {
                 if (Equals(this.value, value)) return;
                 this.value = value;
-                SettingChanged?.Invoke(this, EventArgs.Empty);
                 ConfigFile.OnSettingChanged();
             }
         }

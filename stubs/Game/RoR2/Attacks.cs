@@ -12,7 +12,7 @@ namespace RoR2
 
     public partial class HurtBox : MonoBehaviour
     {
-        public enum DamageModifier { Normal, SniperTarget, Weak, Barrier }
+        public enum DamageModifier { Normal }
         internal static readonly List<HurtBox> live = new List<HurtBox>();
         public HealthComponent healthComponent;
         public HurtBoxGroup hurtBoxGroup;
@@ -269,7 +269,6 @@ namespace RoR2
         {
             public Vector3 direction;
             public Vector3 point;
-            public Vector3 surfaceNormal;
             public float distance;
             public Collider collider;
             public HurtBox hitHurtBox;
@@ -366,7 +365,6 @@ namespace RoR2
                     {
                         direction = dir,
                         point = c.distance <= 0f ? c.collider.ClosestPoint(origin) : c.point,
-                        surfaceNormal = c.normal,
                         distance = c.distance,
                         collider = c.collider,
                         hitHurtBox = box,

@@ -7,8 +7,7 @@ namespace RoR2
 {
     public enum BuffIndex { None = -1 }
     public enum ItemIndex { None = -1 }
-    public enum ItemTag { Any, Damage, Healing, Utility, OnKillEffect, EquipmentRelated, SprintRelated, AIBlacklist, BrotherBlacklist, CannotCopy, CannotSteal, CannotDuplicate, WorldUnique, Scrap, InteractableRelated, HoldoutZoneRelated }
-    public enum ItemTier { Tier1, Tier2, Tier3, Lunar, Boss, NoTier, VoidTier1, VoidTier2, VoidTier3, VoidBoss, AssignedAtRuntime }
+    public enum ItemTag { Any, Damage, Healing, Utility, OnKillEffect }
 
     public partial class BuffDef : ScriptableObject
     {
@@ -32,7 +31,6 @@ namespace RoR2
         public bool canRemove = true;
         public bool hidden;
         public ItemTag[] tags = Array.Empty<ItemTag>();
-        public ItemTier tier = ItemTier.NoTier;
         public ExpansionManagement.ExpansionDef requiredExpansion;
     }
 
@@ -40,14 +38,17 @@ namespace RoR2
     {
         static BuffDef[] defs = Array.Empty<BuffDef>();
         public static int buffCount => defs.Length;
-        public static void SetBuffDefs(BuffDef[] newBuffDefs)
+        public static void SetBuffDefs(BuffDef[] newBuffDefs) => defs = Indexed(defs, newBuffDefs, (d, i) => d.buffIndex = (BuffIndex)i);
+
+        // Both catalogs index their defs (each once) in name order; the old ones lose their index (-1).
+        internal static T[] Indexed<T>(T[] old, T[] incoming, Action<T, int> setIndex) where T : ScriptableObject
         {
-            foreach (var d in defs) if (d) d.buffIndex = BuffIndex.None;
-            var list = new List<BuffDef>();
-            foreach (var d in newBuffDefs ?? Array.Empty<BuffDef>()) if (d && !list.Contains(d)) list.Add(d);
+            foreach (var d in old) if (d) setIndex(d, -1);
+            var list = new List<T>();
+            foreach (var d in incoming ?? Array.Empty<T>()) if (d && !list.Contains(d)) list.Add(d);
             list.Sort((a, b) => string.CompareOrdinal(a.name, b.name));
-            for (int i = 0; i < list.Count; i++) list[i].buffIndex = (BuffIndex)i;
-            defs = list.ToArray();
+            for (int i = 0; i < list.Count; i++) setIndex(list[i], i);
+            return list.ToArray();
         }
         public static BuffDef GetBuffDef(BuffIndex buffIndex) => (int)buffIndex >= 0 && (int)buffIndex < defs.Length ? defs[(int)buffIndex] : null;
         public static BuffIndex FindBuffIndex(string buffName)
@@ -60,15 +61,7 @@ namespace RoR2
     public static partial class ItemCatalog
     {
         static ItemDef[] defs = Array.Empty<ItemDef>();
-        public static void SetItemDefs(ItemDef[] newItemDefs)
-        {
-            foreach (var d in defs) if (d) d.itemIndex = ItemIndex.None;
-            var list = new List<ItemDef>();
-            foreach (var d in newItemDefs ?? Array.Empty<ItemDef>()) if (d && !list.Contains(d)) list.Add(d);
-            list.Sort((a, b) => string.CompareOrdinal(a.name, b.name));
-            for (int i = 0; i < list.Count; i++) list[i].itemIndex = (ItemIndex)i;
-            defs = list.ToArray();
-        }
+        public static void SetItemDefs(ItemDef[] newItemDefs) => defs = BuffCatalog.Indexed(defs, newItemDefs, (d, i) => d.itemIndex = (ItemIndex)i);
         public static ItemDef GetItemDef(ItemIndex itemIndex) => (int)itemIndex >= 0 && (int)itemIndex < defs.Length ? defs[(int)itemIndex] : null;
         public static ItemIndex FindItemIndex(string itemName)
         {

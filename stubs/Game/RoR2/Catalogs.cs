@@ -41,8 +41,6 @@ namespace RoR2
     public class EffectDef
     {
         public GameObject prefab;
-        public EffectComponent prefabEffectComponent;
-        public VFXAttributes prefabVfxAttributes;
         public string prefabName;
         public string spawnSoundEventName;
         public EffectIndex index { get; set; } = EffectIndex.Invalid;
@@ -51,8 +49,6 @@ namespace RoR2
         {
             prefab = effectPrefab;
             prefabName = effectPrefab ? effectPrefab.name : null;
-            prefabEffectComponent = effectPrefab ? effectPrefab.GetComponent<EffectComponent>() : null;
-            prefabVfxAttributes = effectPrefab ? effectPrefab.GetComponent<VFXAttributes>() : null;
         }
     }
 
@@ -167,8 +163,8 @@ namespace RoR2
         {
             defs.Clear();
             families.Clear();
-            foreach (var d in skillDefs) if (d && !defs.Contains(d)) { d.skillIndex = defs.Count; defs.Add(d); }
-            foreach (var f in skillFamilies) if (f && !families.Contains(f)) { f.catalogIndex = families.Count; families.Add(f); }
+            foreach (var d in skillDefs) if (d && !defs.Contains(d)) defs.Add(d);
+            foreach (var f in skillFamilies) if (f && !families.Contains(f)) families.Add(f);
         }
     }
 

@@ -6,7 +6,7 @@ using UnityEngine;
 
 namespace RoR2
 {
-    [Flags] public enum ConVarFlags { None = 0, ExecuteOnServer = 1, SenderMustBeServer = 2, Cheat = 4, Engine = 8, Archive = 16 }
+    [Flags] public enum ConVarFlags { None = 0, ExecuteOnServer = 1 }
 
     [AttributeUsage(AttributeTargets.Method)]
     public class ConCommandAttribute : Attribute

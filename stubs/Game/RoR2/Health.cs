@@ -10,7 +10,7 @@ namespace RoR2
 {
     [Flags] public enum DamageType : uint { Generic = 0, NonLethal = 1, BypassArmor = 2, Stun1s = 4, Silent = 8, FallDamage = 16, DoT = 32 }
     [Flags] public enum DamageTypeExtended : ulong { Generic = 0 }
-    [Flags] public enum DamageSource : uint { NoneSpecified = 0, Primary = 1, Secondary = 2, Utility = 4, Special = 8, Equipment = 16, DOT = 32, Hazard = 64 }
+    [Flags] public enum DamageSource : uint { NoneSpecified = 0, Primary = 1, Secondary = 2, Utility = 4, Special = 8 }
     public enum DamageColorIndex : byte { Default, Poison, Heal, CritHeal, Item, Bleed, WeakPoint, Void, Count }
 
     public partial struct DamageTypeCombo

@@ -7,14 +7,8 @@ namespace RoR2
 {
     public partial struct CharacterGravityParameters
     {
-        public int environmentalAntiGravityGranterCount;
-        public int antiGravityNeutralizerCount;
         public int channeledAntiGravityGranterCount;
-        internal bool CheckShouldUseGravity()
-        {
-            bool off = environmentalAntiGravityGranterCount > 0 && antiGravityNeutralizerCount <= 0;
-            return !off && channeledAntiGravityGranterCount <= 0;
-        }
+        internal bool CheckShouldUseGravity() => channeledAntiGravityGranterCount <= 0;
     }
 
     public partial class CharacterMotor : MonoBehaviour

@@ -9,7 +9,6 @@ namespace RoR2.Projectile
     {
         public Collider collider;
         public Vector3 estimatedPointOfImpact;
-        public Vector3 estimatedImpactNormal;
     }
 
     public interface IProjectileImpactBehavior { void OnProjectileImpact(ProjectileImpactInfo impactInfo); }
@@ -61,7 +60,7 @@ namespace RoR2.Projectile
                 if (!box && owner && c.transform.IsChildOf(owner.transform)) continue;
                 touched.Add(c);
                 Vector3 point = hit.distance > 0f ? hit.point : c.ClosestPoint(from);
-                var info = new ProjectileImpactInfo { collider = c, estimatedPointOfImpact = point, estimatedImpactNormal = hit.normal };
+                var info = new ProjectileImpactInfo { collider = c, estimatedPointOfImpact = point };
                 StandIn.Events.Log("projectile", $"{name} hit {c.name} at {point}");
                 foreach (var b in GetComponents<IProjectileImpactBehavior>())
                     if (this && (!(b is Behaviour be) || be.enabled)) b.OnProjectileImpact(info);

@@ -66,7 +66,6 @@ namespace RoR2
     {
         public static Run instance { get; private set; }
         public static event Action<Run> onRunStartGlobal;
-        public static event Action<Run> onRunDestroyGlobal;
         public static event Action<Run, RunReport> onClientGameOverGlobal;
 
         public DifficultyIndex selectedDifficulty;
@@ -76,11 +75,7 @@ namespace RoR2
         public bool isGameOverServer { get; private set; }
 
         private void Awake() { instance = this; }
-        private void OnDestroy()
-        {
-            if (instance == this) instance = null;
-            onRunDestroyGlobal?.Invoke(this);
-        }
+        private void OnDestroy() { if (instance == this) instance = null; }
 
         internal void Begin() => onRunStartGlobal?.Invoke(this);
 
@@ -99,16 +94,11 @@ namespace RoR2
         public static Stage instance { get; private set; }
         public static event Action<Stage> onServerStageBegin;
         public static event Action<Stage> onServerStageComplete;
-        public static event Action<Stage> onStageStartGlobal;
 
         private void Awake() { instance = this; }
         private void OnDestroy() { if (instance == this) instance = null; }
         internal void Complete() => onServerStageComplete?.Invoke(this);
-        internal void Begin()
-        {
-            onStageStartGlobal?.Invoke(this);
-            onServerStageBegin?.Invoke(this);
-        }
+        internal void Begin() => onServerStageBegin?.Invoke(this);
     }
 
     public class UserProfile

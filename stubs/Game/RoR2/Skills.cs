@@ -32,10 +32,8 @@ namespace RoR2.Skills
         public bool canceledFromSprinting;
         public bool cancelSprintingOnActivation = true;
         public bool forceSprintDuringState;
-        public int skillIndex { get; set; } = -1;
 
         public virtual BaseSkillInstanceData OnAssigned(GenericSkill skillSlot) => null;
-        public virtual void OnUnassigned(GenericSkill skillSlot) { }
         public virtual bool IsReady(GenericSkill skillSlot) => skillSlot.stock >= requiredStock;
         public virtual bool CanExecute(GenericSkill skillSlot)
         {
@@ -119,7 +117,6 @@ namespace RoR2.Skills
 
         public Variant[] variants = Array.Empty<Variant>();
         public uint defaultVariantIndex;
-        public int catalogIndex { get; set; } = -1;
         public SkillDef defaultSkillDef => variants != null && defaultVariantIndex < variants.Length ? variants[defaultVariantIndex].skillDef : null;
     }
 }
@@ -200,7 +197,6 @@ namespace RoR2
             for (int i = 0; i < overrides.Count; i++)
                 if ((int)overrides[i].priority >= best) { best = (int)overrides[i].priority; wanted = overrides[i].skillDef; }
             if (wanted == skillDef) return;
-            if (skillDef) skillDef.OnUnassigned(this);
             skillDef = wanted;
             skillInstanceData = null;
             stateMachine = null;

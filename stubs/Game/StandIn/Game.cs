@@ -198,17 +198,7 @@ namespace StandIn
                 foreach (var t in ts)
                     if (!t.IsAbstract && typeof(BaseUnityPlugin).IsAssignableFrom(t) && t.GetCustomAttribute<BepInPlugin>() != null) found.Add(t);
             }
-            var guids = found.ToDictionary(t => t.GetCustomAttribute<BepInPlugin>().GUID, t => t);
-            var ordered = new List<Type>();
-            void Visit(Type t, HashSet<Type> seen)
-            {
-                if (ordered.Contains(t) || !seen.Add(t)) return;
-                foreach (var d in t.GetCustomAttributes<BepInDependency>())
-                    if (guids.TryGetValue(d.DependencyGUID, out var dep)) Visit(dep, seen);
-                ordered.Add(t);
-            }
-            foreach (var t in found.OrderBy(t => t.FullName)) Visit(t, new HashSet<Type>());
-            return ordered;
+            return found.OrderBy(t => t.FullName).ToList();
         }
 
         private static void Hook()

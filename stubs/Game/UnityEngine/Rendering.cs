@@ -40,7 +40,6 @@ namespace UnityEngine
     public class Material : Object
     {
         internal PropertyStore store = new PropertyStore();
-        internal HashSet<string> keywords = new HashSet<string>();
         public Shader shader;
         public int renderQueue = 2000;
         public Material(Shader shader) { this.shader = shader; name = shader ? shader.name : ""; }
@@ -54,7 +53,7 @@ namespace UnityEngine
         public void SetTexture(string n, Texture v) => store.Set(Id(n), v);
         public Texture GetTexture(string n) => store.Get<Texture>(Id(n), null);
         public void SetVector(string n, Vector4 v) => store.Set(Id(n), v);
-        public void EnableKeyword(string k) => keywords.Add(k);
+        public void EnableKeyword(string k) { }
     }
 
     public class MaterialPropertyBlock

@@ -5,7 +5,6 @@ using KinematicCharacterController;
 using R2API;
 using RoR2;
 using UnityEngine;
-using UnityEngine.Networking;
 using UnityEngine.Rendering;
 
 namespace SasukeRinneganMod.Modules.Characters
@@ -75,21 +74,11 @@ namespace SasukeRinneganMod.Modules.Characters
         public abstract void InitializeSkins();
         public abstract void InitializeCharacterMaster();
 
-        // A new prefab (never a scene object): built on a blank, then the blank goes.
-        protected static GameObject NewPrefab(string name, bool network)
-        {
-            GameObject blank = new GameObject(name);
-            if (network) blank.AddComponent<NetworkIdentity>();
-            GameObject prefab = PrefabAPI.InstantiateClone(blank, name, network);
-            Object.Destroy(blank);
-            return prefab;
-        }
-
         // The body: stats from the BodyInfo, a capsule 1.82 m tall with the model standing at its feet,
         // and the model (with its hurt box) from the bundle.
         private GameObject CreateBodyPrefab(BodyInfo info)
         {
-            GameObject body = NewPrefab(string.IsNullOrEmpty(info.bodyName) ? bodyName : info.bodyName, true);
+            GameObject body = Prefabs.NewPrefab(string.IsNullOrEmpty(info.bodyName) ? bodyName : info.bodyName, true);
 
             Transform modelBase = Child(body.transform, "ModelBase", new Vector3(0f, -0.91f, 0f));
             Transform cameraPivot = Child(body.transform, "CameraPivot", new Vector3(0f, 0.7f, 0f));
@@ -182,7 +171,7 @@ namespace SasukeRinneganMod.Modules.Characters
             else
             {
                 Log.ErrorAssetBundle(modelPrefabName, assetBundle.name);
-                model = NewPrefab(modelPrefabName, false);
+                model = Prefabs.NewPrefab(modelPrefabName, false);
             }
             model.transform.SetParent(modelBase, false);
             model.transform.localPosition = Vector3.zero;
