@@ -49,7 +49,7 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan {
                             + "< ! > Hold the black Chidori and Amaterasu goes with it: farther, harder, and it burns." + nl + nl
                             + "< ! > Chibaku Tensei gathers the enemies into a sphere: strike them all, then crush it with the key again." + nl + nl
                             + "< ! > Chakra control: hold Jump against a wall to run on it." + nl + nl
-                            + "< ! > Fighting fills the Ogi (X, from 25%): Indra's Arrow. Shoot it into your own Chibaku Tensei." + nl + nl;
+                            + "< ! > Fighting fills the Ogi (X, from 50%): Indra's Arrow. Shoot it into your own Chibaku Tensei." + nl + nl;
 
             Language.Add(lang + "NAME", "Sasuke (Rinnegan)");
             Language.Add(lang + "DESCRIPTION", description);
@@ -108,7 +108,7 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan {
                                                    + "< ! > Mantén el Chidori negro y lleva el Amaterasu: más lejos, más daño, y quema." + nl + nl
                                                    + "< ! > El Chibaku Tensei junta a los enemigos en una esfera: golpéalos a todos y aplástala pulsando otra vez." + nl + nl
                                                    + "< ! > Control del chakra: mantén Salto contra una pared para correr por ella." + nl + nl
-                                                   + "< ! > Pelear llena el Ōgi (X, desde el 25 %): la Flecha de Indra. Dispárala a tu propio Chibaku Tensei." + nl + nl, spanish);
+                                                   + "< ! > Pelear llena el Ōgi (X, desde el 50 %): la Flecha de Indra. Dispárala a tu propio Chibaku Tensei." + nl + nl, spanish);
                 Language.Add(lang + "SUBTITLE", "Reencarnación de Indra", spanish);
                 Language.Add(lang + "LORE", "El Sabio de los Seis Caminos le dio la mitad lunar de su poder. Con un ojo que dobla el espacio y otro que lo ve todo, luchó junto a Naruto contra una diosa, y después contra el propio Naruto.", spanish);
                 Language.Add(lang + "OUTRO_FLAVOR", "..y así se marchó, a ver el mundo con sus propios ojos.", spanish);
