@@ -130,8 +130,7 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan {
         public const float chibakuMinimumHold = 0.6f;
         /// <summary>
         /// Gauge units run from 0 to gaugeMax, so castThreshold 50 against 100 is shown as "50%" in
-        /// the Ogi text. The descriptions also state a fixed "25%", which does not follow this
-        /// value.
+        /// the Ogi text.
         /// </summary>
         public const float gaugeMax = 100f;
         public const float castThreshold = 50f;

@@ -29,6 +29,7 @@ namespace Tests
             int enter = run.IndexOf($"SasukeRinneganMain -> {combo}Sasuke"), finisher = run.IndexOf("long stun on BrotherHurtBody"),
                 exit = run.IndexOf($"{combo}Sasuke -> SasukeRinneganMain");
             Assert.True(enter >= 0 && enter < finisher && finisher < exit, run);
+            if (combo == "IceMoon") Assert.Contains("signal SasukeRinnegan.ChibakuCaught", run);   // the moon's field reaches the target
         }
 
         [Fact]
@@ -81,6 +82,13 @@ namespace Tests
             var stakes = Play("wait 4", "spawn b4 BeetleBody 0 -8", "aimat b4", "press utility", "wait 0.5");
             Assert.Contains("signal SasukeRinnegan.AmaterasuHit from SasukeRinneganBody value 1", stakes);
             Assert.True(Kizuna.Check("SasukeRinnegan.Burning", session.bodies["b4"]));
+        }
+
+        [Fact]
+        public void ChibakuKirin_TheFieldEndingOnAScanStepCatchesNoMore()
+        {
+            Play("wait 0.5", "spawn s SasukeShippudenBody -3 -19 player", "spawn t BrotherHurtBody -4 -20");
+            Assert.Single(Regex.Matches(Play("combo ChibakuKirin s t", "wait 4"), "signal SasukeRinnegan.ChibakuCaught"));
         }
 
         [Fact]

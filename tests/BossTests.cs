@@ -12,6 +12,7 @@ namespace Tests
         {
             var one = Play("wait 8", "boss 0 30", "wait 8", "damage boss 1700", "respawn", "wait 8");
             Assert.Contains("(master QuaneniaSasukeRinneganBossMaster(Clone), team Monster)", one);
+            Assert.True(session.bodies["boss"].isBoss);
             Assert.Contains("Body: RgBossEntrance -> RgBossMain", one);
             Assert.Contains("Body: RgBossMain -> RgBossCombo", one);   // his basics up close
             Assert.Contains("Body: RgBossMain -> RgBossIndra", one);   // past 66% of his bar

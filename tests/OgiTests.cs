@@ -1,6 +1,5 @@
 using System.Text.RegularExpressions;
 using SasukeRinneganMod.Ogi;
-using UnityEngine;
 using Xunit;
 
 namespace Tests
@@ -80,9 +79,8 @@ namespace Tests
             Assert.Equal(11, Gauge);
             Assert.Contains("(mastery 1)", Play("hud"));
 
-            // A new body for the same master (the next stage) carries the level on.
-            session.Player.master.SpawnBody(Vector3.zero, Quaternion.identity);
-            Assert.Contains("(mastery 1)", Play("wait 0.1", "hud"));
+            // A respawn keeps his master, and the master the level.
+            Assert.Contains("(mastery 1)", Play("respawn", "wait 0.1", "hud"));
         }
     }
 }

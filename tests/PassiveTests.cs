@@ -27,6 +27,7 @@ namespace Tests
                 Assert.True(ChibakuField.Holds(beetle));
             }
             Assert.Equal(2, session.Player.GetBuffCount(SasukeBuffs.chibakuCaughtBuff));
+            Assert.DoesNotContain("StunState -> GenericCharacterMain", Play("wait 0.5"));   // renewed, the stun never lapses
 
             var crush = Play("press special", "wait 0.6");
             Assert.Contains("Tensei: ChibakuTensei -> ChibakuCrush", crush);

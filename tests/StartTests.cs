@@ -30,7 +30,10 @@ namespace Tests
         public void Intro_StartsInTheIntroAndReachesMain()
         {
             Assert.Contains("Body:SasukeIntro", Play("wait 0.1", "status"));
+            Assert.DoesNotContain("[error]", Play("wait 1", "respawn"));   // a respawn cuts the intro short
             Assert.Contains("Body:SasukeRinneganMain", Play("wait 12", "status"));
+            Play("start");   // a new run leaves none of the last run's bodies
+            Assert.Single(session.Live(), b => b.name.StartsWith("SasukeRinneganBody"));
         }
 
         [Fact]

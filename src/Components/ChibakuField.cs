@@ -81,6 +81,8 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.Components
             // The count is taken before Release empties both sets.
             int held = field.held.Count + field.slowed.Count;
             field.Release();
+            // Destroy takes effect at the end of the step; disabled now, the field scans no more.
+            field.enabled = false;
             // Destroy triggers OnDestroy, which calls Release again. On empty sets that only
             // re-syncs the count, which is already unchanged.
             Destroy(field);

@@ -202,7 +202,7 @@ namespace KizunaMod
                 "chidori=0.3 eye=0.9 swap=1.4 clash=1.8 burst=2.8");
             Add("SwapShuriken", 9f, "skyHeight=18 sphereHeight=9 damage=14",
                 "ribs=0.3 eye=0.8 swap=1.3 dive=2.0 explode=2.5");
-            Add("IceMoon", 12f, "sasukeSide=-5 standDistance=12 fieldRadius=14 moonSize=6 moonHeight=22 damage=16",
+            Add("IceMoon", 12f, "sasukeSide=-5 standDistance=12 fieldRadius=16 moonSize=6 moonHeight=12 damage=16",
                 "cast=0.6 fall=3.0 impact=3.6");
             Add("ExecutionSwap", 8f, "sasukeSide=5 zabuzaSide=-5 standDistance=10 swaps=4 swapRing=7 behindDistance=12 damage=14",
                 "eye=0.4 chidori=1.8 last=2.3 hit=2.8");

@@ -32,13 +32,14 @@ namespace KizunaMod
         }
 
         // Host entry: spawns the rival registered under key at a point as the game would (a live master
-        // on the monster team spawning its body), in the current arena or a new plain one there.
+        // on the monster team, marked as the boss, spawning its body), in the current arena or a new plain one there.
         public static CharacterBody Spawn(string key, Vector3 at)
         {
             if (!rivals.TryGetValue(key, out var rival) || !rival.master) return null;
             if (KizunaArena.current == null) KizunaArena.current = new KizunaArena { center = at, radius = 60f };
             CharacterMaster master = UnityEngine.Object.Instantiate(rival.master).GetComponent<CharacterMaster>();
             master.teamIndex = TeamIndex.Monster;
+            master.isBoss = true; // the rival fight is a boss fight
             spawned[master] = rival.side;
             Hook();
             CharacterBody body = master.SpawnBody(at, Quaternion.identity);

@@ -236,7 +236,8 @@ namespace RoR2
             if (health && !health.alive) return;
             if (machine.state is StunState current)
             {
-                current.ExtendStun(duration - current.fixedAge);
+                // A renewal leaves at least duration from now and never shortens a longer stun.
+                current.ExtendStun(Mathf.Max(0f, current.fixedAge + duration - current.stunDuration));
                 return;
             }
             machine.SetInterruptState(new StunState { stunDuration = duration }, InterruptPriority.Frozen);

@@ -243,6 +243,9 @@ namespace StandIn
         {
             LoadContent();
             if (Run.instance) EndRun(false);
+            // A new run starts with none of the last run's masters or bodies.
+            foreach (var master in CharacterMaster.readOnlyInstancesList.ToArray()) Object.DestroyImmediate(master.gameObject);
+            foreach (var body in CharacterBody.readOnlyInstancesList.ToArray()) Object.DestroyImmediate(body.gameObject);
             NetworkServer.active = true;
             var localUser = LocalUserManager.GetFirstLocalUser();
             var userObject = new GameObject("NetworkUser");
@@ -295,8 +298,8 @@ namespace StandIn
             NetworkServer.active = false;
         }
 
-        // Spawns a master + body by master name or body name (the body's AI master unless player). The player's body is driven by
-        // Game.Player's inputs, gets the chosen loadout/skin and is the local user's body.
+        // Spawns a master + body by master name or body name (the body's AI master unless player; the player's master is kept
+        // for the run). The player's body is driven by Game.Player's inputs, gets the chosen loadout/skin and is the local user's body.
         public static CharacterBody Spawn(string bodyOrMasterName, Vector3 position, TeamIndex team, bool player)
         {
             LoadContent();
@@ -308,7 +311,9 @@ namespace StandIn
                 masterPrefab = MasterCatalog.allMasters.FirstOrDefault(m => m.GetComponent<CharacterMaster>()?.bodyPrefab == bodyPrefab);
 
             GameObject masterObject;
-            if (masterPrefab && !player) masterObject = Object.Instantiate(masterPrefab);
+            // The game respawns the player's master of this run; what it holds (inventory, per-master state) stays.
+            if (player && Player.master) masterObject = Player.master.gameObject;
+            else if (masterPrefab && !player) masterObject = Object.Instantiate(masterPrefab);
             else
             {
                 masterObject = new GameObject(player ? "PlayerMaster" : bodyPrefab.name + "Master");
@@ -321,12 +326,6 @@ namespace StandIn
             if (player)
             {
                 if (!masterObject.GetComponent<PlayerCharacterMasterController>()) masterObject.AddComponent<PlayerCharacterMasterController>();
-                if (Player.master && Player.master != master)
-                {
-                    var old = Player.master.GetBody();
-                    if (old) Object.Destroy(old.gameObject);
-                    Object.Destroy(Player.master.gameObject);
-                }
                 Player.master = master;
                 if (Player.networkUser) Player.networkUser.master = master;
             }

@@ -47,7 +47,7 @@ namespace UnityEngine
         // Brings a component's lifecycle in line with its object's liveness, active state and enabled flag.
         internal static void Sync(Component c)
         {
-            if (c.destroyed || c.go is null) return;
+            if (c.destroyed || c.dying || c.go is null) return;
             bool live = c.go.isLive, on = live && c.go.activeInHierarchy;
             if (live && !c.registered) { c.registered = true; World.Register(c); }
             if (!on)
@@ -72,18 +72,24 @@ namespace UnityEngine
             foreach (var child in g.transform.children.ToArray()) SyncTree(child.gameObject);
         }
 
+        // As in the engine, an object is still whole inside its own OnDisable/OnDestroy; it is marked destroyed after.
         internal static void DestroyNow(Object obj)
         {
-            if (obj is null || obj.destroyed) return;
+            if (obj is null || obj.destroyed || obj.dying) return;
             switch (obj)
             {
                 case Transform tr: DestroyNow(tr.gameObject); break;
                 case GameObject g:
                     g.transform.DetachFromParent();
-                    DestroyTree(g);
+                    var parts = new List<Object>();
+                    Gather(g, parts);
+                    foreach (var part in parts) if (part is Component c) Finish(c);
+                    foreach (var part in parts) part.destroyed = true;
                     break;
                 case Component c:
+                    c.dying = true;
                     Finish(c);
+                    c.destroyed = true;
                     c.go?.components.Remove(c);
                     break;
                 default:
@@ -91,18 +97,17 @@ namespace UnityEngine
                     break;
             }
         }
-        static void DestroyTree(GameObject g)
+        static void Gather(GameObject g, List<Object> parts)
         {
-            if (g.destroyed) return;
-            g.destroyed = true;
-            foreach (var c in g.components.ToArray()) Finish(c);
-            foreach (var child in g.transform.children.ToArray()) DestroyTree(child.gameObject);
+            if (g.destroyed || g.dying) return;
+            g.dying = true;
+            parts.Add(g);
+            foreach (var c in g.components) if (!c.destroyed && !c.dying) { c.dying = true; parts.Add(c); }
+            foreach (var child in g.transform.children.ToArray()) Gather(child.gameObject, parts);
         }
         static void Finish(Component c)
         {
-            if (c.destroyed) return;
             if (c.enabledState) { c.enabledState = false; Call(c, "OnDisable"); }
-            c.destroyed = true;
             if (c.awoken) Call(c, "OnDestroy");
         }
     }

@@ -10,7 +10,8 @@ namespace UnityEngine
     {
         static int lastId;
         internal int id = ++lastId;
-        internal bool destroyed;
+        // dying: its OnDisable/OnDestroy are running; destroyed: gone.
+        internal bool destroyed, dying;
         string objectName = "";
 
         public virtual string name { get => objectName; set => objectName = value ?? ""; }
