@@ -48,7 +48,8 @@ namespace Tests
             Assert.Equal("Chibaku Tensei", Language.GetString("QUANENIA_SASUKERINNEGAN_ITEM_CHIBAKU_NAME", "es-419"));
 
             // A kill leaves a core where the beetle died: it pulls the two beetles 12 m away in and crushes them.
-            var chibaku = Play("wait 8", "give player SasukeRinneganChibakuTensei", "spawn b1 BeetleBody 0 3",
+            // The item is on his master, so a respawned body takes it up.
+            var chibaku = Play("wait 8", "give player SasukeRinneganChibakuTensei", "respawn", "wait 8", "spawn b1 BeetleBody 0 3",
                 "spawn b2 BeetleBody 10 8", "spawn b3 BeetleBody -8 10", "damage b1 75", "aimat b1", "press primary", "wait 3");
             Assert.Contains("SasukeRinneganChibakuPull", chibaku);
             Assert.Matches(@"blast by SasukeRinneganBody\(Clone\) at .* r 8: 2 hit", chibaku);

@@ -357,7 +357,7 @@ namespace RoR2
             {
                 body.master = this;
                 if (body.teamComponent) body.teamComponent.teamIndex = teamIndex;
-                body.RecalculateStats();
+                body.OnInventoryChanged();
                 if (body.healthComponent) body.healthComponent.health = body.healthComponent.fullHealth;
                 if (body.preferredInitialStateType.stateType != null)
                     EntityStateMachine.FindByCustomName(go, "Body")?.SetNextState(EntityStateCatalog.InstantiateState(body.preferredInitialStateType));
