@@ -128,7 +128,7 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan
             {
                 return "Indra arrow";
             }
-            if (IsBurn(damageInfo))
+            if (IsBurn(damageInfo) || IsAmaterasu(damageInfo))
             {
                 return "Amaterasu";
             }

@@ -1,6 +1,10 @@
+using System.Collections.Generic;
 using System.Linq;
 using System.Text.RegularExpressions;
+using KizunaMod;
 using RoR2;
+using SasukeRinneganMod.Survivors.SasukeRinnegan.Boss;
+using UnityEngine;
 using Xunit;
 
 namespace Tests
@@ -25,11 +29,46 @@ namespace Tests
             Assert.Contains("Body: RgBossChange -> RgBossMain", change);
             Assert.Matches(@"Body: RgBossMain -> RgSus\w+", Play("respawn", "wait 12"));
 
+            // He dies in the pool: the rock left at his feet outlasts his going.
+            KizunaArena.current.pool = session.bodies["boss"].footPosition;
+            KizunaArena.current.poolRadius = 10f;
             var death = Play("damage boss 8000", "wait 4");
+            Assert.Contains(RgRock.All, rock => rock.isle);
             Assert.Contains("Body: RgBossMain -> RgBossDeath", death);
             Assert.Contains("-SasukeRinneganBossSusanoo", death);   // the Susanoo breaks apart
             Assert.Matches(@"drops SasukeRinneganChibakuTensei|drops SasukeRinneganPlanetaryDevastation", death);
             Assert.DoesNotContain(session.Live(), b => b.name.StartsWith("QuaneniaSasukeRinneganBoss"));
+        }
+
+        // Rides the rival's warning prefab: each warning shown, with what it faces and the meshes it built.
+        public class Warned : MonoBehaviour
+        {
+            public static readonly List<Warned> all = new List<Warned>();
+            public EffectData data;
+            public Mesh[] meshes;
+            private void Start() => all.Add(this);
+            private void Update()
+            {
+                data = GetComponent<EffectComponent>().effectData;
+                meshes ??= GetComponentsInChildren<MeshFilter>().Select(filter => filter.sharedMesh).ToArray();
+            }
+        }
+
+        [Fact]
+        public void Boss_TakeWarnsOfTheStripHisAimLocksOn_AndEachWarningFreesItsMeshes()
+        {
+            if (!RgVfx.telegraph.GetComponent<Warned>()) RgVfx.telegraph.AddComponent<Warned>();
+            Play("wait 8", "boss 0 30", "wait 8", "damage boss 5000", "respawn", "wait 10", "respawn", "wait 8", "console rgboss_pattern Take");
+            var boss = session.bodies["boss"];
+            var machine = EntityStateMachine.FindByCustomName(boss.gameObject, "Body");
+            for (int i = 0; i < 300 && !(machine.state is RgSusTake); i++) Play("wait 0.1");
+            // He turns after his target stepping aside until the aim locks at 3 s.
+            Play("move 1 0", "wait 2", "move 0 0", "wait 1.5");
+            var strip = Warned.all.Last(warned => warned.data.genericUInt == (uint)RgVfx.Shape.Strip);
+            Assert.InRange(Vector3.Angle(strip.data.rotation * Vector3.forward, boss.characterDirection.forward), 0f, 1f);
+
+            Play("wait 5");
+            Assert.All(Warned.all.Where(warned => !warned && warned.meshes != null).SelectMany(warned => warned.meshes), mesh => Assert.True(!mesh));
         }
 
         [Fact]

@@ -41,7 +41,12 @@ namespace Tests
         [Fact]
         public void Secondary_TapRushes_HoldGathersAndRushesWithAmaterasu()
         {
-            var tap = Play("wait 8", "spawn b1 BeetleBody 0 8", "spawn b2 BeetleBody 1 9", "aimat b1", "press secondary", "wait 1");
+            // A body already safe from falls stays so after the rush's flight.
+            Play("wait 8");
+            session.Player.bodyFlags |= CharacterBody.BodyFlags.IgnoreFallDamage;
+            var tap = Play("spawn b1 BeetleBody 0 8", "spawn b2 BeetleBody 1 9", "aimat b1", "press secondary", "wait 1");
+            Play("wait 6");
+            Assert.NotEqual(0u, (uint)(session.Player.bodyFlags & CharacterBody.BodyFlags.IgnoreFallDamage));
             Assert.Contains("Body: ChidoriGather -> ChidoriRush", tap);
             Assert.Matches(@"-> BeetleBody\(Clone\): [\d.]+ \[Stun1s/Secondary modded 1\]", tap);
             Assert.DoesNotContain("SasukeRinneganAmaterasu", tap);

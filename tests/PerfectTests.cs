@@ -91,6 +91,19 @@ namespace Tests
         }
 
         [Fact]
+        public void AStringBegunInTheForm_CountsItsManifestationFromTheFreeze_AsTheLeftoverDoes()
+        {
+            // A tomoe before the form, five more in it: the string begins two seconds into the freeze.
+            Choose();
+            LatentSusanoo.Fill(session.Player, 1f, session.Player.corePosition);
+            Cast(30f, "wait 2");
+            LatentSusanoo.Fill(session.Player, 5f, session.Player.corePosition);
+            // All of them, the leftover banked on leaving and the string's own, are gone 15 s after it.
+            Play("wait 1", "key X", "wait 16");
+            Assert.Equal(0, LatentSusanoo.Manifestations(session.Player));
+        }
+
+        [Fact]
         public void Unlock_NotMet_WhenTheOgiWasCastShortOfFull_OrDuringTheMithrixFight()
         {
             Play("wait 8");

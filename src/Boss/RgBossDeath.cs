@@ -15,6 +15,7 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.Boss
         private bool apart;
         private bool gone;
         private Vector3 feet;
+        private RgRock left;
 
         public override void OnEnter()
         {
@@ -56,7 +57,7 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.Boss
                         // The rock is left only if the rival died inside the pool, using the feet
                         // captured on entry.
                         if (arena != null && arena.InPool(feet, 5f))
-                            RgRock.Spawn(true, feet, 6f, 10);
+                            left = RgRock.Spawn(true, feet, 6f, 10);
                     }
                     Util.PlaySound(SasukeSounds.susanooHit, gameObject);
                 }
@@ -70,8 +71,9 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.Boss
                 Util.PlaySound(SasukeSounds.swap, gameObject);
                 if (NetworkServer.active)
                 {
-                    // Rocks are cleared before the body is destroyed, on the server only.
-                    RgRock.ClearAll();
+                    // Rocks are cleared before the body is destroyed, on the server only; the one
+                    // left where he died stays for its own time.
+                    RgRock.ClearAll(left);
                     Destroy(gameObject);
                 }
             }

@@ -96,10 +96,10 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.Boss
             }
         }
 
-        public static void ClearAll()
+        public static void ClearAll(RgRock keep = null)
         {
-            foreach (var rock in rocks.ToArray()) if (rock) rock.End();
-            rocks.Clear();
+            foreach (var rock in rocks.ToArray()) if (rock && rock != keep) rock.End();
+            rocks.RemoveAll(rock => rock != keep);
         }
 
         // Shatter where it stands and go.

@@ -107,9 +107,8 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.Boss
             {
                 return false;
             }
-            // The radii add in quadrature, not linearly. Example: radius 10 with a body radius of
-            // 1 reaches about 10.05m.
-            return Flat(footing - center).sqrMagnitude <= (radius * radius) + (body.radius * body.radius);
+            // The body's radius adds linearly. Example: radius 10 with a body radius of 1 reaches 11m.
+            return Flat(footing - center).sqrMagnitude <= (radius + body.radius) * (radius + body.radius);
         }
 
         internal static bool InSector(Vector3 apex, Vector3 forward, float radius, float halfAngle, CharacterBody body, float above = 6f)

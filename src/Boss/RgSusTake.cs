@@ -60,7 +60,8 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.Boss {
                 Turn(lay.footPosition, 40f);
             }
             if (NetworkServer.active) {
-                RgVfx.Warn(RgVfx.Shape.Strip, characterBody.footPosition, Forward, 90f, 4f, RgVfx.red, 8f, null, 0f);
+                // Shown along his aim until it locks; the locked strip is warned of then.
+                RgVfx.Warn(RgVfx.Shape.Strip, characterBody.footPosition, Forward, 90f, RinneganBossValues.takeDraw - lockBefore, RgVfx.red, 8f, null, 0f);
             }
         }
 
@@ -112,6 +113,7 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.Boss {
                     locked = true;
                     start = characterBody.footPosition;
                     way = Forward;
+                    if (NetworkServer.active) RgVfx.Warn(RgVfx.Shape.Strip, start, way, 90f, lockBefore, RgVfx.red, 8f, null, 0f);
                 }
             }
             // loosed keeps the shot to a single firing.

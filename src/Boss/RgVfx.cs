@@ -361,6 +361,8 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.Boss
             private Transform fill;
             private Material outlineMaterial;
             private Material fillMaterial;
+            private Mesh outlineMesh;
+            private Mesh fillMesh;
             private CharacterBody follow;
 
             /// <summary>
@@ -390,8 +392,6 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.Boss
                 var faintInside = new Color(1, 1, 1, 0.2f);
                 var inside = new Color(1, 1, 1, 0.45f);
 
-                Mesh outlineMesh;
-                Mesh fillMesh;
                 switch (shape)
                 {
                     case Shape.Ring:
@@ -456,9 +456,11 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.Boss
 
             private void OnDestroy()
             {
-                // Materials made with new Material aren't freed with the object.
+                // Materials made with new Material and meshes made here aren't freed with the object.
                 if (outlineMaterial) Destroy(outlineMaterial);
                 if (fillMaterial) Destroy(fillMaterial);
+                if (outlineMesh) Destroy(outlineMesh);
+                if (fillMesh) Destroy(fillMesh);
             }
         }
 

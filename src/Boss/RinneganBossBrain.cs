@@ -674,12 +674,12 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.Boss
                 biggest = Nearest(true) ?? Nearest(false);
             }
 
-            // Stays on the current target for at least 4s, and while they have dealt at least
-            // 60% of the top damage.
+            // Stays on the current target for at least 4s, and while someone is hitting him and
+            // they have dealt at least 60% of the top damage.
             if (target && biggest != target && RgStrike.Foe(target, team))
             {
                 taken.TryGetValue(target, out float current);
-                if (now - pickedAt < 4f || current >= most * 0.6f)
+                if (now - pickedAt < 4f || (most > 0f && current >= most * 0.6f))
                 {
                     return target;
                 }

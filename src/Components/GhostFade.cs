@@ -74,6 +74,9 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.Components
                 {
                     if (oni)
                     {
+                        // Each renderer starts from a clean block, so no colour carries to the next.
+                        block.Clear();
+                        block.SetFloat(intensityId, fade);
                         OniEdge.Set(block, r);
                     }
                     r.SetPropertyBlock(block);

@@ -102,7 +102,7 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.Components {
             // The fading object now belongs to SceneryFade. Nulling it here stops LateUpdate from
             // placing it or triggering the pull.
             susanoo = null; animator = null; bowHand = null;
-            if (cameraDrawn && cameraParams) cameraParams.RemoveParamsOverride(cameraHandle, tiltShare);
+            if (cameraDrawn && cameraParams) cameraParams.RemoveParamsOverride(cameraHandle, seconds);
             cameraDrawn = false;
         }
         #endregion

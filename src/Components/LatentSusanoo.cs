@@ -118,7 +118,8 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.Components {
             busyUntil = t0 + 0.72f + 0.10f + linger;
             // Lasts the whole string plus linger. SusanooPresence shows the veil while it holds.
             if (SasukeBuffs.susanooBuff) body.AddTimedBuff(SasukeBuffs.susanooBuff, busyUntil - t0);
-            expiries.Enqueue(t0 + 15f);
+            // While the charge is frozen, it counts from the freeze, as a grant does.
+            expiries.Enqueue((float.IsNaN(frozenAt) ? t0 : frozenAt) + 15f);
             // Records the held count including the manifestation this string just added.
             SusanooStats.Count(held + 1);
         }

@@ -17,6 +17,7 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.Components
         private float normalAirControl;
         private float age;
         private bool airborne;
+        private bool wasSafe;
 
         public static void Begin(CharacterBody body, bool keepControl = false)
         {
@@ -46,6 +47,8 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.Components
         {
             body = GetComponent<CharacterBody>();
             motor = GetComponent<CharacterMotor>();
+            // A body safe from falls before its first launch keeps that when the flight ends.
+            wasSafe = body && (body.bodyFlags & CharacterBody.BodyFlags.IgnoreFallDamage) != 0;
             if (motor)
             {
                 // Captured once, before any launch lowers it, so OnDestroy restores the authored
@@ -66,14 +69,14 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.Components
             if ((airborne && motor && motor.isGrounded && age > minAirTime) || age > maxDuration)
             {
                 // Removing the component ends the flight; OnDestroy clears the fall damage flag
-                // and restores air control.
+                // it set and restores air control.
                 Destroy(this);
             }
         }
 
         private void OnDestroy()
         {
-            if (body)
+            if (body && !wasSafe)
             {
                 body.bodyFlags &= ~CharacterBody.BodyFlags.IgnoreFallDamage;
             }

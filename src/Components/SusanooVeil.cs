@@ -109,6 +109,8 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.Components
             {
                 if (onOni)
                 {
+                    // Each rib starts from a clean block, so no colour carries to the next.
+                    block.Clear();
                     OniEdge.Set(block, r);
                 }
                 block.SetFloat(intensityId, fade);

@@ -242,6 +242,8 @@ namespace StandIn
         public static Run StartRun(float difficultyCoefficient = 1f)
         {
             LoadContent();
+            // The game's console outlives every run and every reset of the world.
+            if (!RoR2.Console.instance) new GameObject("Console").AddComponent<RoR2.Console>();
             if (Run.instance) EndRun(false);
             // A new run starts with none of the last run's masters or bodies.
             foreach (var master in CharacterMaster.readOnlyInstancesList.ToArray()) Object.DestroyImmediate(master.gameObject);

@@ -61,6 +61,7 @@ namespace UnityEngine
         internal PropertyStore store = new PropertyStore();
         public void SetFloat(int id, float v) => store.Set(id, v);
         public void SetColor(int id, Color v) => store.Set(id, v);
+        public void Clear() => store = new PropertyStore();
     }
 
     public class Texture : Object
