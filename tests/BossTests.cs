@@ -46,12 +46,13 @@ namespace Tests
             public static readonly List<Warned> all = new List<Warned>();
             public EffectData data;
             public Mesh[] meshes;
-            private void Start() => all.Add(this);
-            private void Update()
+            private void Start()
             {
                 data = GetComponent<EffectComponent>().effectData;
-                meshes ??= GetComponentsInChildren<MeshFilter>().Select(filter => filter.sharedMesh).ToArray();
+                all.Add(this);
             }
+            // The warning builds its meshes in its own Start.
+            private void Update() => meshes ??= GetComponentsInChildren<MeshFilter>().Select(filter => filter.sharedMesh).ToArray();
         }
 
         [Fact]

@@ -80,6 +80,8 @@ namespace StandIn
         // content (everything they build is a template), then collects the content packs and builds the catalogs.
         public static void LoadContent()
         {
+            // The game's console is there before the plugins load, and outlives every run and every reset of the world.
+            if (!RoR2.Console.instance) new GameObject("Console").AddComponent<RoR2.Console>();
             if (contentLoaded) return;
             Hook();
             CombatVanilla.Register();
@@ -107,8 +109,6 @@ namespace StandIn
             winEnding.isWin = true;
             lossEnding = ScriptableObject.CreateInstance<GameEndingDef>();
             lossEnding.name = lossEnding.cachedName = "StandardLoss";
-            var console = new GameObject("Console");
-            console.AddComponent<RoR2.Console>();
             contentLoaded = true;
             Events.Log("content", $"{BodyCatalog.bodyCount} bodies, {SkillCatalog.allSkillDefs.Count()} skills, {EffectCatalog.effectCount} effects, {EntityStateCatalog.stateTypes.Count} states, {UnlockableCatalog.unlockableCount} unlockables, {BuffCatalog.buffCount} buffs");
             RoR2Application.RaiseLoad();
@@ -242,8 +242,6 @@ namespace StandIn
         public static Run StartRun(float difficultyCoefficient = 1f)
         {
             LoadContent();
-            // The game's console outlives every run and every reset of the world.
-            if (!RoR2.Console.instance) new GameObject("Console").AddComponent<RoR2.Console>();
             if (Run.instance) EndRun(false);
             // A new run starts with none of the last run's masters or bodies.
             foreach (var master in CharacterMaster.readOnlyInstancesList.ToArray()) Object.DestroyImmediate(master.gameObject);
