@@ -54,10 +54,10 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.Boss
                     warned[i] = true;
                     if (NetworkServer.active)
                     {
-                        var onto = (bool)aims[i] ? aims[i].footPosition : characterBody.footPosition + Forward * 30f;
+                        var onto = aims[i] ? aims[i].footPosition : characterBody.footPosition + Forward * 30f;
                         // Zero offset only for rock 0 with a live target. The rest sit at i * 40
                         // degrees, plus or minus 15, between 12 and 28 out.
-                        var around = i == 0 && (bool)aims[i]
+                        var around = i == 0 && aims[i]
                             ? Vector3.zero
                             : UnityEngine.Quaternion.AngleAxis(i * 360f / 9f + UnityEngine.Random.Range(-15f, 15f), Vector3.up) * Vector3.forward * UnityEngine.Random.Range(12f, 28f);    // the first is put ON them, the rest spread
                         points[i] = RgSusRush.SusInPool(onto + around);   // pinned to the island, so none falls over the rim

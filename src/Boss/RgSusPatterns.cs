@@ -25,7 +25,7 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.Boss
         {
             base.OnEnter();
             var at = TargetBody;
-            if ((bool)at) Turn(at.footPosition);
+            if (at) Turn(at.footPosition);
             Play("SusSlash2", 1.8f, 0.1f, "BufferEmpty");
             Util.PlaySound(SasukeSounds.bladeCrackle, gameObject);
             // The 1.2 s warning ends on the strike tick. The 45 length and 90 spread must stay in
@@ -76,7 +76,7 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.Boss
         {
             base.OnEnter();
             var at = TargetBody;
-            if ((bool)at) Turn(at.footPosition);
+            if (at) Turn(at.footPosition);
             Play("SusSlash3", 1.6f, 0.1f, "BufferEmpty");
             Util.PlaySound(SasukeSounds.susanooRise, gameObject);
         }
@@ -117,7 +117,7 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.Boss
         {
             base.OnEnter();
             var at = TargetBody;
-            if ((bool)at) Turn(at.footPosition);
+            if (at) Turn(at.footPosition);
             Play("SusDashStart", 1f, 0.1f, "SusCast");
             Util.PlaySound(SasukeSounds.bladeCrackle, gameObject);
             from = characterBody.footPosition;
@@ -217,7 +217,7 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.Boss
             // The rise and descent are measured from the feet at entry.
             feet = characterBody.footPosition;
             var at = TargetBody;
-            if ((bool)at) Turn(at.footPosition);
+            if (at) Turn(at.footPosition);
             Play("SusCast", 2.2f, 0.1f, "BufferEmpty");
             Util.PlaySound(SasukeSounds.susanooRise, gameObject);
             Say(SasukeVoiceLines.Finisher, 0.8f, false);
@@ -274,7 +274,7 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.Boss
             Util.PlaySound(SasukeSounds.bladeCrackle, gameObject);
             Say(SasukeVoiceLines.Chidori);
             var aim = TargetBody;
-            if ((bool)aim) Turn(aim.footPosition);
+            if (aim) Turn(aim.footPosition);
         }
         public override void FixedUpdate()
         {
@@ -285,7 +285,7 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.Boss
                 var aim = TargetBody;
                 // Keeps tracking during the charge, capped by 60 * fixedDeltaTime a tick, until
                 // the aim is committed at 1 s.
-                if ((bool)aim) Turn(aim.footPosition, 60f * Time.fixedDeltaTime);
+                if (aim) Turn(aim.footPosition, 60f * Time.fixedDeltaTime);
                 // A window of one and a half ticks always holds at least one tick, so the hold
                 // clip is not skipped.
                 if (fixedAge >= 0.4f && fixedAge < 0.4f + Time.fixedDeltaTime * 1.5f) Play("SusChidoriHold", 0.6f, 0.1f, "SusCast");
