@@ -13,7 +13,6 @@ using UnityEngine.Networking;
 using static SasukeRinneganMod.Survivors.SasukeRinnegan.PerfectSusanoo.PerfectContent;
 using CharacterAI = RoR2.CharacterAI;
 using Component = UnityEngine.Component;
-using Object = UnityEngine.Object;
 
 namespace SasukeRinneganMod.Survivors.SasukeRinnegan.Boss
 {
@@ -90,7 +89,7 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.Boss
         {
             // An unset index is -1 (None). The check keeps a body without an index from matching
             // before the catalog lookup has run.
-            return body && (int)body.bodyIndex != -1 && body.bodyIndex == bodyIndex;
+            return body && body.bodyIndex != BodyIndex.None && body.bodyIndex == bodyIndex;
         }
 
         /// <summary>Put a buff on the body or take it off, only on the server.</summary>
@@ -181,9 +180,9 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.Boss
                 hurt.canBeFrozen = false;
             }
 
-            EntityStateMachine body2 = EntityStateMachine.FindByCustomName(bodyPrefab, "Body");
-            body2.initialStateType = new SerializableEntityStateType(typeof(RgBossEntrance));
-            body2.mainStateType = new SerializableEntityStateType(typeof(RgBossMain));
+            EntityStateMachine machine = EntityStateMachine.FindByCustomName(bodyPrefab, "Body");
+            machine.initialStateType = new SerializableEntityStateType(typeof(RgBossEntrance));
+            machine.mainStateType = new SerializableEntityStateType(typeof(RgBossMain));
             bodyPrefab.GetComponent<CharacterDeathBehavior>().deathState = new SerializableEntityStateType(typeof(RgBossDeath));
 
             RinneganBossLook.AddHurtBoxes(bodyPrefab);
@@ -322,9 +321,8 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.Boss
                     System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance);
                 Type commandType = typeof(RoR2.Console).GetNestedType("ConCommand",
                     System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public);
-                // The cast to Object makes this a Unity null check, so a destroyed console counts
-                // as missing.
-                System.Collections.IDictionary catalog = (Object)host && field != null ? field.GetValue(host) as System.Collections.IDictionary : null;
+                // A Unity null check, so a destroyed console counts as missing.
+                System.Collections.IDictionary catalog = host && field != null ? field.GetValue(host) as System.Collections.IDictionary : null;
                 if (catalog == null || commandType == null)
                 {
                     Log.Warning("the Rinnegan rival: no console catalog to put his lab commands in");
