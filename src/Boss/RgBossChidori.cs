@@ -125,12 +125,12 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.Boss
                 RgStrike.Away(to, 1800f, 700f),
                 DamageTypeCombo.GenericSecondary, 1f, seen, SasukeAssets.hitSparkEffect);
 
-            foreach (HealthComponent body in seen)
+            foreach (HealthComponent health in seen)
             {
-                if (body && body.body)
+                if (health && health.body)
                 {
                     // Everyone hit by the burst is set alight.
-                    AmaterasuBurn.Ignite(body.body, characterBody);
+                    AmaterasuBurn.Ignite(health.body, characterBody);
                 }
             }
             RgStrike.Shake(to, 2f, 0.3f, 50f);

@@ -176,11 +176,11 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.Boss
                 // One sound at his core, however many were hit.
                 EffectManager.SimpleSoundEffect(SasukeAssets.kusanagiHitSound.index, characterBody.corePosition, true);
             }
-            foreach (HealthComponent body in seen)
+            foreach (HealthComponent health in seen)
             {
-                if (body && body.body)
+                if (health && health.body)
                 {
-                    Fx(SasukeAssets.chidoriBurstEffect, body.body.corePosition, 1.5f, true);
+                    Fx(SasukeAssets.chidoriBurstEffect, health.body.corePosition, 1.5f, true);
                 }
             }
             if (last)

@@ -101,18 +101,18 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.Boss
             }
             // Timeline: the blocking rock is marked at 4.1 s, swapped at 4.9 s, and the arrow
             // flies at 5.6 s.
-            float now = 5.6f;
-            if (rose && !warned && fixedAge >= now - 1.5f)
+            float looseAt = 5.6f;
+            if (rose && !warned && fixedAge >= looseAt - 1.5f)
             {
                 warned = true;
                 if (NetworkServer.active) MarkRock();
             }
-            if (warned && !swapped && fixedAge >= now - 1.5f + 0.8f)
+            if (warned && !swapped && fixedAge >= looseAt - 1.5f + 0.8f)
             {
                 swapped = true;
                 if (NetworkServer.active) SwapRock();
             }
-            if (rose && !loosed && fixedAge >= now) { loosed = true; Loose(); }
+            if (rose && !loosed && fixedAge >= looseAt) { loosed = true; Loose(); }
             if (isAuthority && fixedAge >= End)
                 outer.SetNextState(new RgBossRest { duration = 1.5f });
         }

@@ -60,11 +60,11 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.Boss
             // Every foe, the target first; when there are fewer than he makes,
             // the rocks go round them again.
             List<CharacterBody> foes = RgStrike.Foes(Team);
-            CharacterBody boss = TargetBody;
-            if (boss)
+            CharacterBody victim = TargetBody;
+            if (victim)
             {
-                foes.Remove(boss);
-                foes.Insert(0, boss);
+                foes.Remove(victim);
+                foes.Insert(0, victim);
             }
             KizunaArena arena = KizunaArena.current;
             for (int index = 0; index < count; index++)

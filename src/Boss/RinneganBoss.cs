@@ -511,12 +511,12 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.Boss
                 Log.Error("the Rinnegan rival: no hurtbox group on his model, the Perfect Susanoo has no hurtboxes of its own");
                 return;
             }
-            const float bodyRadius = 3f;
+            const float gemRadius = 3f;
             // The existing hurt boxes stay first, so their indices in the group do not change.
             List<HurtBox> boxes = new List<HurtBox>(group.hurtBoxes ?? new HurtBox[0]);
             Transform gemSpot = locator.FindChild("Chest");
             Transform bossSpot = locator.FindChild("SusanooChest");
-            if (gemSpot) boxes.Add(Box(gemSpot, gemName, bodyRadius, false, health, group));
+            if (gemSpot) boxes.Add(Box(gemSpot, gemName, gemRadius, false, health, group));
             if (bossSpot) boxes.Add(Box(bossSpot, bodyName, 10f, true, health, group));
             // his shape from the waist down
             Transform hips = new GameObject("RgSusanooHips").transform;

@@ -122,9 +122,9 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.Boss
             // A body that kills itself triggers neither item.
             if (report.attackerBody == report.victimBody) return;
 
-            ChibakuBehavior bodyAb = report.attackerBody.GetComponent<ChibakuBehavior>();
+            ChibakuBehavior chibakuAb = report.attackerBody.GetComponent<ChibakuBehavior>();
             // Both items trigger at the victim's core position, not at the attacker.
-            if (bodyAb != null) bodyAb.Killed(report.victimBody.corePosition);
+            if (chibakuAb != null) chibakuAb.Killed(report.victimBody.corePosition);
 
             DevastationBehavior devAb = report.attackerBody.GetComponent<DevastationBehavior>();
             if (devAb != null) devAb.Killed(report.victimBody.corePosition);
