@@ -140,15 +140,15 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.Boss
             CharacterBody body = bodyPrefab.GetComponent<CharacterBody>();
             body.baseNameToken = TOKEN + "NAME";
             body.subtitleNameToken = TOKEN + "SUBTITLE";
-            body.baseMaxHealth = 3800f;
-            body.levelMaxHealth = 1140f;
+            body.baseMaxHealth = RinneganBossValues.maxHealth;
+            body.levelMaxHealth = RinneganBossValues.levelHealth;
             body.baseRegen = 0f;
             body.levelRegen = 0f;
-            body.baseArmor = 25f;
+            body.baseArmor = RinneganBossValues.armor;
             body.levelArmor = 0f;
-            body.baseDamage = 20f;
-            body.levelDamage = 4f;
-            body.baseMoveSpeed = 13f;
+            body.baseDamage = RinneganBossValues.damage;
+            body.levelDamage = RinneganBossValues.levelDamage;
+            body.baseMoveSpeed = RinneganBossValues.moveSpeed;
             body.levelMoveSpeed = 0f;
             body.baseJumpCount = 1;
             body.isChampion = true;
@@ -162,15 +162,15 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.Boss
             ModelLocator model = bodyPrefab.GetComponent<ModelLocator>();
             // The model, the children of the root and the motor capsule all grow by the same 2.5,
             // so the collision keeps pace with the look. A capsule radius of 1 becomes 2.5.
-            if (model && model.modelTransform) model.modelTransform.localScale *= 2.5f;
+            if (model && model.modelTransform) model.modelTransform.localScale *= RinneganBossValues.scale;
             foreach (Transform child in bodyPrefab.transform)
             {
-                child.localPosition *= 2.5f;
+                child.localPosition *= RinneganBossValues.scale;
             }
             KinematicCharacterController.KinematicCharacterMotor motor = bodyPrefab.GetComponent<KinematicCharacterController.KinematicCharacterMotor>();
-            if (motor && motor.Capsule) motor.SetCapsuleDimensions(motor.CurrentCapsuleRadius * 2.5f, motor.CurrentCapsuleHeight * 2.5f, motor.CurrentCapsuleYOffset * 2.5f);
+            if (motor && motor.Capsule) motor.SetCapsuleDimensions(motor.CurrentCapsuleRadius * RinneganBossValues.scale, motor.CurrentCapsuleHeight * RinneganBossValues.scale, motor.CurrentCapsuleYOffset * RinneganBossValues.scale);
             CharacterMotor charMotor = bodyPrefab.GetComponent<CharacterMotor>();
-            if (charMotor) charMotor.mass = 3200f;
+            if (charMotor) charMotor.mass = RinneganBossValues.mass;
 
             SetStateOnHurt hurt = bodyPrefab.GetComponent<SetStateOnHurt>();
             if (hurt)
@@ -190,7 +190,7 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.Boss
             rival.transitionState = new SerializableEntityStateType(typeof(RgBossChange));
             rival.phaseTwoNameToken = TOKEN + "NAME";
             rival.phaseTwoSubtitleToken = TOKEN + "SUSANOO_SUBTITLE";
-            rival.phaseTwoHealth = 1.3f;
+            rival.phaseTwoHealth = RinneganBossValues.susanooHealth;
             rival.longestChange = 16f;
 
             bodyPrefab.AddComponent<RgBossGuard>();
@@ -282,8 +282,8 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.Boss
             // with the Susanoo out: his own armour on top
             if (!IsBoss(sender) || !IsSusanoo(sender)) return;
             // On his base armour of 25 this gives 40, and he deals 30% more damage.
-            args.armorAdd += 15f;
-            args.damageMultAdd += 0.3f;
+            args.armorAdd += RinneganBossValues.susanooArmor;
+            args.damageMultAdd += RinneganBossValues.susanooDamage;
         }
 
         private static void OnServerDamageDealt(DamageReport report)
@@ -373,7 +373,7 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.Boss
         {
             // The share is of full health. The default 0.04 is the stagger bar, so with the
             // Susanoo up one call (×1.5) staggers once and banks half a bar.
-            float share = args.Count > 0 ? args.GetArgFloat(0) : 0.04f;
+            float share = args.Count > 0 ? args.GetArgFloat(0) : RinneganBossValues.gemShare;
             CharacterBody player = PlayerCharacterMasterController.instances.Count > 0
                                    && PlayerCharacterMasterController.instances[0].master
                 ? PlayerCharacterMasterController.instances[0].master.GetBody()
@@ -469,7 +469,7 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.Boss
                 // multipliers. With 20000 full health the bar is 800, so 600 raw damage on the gem
                 // while down (×1.3, ×1.5 = 1170) staggers him once and banks 370. Without a health
                 // component the bar falls back to 40. The Max keeps it at least 1.
-                float bar = Mathf.Max(1f, (health ? health.fullHealth : 1000f) * 0.04f);
+                float bar = Mathf.Max(1f, (health ? health.fullHealth : 1000f) * RinneganBossValues.gemShare);
                 if (gemTally >= bar)
                 {
                     // Only one bar comes off per hit, so a hit worth several bars staggers once
@@ -511,12 +511,11 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.Boss
                 Log.Error("the Rinnegan rival: no hurtbox group on his model, the Perfect Susanoo has no hurtboxes of its own");
                 return;
             }
-            const float gemRadius = 3f;
             // The existing hurt boxes stay first, so their indices in the group do not change.
             List<HurtBox> boxes = new List<HurtBox>(group.hurtBoxes ?? new HurtBox[0]);
             Transform gemSpot = locator.FindChild("Chest");
             Transform bossSpot = locator.FindChild("SusanooChest");
-            if (gemSpot) boxes.Add(Box(gemSpot, gemName, gemRadius, false, health, group));
+            if (gemSpot) boxes.Add(Box(gemSpot, gemName, RinneganBossValues.gemRadius, false, health, group));
             if (bossSpot) boxes.Add(Box(bossSpot, bodyName, 10f, true, health, group));
             // his shape from the waist down
             Transform hips = new GameObject("RgSusanooHips").transform;
@@ -544,7 +543,7 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.Boss
             // is divided by 2.2 because the model grows 2.2× then, and by the parent's scale at
             // build time. A gem of 3 under a parent scaled 2.5 gets a local radius of about 0.545,
             // which is 3 again once shown. The Max avoids dividing by a zero scale.
-            collider.radius = worldRadius / 2.2f / Mathf.Max(0.0001f, Mathf.Abs(parent.lossyScale.x));
+            collider.radius = worldRadius / RinneganBossValues.susanooScale / Mathf.Max(0.0001f, Mathf.Abs(parent.lossyScale.x));
             // The new colliders and hurt boxes start off. Only EnableHurtBoxes turns them on,
             // while the Susanoo shows.
             collider.enabled = false;
@@ -655,7 +654,7 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.Boss
                     if (part) part.gameObject.SetActive(on);
                 }
             }
-            model.localScale = on ? modelScale * 2.2f : modelScale;
+            model.localScale = on ? modelScale * RinneganBossValues.susanooScale : modelScale;
             EnableHurtBoxes(on);
             if (on && SasukeAssets.susanooImpactEffect)
             {
