@@ -36,7 +36,7 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.Boss
             Vector3 gap = RgStrike.Flat(brain.Home - characterBody.footPosition);
             // Beyond 10 m from home he steers straight at it at full input; inside 10 m the input
             // is zero, so he stands instead of creeping.
-            moveVector = gap.magnitude > 10f ? gap.normalized : Vector3.zero;
+            moveVector = gap.magnitude > RinneganBossValues.homeRadius ? gap.normalized : Vector3.zero;
         }
 
         // Only the animator's copy of the input is faked.
@@ -62,7 +62,7 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.Boss
 
             Vector3 input = inputBank.moveVector;
             // Under 2 m/s of smoothed speed he animates as standing.
-            inputBank.moveVector = going.magnitude > 2f ? going.normalized : Vector3.zero;
+            inputBank.moveVector = going.magnitude > RinneganBossValues.walkingSpeed ? going.normalized : Vector3.zero;
             base.UpdateAnimationParameters();
             // Only the animator saw the faked vector; the real input is put back before anything
             // else reads the bank.

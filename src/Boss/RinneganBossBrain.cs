@@ -150,7 +150,7 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.Boss
             machine = EntityStateMachine.FindByCustomName(gameObject, "Body");
             // The first pattern comes 1.5 + 1.8 + 8..11 seconds after Start, so between 11.3s and
             // 14.3s.
-            nextPattern = Time.fixedTime + 1.5f + 1.8f + UnityEngine.Random.Range(8f, 11f);
+            nextPattern = Time.fixedTime + RinneganBossValues.entranceSwapAt + RinneganBossValues.entranceAfter + UnityEngine.Random.Range(RinneganBossValues.gapMin1, RinneganBossValues.gapMax1);
         }
 
         /// <summary>Records damage dealt to him, credited to a minion's owner where there is one.</summary>
@@ -203,7 +203,7 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.Boss
             }
 
             float now = Time.fixedTime;
-            hurts.RemoveAll(h => now - h.at > 10f || !h.who);
+            hurts.RemoveAll(h => now - h.at > RinneganBossValues.damageMemory || !h.who);
 
             // The rival's phase; the Susanoo state is the body.
             int kizunaPhase = rival ? rival.phase : 1;
@@ -215,7 +215,7 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.Boss
                 homeSet = true;
                 KizunaArena arena = KizunaArena.current;
                 Home = arena != null && arena.poolRadius > 0f
-                    ? arena.poolGiant + arena.poolFacing * 15f
+                    ? arena.poolGiant + arena.poolFacing * RinneganBossValues.homeAhead
                     : body.footPosition;
             }
 
@@ -242,9 +242,9 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.Boss
                 patternRunning = false;
                 basicRunning = false;
                 apartSince = -1f;
-                nextPattern = now + 3f;
-                nextBasic = now + 1.5f;
-                nextLeap = now + 3f;
+                nextPattern = now + RinneganBossValues.phaseTwoBreath;
+                nextBasic = now + RinneganBossValues.basicRest;
+                nextLeap = now + RinneganBossValues.phaseTwoBreath;
             }
 
             // Reaching here with the flag set means the pattern has ended. The next one waits
@@ -252,13 +252,13 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.Boss
             if (patternRunning)
             {
                 patternRunning = false;
-                nextPattern = now + (susanoo ? UnityEngine.Random.Range(7f, 10f) : UnityEngine.Random.Range(8f, 11f));
-                nextBasic = Mathf.Max(nextBasic, now + 1.5f);
+                nextPattern = now + (susanoo ? UnityEngine.Random.Range(RinneganBossValues.gapMin2, RinneganBossValues.gapMax2) : UnityEngine.Random.Range(RinneganBossValues.gapMin1, RinneganBossValues.gapMax1));
+                nextBasic = Mathf.Max(nextBasic, now + RinneganBossValues.patternRest);
             }
             if (basicRunning)
             {
                 basicRunning = false;
-                nextBasic = Mathf.Max(nextBasic, now + 1.5f);
+                nextBasic = Mathf.Max(nextBasic, now + RinneganBossValues.basicRest);
             }
 
             target = Pick(now);
@@ -298,11 +298,11 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.Boss
             float distance = RgStrike.Flat(aimAt - body.footPosition).magnitude;
 
             // The same floor he fights on, give or take the body's own height.
-            bool floor = Mathf.Abs(aimAt.y - body.footPosition.y) <= 6f;
+            bool floor = Mathf.Abs(aimAt.y - body.footPosition.y) <= RinneganBossValues.levelHeight;
 
             // Off his floor, more than 30m away, or not getting any closer: after 1.2s of
             // that he closes the gap.
-            bool stranded = aim && (!floor || distance > 30f || Stuck(now, distance));
+            bool stranded = aim && (!floor || distance > RinneganBossValues.chaseDistance || Stuck(now, distance));
             if (!stranded)
             {
                 apartSince = -1f;
@@ -311,7 +311,7 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.Boss
             {
                 apartSince = now;
             }
-            else if (now - apartSince >= 1.2f && now >= nextLeap)
+            else if (now - apartSince >= RinneganBossValues.chaseDelay && now >= nextLeap)
             {
                 apartSince = -1f;
 
@@ -326,12 +326,12 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.Boss
                     }
                     else
                     {
-                        nextLeap = now + 4f;
+                        nextLeap = now + RinneganBossValues.chaseCooldown;
                         Do(new RgBossBlink { destination = aimAt, target = target.gameObject });
                     }
                     return;
                 }
-                nextLeap = now + 4f;
+                nextLeap = now + RinneganBossValues.chaseCooldown;
 
                 // Off his floor: the blink across.
                 Do(new RgBossBlink { destination = aimAt, target = target.gameObject });
@@ -358,7 +358,7 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.Boss
                 return;
             }
             // Basic range is 9m plus the target's radius.
-            if (distance >= 9f + target.radius || now < nextBasic)
+            if (distance >= RinneganBossValues.basicReach + target.radius || now < nextBasic)
             {
                 return;
             }
@@ -391,7 +391,7 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.Boss
             {
                 return;
             }
-            if (distance >= 26f + target.radius || now < nextBasic)
+            if (distance >= RinneganBossValues.slashRadius + target.radius || now < nextBasic)
             {
                 return;
             }
@@ -417,7 +417,7 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.Boss
             {
                 pool.Add(Pattern.Chidori);
             }
-            if (Ready(Pattern.Swap, now) && distance >= 15f)
+            if (Ready(Pattern.Swap, now) && distance >= RinneganBossValues.swapMinDistance)
             {
                 pool.Add(Pattern.Swap);
             }
@@ -439,7 +439,7 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.Boss
         {
             List<Pattern> pool = new List<Pattern>();
             // Take is offered only at or below half health.
-            if (Life() <= 0.5f && Ready(Pattern.Take, now))
+            if (Life() <= RinneganBossValues.takeBelow && Ready(Pattern.Take, now))
             {
                 pool.Add(Pattern.Take);
             }
@@ -451,7 +451,7 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.Boss
             {
                 pool.Add(Pattern.Wings);
             }
-            if (Ready(Pattern.Low, now) && distance <= 45f)
+            if (Ready(Pattern.Low, now) && distance <= RinneganBossValues.lowRadius)
             {
                 pool.Add(Pattern.Low);
             }
@@ -527,12 +527,12 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.Boss
                     upSince[foe] = now;
                     continue;
                 }
-                if (now - since < 3f)
+                if (now - since < RinneganBossValues.upTime)
                 {
                     continue;
                 }
                 // Each player is sent down at most once every six seconds.
-                if (sentAt.TryGetValue(foe, out float last) && now - last < 6f)
+                if (sentAt.TryGetValue(foe, out float last) && now - last < RinneganBossValues.upCooldown)
                 {
                     continue;
                 }
@@ -544,7 +544,7 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.Boss
                 // Once Home is set this lands 45m out from poolGiant (15 + 30), otherwise 30m out.
                 // The ray starts 15m above and reaches 30m below. With no ground hit, the raw
                 // point is used.
-                Vector3 stage = RgStrike.Ground((homeSet ? Home : arena.poolGiant) + arena.poolFacing * 30f + across, 15f, 30f);
+                Vector3 stage = RgStrike.Ground((homeSet ? Home : arena.poolGiant) + arena.poolFacing * RinneganBossValues.poolSpread + across, 15f, 30f);
                 if (SasukeAssets.swapEffect)
                 {
                     EffectManager.SpawnEffect(
@@ -581,7 +581,7 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.Boss
                 airborne = of;
                 airSince = now;
             }
-            if (now - airSince > 3f)
+            if (now - airSince > RinneganBossValues.airSettle)
             {
                 return false; // no floor to aim at.
             }
@@ -611,7 +611,7 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.Boss
                 nearestAt = now;
                 return false;
             }
-            return distance > 12f && now - nearestAt > 3f;
+            return distance > 12f && now - nearestAt > RinneganBossValues.stuckTime;
         }
 
         /// <summary>Whether any of his master's AIs is enabled; with none, nothing is cast.</summary>
@@ -679,7 +679,7 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.Boss
             if (target && biggest != target && RgStrike.Foe(target, team))
             {
                 taken.TryGetValue(target, out float current);
-                if (now - pickedAt < 4f || (most > 0f && current >= most * 0.6f))
+                if (now - pickedAt < RinneganBossValues.targetHold || (most > 0f && current >= most * RinneganBossValues.targetSwitchShare))
                 {
                     return target;
                 }
@@ -760,29 +760,29 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.Boss
             switch (pattern)
             {
                 case Pattern.Rocks:
-                    return 14f;
+                    return RinneganBossValues.rocksCooldown;
                 case Pattern.Chidori:
-                    return 12f;
+                    return RinneganBossValues.chidoriCooldown;
                 case Pattern.Swap:
-                    return 16f;
+                    return RinneganBossValues.swapCooldown;
                 case Pattern.Arms:
-                    return 15f;
+                    return RinneganBossValues.armsCooldown;
                 case Pattern.Low:
-                    return 12f;
+                    return RinneganBossValues.lowCooldown;
                 case Pattern.Wave:
-                    return 14f;
+                    return RinneganBossValues.waveCooldown;
                 case Pattern.Rush:
-                    return 16f;
+                    return RinneganBossValues.rushCooldown;
                 case Pattern.Great:
-                    return 18f;
+                    return RinneganBossValues.greatCooldown;
                 case Pattern.SusChidori:
-                    return 16f;
+                    return RinneganBossValues.chidoriSusCooldown;
                 case Pattern.Meteors:
-                    return 30f;
+                    return RinneganBossValues.meteorsCooldown;
                 case Pattern.Wings:
-                    return 28f;
+                    return RinneganBossValues.wingsCooldown;
                 case Pattern.Take:
-                    return 30f;
+                    return RinneganBossValues.takeCooldown;
                 default:
                     // Covers Indra and None.
                     return 5f;
