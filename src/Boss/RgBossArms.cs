@@ -56,13 +56,13 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.Boss
                 // Blow index 1, the second blow, is the slam: it gets its own effect and 1200
                 // upward knockback instead of 500.
                 Fx(blow == 1 ? SasukeAssets.susanooSlamEffect : SasukeAssets.susanooSweepEffect,
-                    characterBody.footPosition + forward * 11f * 0.5f, 11f * 0.6f, false);
+                    characterBody.footPosition + forward * RinneganBossValues.armsRadius * 0.5f, RinneganBossValues.armsRadius * 0.6f, false);
                 // Damage, the hit sound and the shake run on the server only; the swing sound and
                 // effect play on every peer.
                 if (NetworkServer.active)
                 {
                     if (RgStrike.Hit(characterBody, body => RgStrike.InSector(apex, forward,
-                            11f, 75f,
+                            RinneganBossValues.armsRadius, RinneganBossValues.armsHalfAngle,
                             body, 8f),
                         RinneganBossValues.armsDamages[blow], body => forward * 1800f + Vector3.up * (blow == 1 ? 1200f : 500f),
                         DamageTypeCombo.GenericSpecial, 1f, null, SasukeAssets.hitSparkEffect) > 0

@@ -42,11 +42,11 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.Boss
             facing = facing.sqrMagnitude > 0.01f ? facing.normalized : Vector3.forward;
             // In the pool, the landing spot is 15 m in front of the giant along the pool's facing.
             home = pool
-                ? RgStrike.Ground(arena.poolGiant + arena.poolFacing * 15f, 10f, 30f)
+                ? RgStrike.Ground(arena.poolGiant + arena.poolFacing * RinneganBossValues.homeAhead, 10f, 30f)
                 : RgStrike.Ground(from + Forward * 10f, 6f, 30f);
             // A lip of Vector3.zero counts as unset, so the rise starts from the rival's feet.
             Vector3 top = pool && arena.lip != Vector3.zero ? arena.lip : from;
-            high = (pool ? top : from) + Vector3.up * 14f;
+            high = (pool ? top : from) + Vector3.up * RinneganBossValues.changeRiseHeight;
 
             step = Step.Swapping;
             RinneganEye.Flare(gameObject, 2f);
@@ -62,7 +62,7 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.Boss
             // 6.1 s roughly covers 0.8 s swap, 1.2 s rise, 2 s forming, the leap and the landing.
             if (pool)
                 KizunaBossCinematic.Play(characterBody, KizunaBossCinematic.Kind.Change,
-                    6.1f, home + facing * 62f + Vector3.up * 16f);
+                    6.1f, home + facing * RinneganBossValues.changeCameraAhead + Vector3.up * RinneganBossValues.changeCameraUp);
             else
                 KizunaBossCinematic.Play(characterBody, KizunaBossCinematic.Kind.Change, 4.5f);
         }
@@ -75,11 +75,11 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.Boss
             {
                 case Step.Swapping:
                     Hold();
-                    if (gap >= 0.8f)
+                    if (gap >= RinneganBossValues.changeSwap)
                     {
                         if (NetworkServer.active && pool) SwapEveryone();
                         Next(Step.Rising);
-                        Play("Arrive", 1.2f, 0.1f, "BufferEmpty");
+                        Play("Arrive", RinneganBossValues.changeRise, 0.1f, "BufferEmpty");
                         // Lets PlaceFeet lift the body without the motor holding it to the ground.
                         if (isAuthority && characterMotor)
                         { characterMotor.Motor.ForceUnground(0.2f); }
@@ -87,12 +87,12 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.Boss
                     break;
                 case Step.Rising:
                     // SmoothStep eases the climb from feet to high over 1.2 s.
-                    PlaceFeet(Vector3.Lerp(from, high, Mathf.SmoothStep(0f, 1f, gap / 1.2f)));
-                    if (gap >= 1.2f) Form();
+                    PlaceFeet(Vector3.Lerp(from, high, Mathf.SmoothStep(0f, 1f, gap / RinneganBossValues.changeRise)));
+                    if (gap >= RinneganBossValues.changeRise) Form();
                     break;
                 case Step.Forming:
                     PlaceFeet(high);
-                    if (gap >= 2f) Descend();
+                    if (gap >= RinneganBossValues.changeForm) Descend();
                     break;
                 case Step.Descending:
                     float t = Mathf.Clamp01(gap / down.Duration);
@@ -103,7 +103,7 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.Boss
                     Hold();
                     // Landed lasts until the state changes, so finished keeps PhaseTwo from firing
                     // twice.
-                    if (!finished && gap >= 1f) Finish();
+                    if (!finished && gap >= RinneganBossValues.changeAfter) Finish();
                     break;
             }
         }
@@ -129,9 +129,9 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.Boss
             {
                 // The fan spreads evenly across -45° to 45°; three players go to -45, 0 and 45,
                 // and a lone player goes straight ahead.
-                float spread = won.Count > 1 ? Mathf.Lerp(-45f, 45f, (float)i / (won.Count - 1)) : 0f;
+                float spread = won.Count > 1 ? Mathf.Lerp(-RinneganBossValues.poolSpreadAngle, RinneganBossValues.poolSpreadAngle, (float)i / (won.Count - 1)) : 0f;
                 Vector3 spot = RgStrike.Ground(home + Quaternion.AngleAxis(spread, Vector3.up)
-                    * facing * 30f, 15f, 30f);
+                    * facing * RinneganBossValues.poolSpread, 15f, 30f);
                 if (SasukeAssets.swapEffect)
                 {
                     EffectManager.SpawnEffect(SasukeAssets.swapEffect,
@@ -143,7 +143,7 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.Boss
             }
             // SwapEveryone runs only in pool mode, so arena is set here. The duel center is 42 m
             // out (30 × 1.4), beyond the 30 m line of players.
-            arena.MoveDuel(RgStrike.Ground(home + facing * 30f * 1.4f, 15f, 30f));
+            arena.MoveDuel(RgStrike.Ground(home + facing * RinneganBossValues.poolSpread * 1.4f, 15f, 30f));
             Log.Info($"the Rinnegan rival's Perfect Susanoo: {won.Count} swapped down to the pool");
         }
 

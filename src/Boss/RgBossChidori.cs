@@ -25,7 +25,7 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.Boss
         public override void OnEnter()
         {
             base.OnEnter();
-            Play("ChidoriStart", 0.8f, 0.05f);
+            Play("ChidoriStart", RinneganBossValues.chidoriWindup, 0.05f);
             SasukeCast.Get(gameObject).Light(GetModelChildLocator(), SasukeAssets.blackChidoriPrefab, "ChidoriPoint");
             Util.PlaySound(SasukeSounds.bladeCrackle, gameObject);
             Say(SasukeVoiceLines.Chidori);
@@ -50,7 +50,7 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.Boss
                     Face(aim.footPosition);
                 }
 
-                if (fixedAge >= 0.8f)
+                if (fixedAge >= RinneganBossValues.chidoriWindup)
                 {
                     Dash(aim);
                 }
@@ -88,7 +88,7 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.Boss
                 : characterBody.footPosition + Forward * 20f;
             // Short puts him beside the target instead of inside it.
             to = Short(characterBody.footPosition, wanted);
-            way = KizunaMod.KizunaLeap.Plan(characterBody.footPosition, to, 80f, 0.15f, 0.8f, 1f);
+            way = KizunaMod.KizunaLeap.Plan(characterBody.footPosition, to, RinneganBossValues.chidoriSpeed, 0.15f, 0.8f, 1f);
 
             Face(to);
             Play("ChidoriDash", way.Duration, 0.03f);
@@ -120,8 +120,8 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.Boss
 
             HashSet<HealthComponent> seen = new HashSet<HealthComponent>();
             RgStrike.Hit(characterBody,
-                body => RgStrike.InCircle(to, 5f, body, 6f, 3f),
-                4f,
+                body => RgStrike.InCircle(to, RinneganBossValues.chidoriRadius, body, 6f, 3f),
+                RinneganBossValues.chidoriDamage,
                 RgStrike.Away(to, 1800f, 700f),
                 DamageTypeCombo.GenericSecondary, 1f, seen, SasukeAssets.hitSparkEffect);
 

@@ -43,7 +43,7 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.Boss
             if (aim)
             {
                 // Only the first cut turns him around.
-                Turn(aim.footPosition, blow == 0 ? 180f : 30f);
+                Turn(aim.footPosition, blow == 0 ? 180f : RinneganBossValues.comboTurn);
             }
 
             // blow indexes comboStates, comboDurations, comboHits, comboLunges and comboDamages
@@ -56,9 +56,9 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.Boss
                 // lands there; after the hit the rate is reset below. Example: hit 0.5 and
                 // duration 1 means the clip plays over 1.1 s until the hit, then 0.5 s more, 1.05
                 // s in all.
-                hitAt = 0.55f;
-                duration = 0.55f + RinneganBossValues.comboDurations[0] * (1f - RinneganBossValues.comboHits[0]);
-                Play(state, 0.55f / RinneganBossValues.comboHits[0], 0.12f);
+                hitAt = RinneganBossValues.comboWindup;
+                duration = RinneganBossValues.comboWindup + RinneganBossValues.comboDurations[0] * (1f - RinneganBossValues.comboHits[0]);
+                Play(state, RinneganBossValues.comboWindup / RinneganBossValues.comboHits[0], 0.12f);
             }
             else
             {
@@ -88,7 +88,7 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.Boss
             {
                 // After the last cut he stands 1 s before main.
                 Hold();
-                if (isAuthority && at >= 1f)
+                if (isAuthority && at >= RinneganBossValues.comboRecover)
                 {
                     outer.SetNextStateToMain();
                 }
@@ -160,10 +160,10 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.Boss
             HashSet<HealthComponent> seen = new HashSet<HealthComponent>();
 
             int hit = RgStrike.Hit(characterBody,
-                body => RgStrike.InSector(apex, forward, 9.5f, 70f, body, 6f),
+                body => RgStrike.InSector(apex, forward, 9.5f, RinneganBossValues.comboHalfAngle, body, 6f),
                 RinneganBossValues.comboDamages[blow],
                 // Light knocks a man off his feet; the last cut hurls.
-                body => last ? forward * 2600f + Vector3.up * 800f : forward * 800f,
+                body => last ? forward * RinneganBossValues.comboLastForce + Vector3.up * RinneganBossValues.comboLastLift : forward * RinneganBossValues.comboForce,
                 DamageTypeCombo.GenericPrimary, 1f, seen, SasukeAssets.hitSparkEffect);
 
             // The contact noise belongs to the cut itself.

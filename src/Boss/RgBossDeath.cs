@@ -23,7 +23,7 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.Boss
             feet = characterBody.footPosition;
             // Captured on entry, because the Susanoo buff is removed during the break-apart.
             wasSusanoo = Susanoo;
-            Play(wasSusanoo ? "SusCast" : "Land", 1.2f, 0.05f, "Land");
+            Play(wasSusanoo ? "SusCast" : "Land", RinneganBossValues.deathCrack, 0.05f, "Land");
             Say(SasukeVoiceLines.Death, 1f, true);
             IndraSusanoo.End(gameObject, 0.3f);
             SasukeCast.Get(gameObject).Clear();
@@ -41,7 +41,7 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.Boss
         {
             base.FixedUpdate();
             Hold();
-            if (!apart && fixedAge >= 1.2f)
+            if (!apart && fixedAge >= RinneganBossValues.deathCrack)
             {
                 apart = true;
                 // Also breaks apart when the Susanoo look is shown without the Susanoo flag.

@@ -65,8 +65,8 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.Boss
             if (NetworkServer.active)
             {
                 // The ring and the rock both last 1.1 s, the same moment the crush fires below.
-                RgVfx.Warn(RgVfx.Shape.Circle, landing, Forward, 8f, 1.1f, RgVfx.violet);
-                RgVfx.Fly(RgVfx.Look.Rock, landing + Vector3.up * 45f, landing + Vector3.up * 2f, 1.1f, 9f, 0f);
+                RgVfx.Warn(RgVfx.Shape.Circle, landing, Forward, RinneganBossValues.entranceRadius, RinneganBossValues.entranceFall, RgVfx.violet);
+                RgVfx.Fly(RgVfx.Look.Rock, landing + Vector3.up * RinneganBossValues.entranceHeight, landing + Vector3.up * 2f, RinneganBossValues.entranceFall, 9f, 0f);
             }
             Util.PlaySound(SasukeSounds.chibakuCast, gameObject);
 
@@ -80,7 +80,7 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.Boss
             Hold();
 
             // Each beat has a flag so it fires once, though FixedUpdate runs every tick.
-            if (!fell && fixedAge >= 1.1f)
+            if (!fell && fixedAge >= RinneganBossValues.entranceFall)
             {
                 fell = true;
                 Fx(SasukeAssets.chibakuCrushEffect, landing, 8f, false);
@@ -88,11 +88,11 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.Boss
                 RgStrike.Shake(landing, 3f, 0.5f, 80f);
                 if (NetworkServer.active)
                 {
-                    RgStrike.Blast(characterBody, landing, 8f, 1.5f, 2400f, 600f, DamageTypeCombo.GenericSpecial);
+                    RgStrike.Blast(characterBody, landing, RinneganBossValues.entranceRadius, RinneganBossValues.entranceDamage, RinneganBossValues.entranceForce, 600f, DamageTypeCombo.GenericSpecial);
                 }
             }
 
-            if (!swapped && fixedAge >= 1.5f)
+            if (!swapped && fixedAge >= RinneganBossValues.entranceSwapAt)
             {
                 swapped = true;
                 if (modelLocator && modelLocator.modelTransform)
@@ -101,7 +101,7 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.Boss
                 }
                 Swapped(landing, 4f);
                 Util.PlaySound(SasukeSounds.swap, gameObject);
-                RinneganEye.Flare(gameObject, 1.8f);
+                RinneganEye.Flare(gameObject, RinneganBossValues.entranceAfter);
                 Play("Awaken", 0.8f, 0.05f, "Land");
                 Say(SasukeVoiceLines.Intro);
             }

@@ -47,7 +47,7 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.Boss
             Vector3 heart = arena != null ? arena.center : characterBody.footPosition;
             // Three rocks. Foes are cycled with i % count, so a lone foe gets all three around it;
             // with no foes they fall 10 m from the arena center or the rival.
-            for (int i = 0; i < 3; i++)
+            for (int i = 0; i < RinneganBossValues.indraRocks; i++)
             {
                 CharacterBody aim = foes.Count > 0 ? foes[i % foes.Count] : null;
                 // The directions are 120° apart with ±25° of jitter, measured from the rival's
@@ -67,7 +67,7 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.Boss
                 // ground.
                 RgStrike.After(rocksTime, () =>
                 {
-                    RgRock.Spawn(false, ground, 30f, 4);
+                    RgRock.Spawn(false, ground, RinneganBossValues.rockLife, RinneganBossValues.rocksMost);
                     if (SasukeAssets.chibakuCrushEffect) EffectManager.SpawnEffect(
                         SasukeAssets.chibakuCrushEffect, new EffectData { origin = ground, scale = 4f }, true);
                 });
@@ -94,7 +94,7 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.Boss
             if (!rose && fixedAge >= rocksTime)
             {
                 rose = true;
-                IndraSusanoo.Begin(gameObject, 4f, false, 2.5f);
+                IndraSusanoo.Begin(gameObject, RinneganBossValues.indraDraw, false, RinneganBossValues.indraSize);
                 Util.PlaySound(SasukeSounds.susanooRise, gameObject);
                 Say(SasukeVoiceLines.Susanoo, 1f, true);
                 RgStrike.Shake(characterBody.footPosition, 2f, 0.5f, 80f);
@@ -102,12 +102,12 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.Boss
             // Timeline: the blocking rock is marked at 4.1 s, swapped at 4.9 s, and the arrow
             // flies at 5.6 s.
             float looseAt = 5.6f;
-            if (rose && !warned && fixedAge >= looseAt - 1.5f)
+            if (rose && !warned && fixedAge >= looseAt - RinneganBossValues.indraSwapBefore)
             {
                 warned = true;
                 if (NetworkServer.active) MarkRock();
             }
-            if (warned && !swapped && fixedAge >= looseAt - 1.5f + 0.8f)
+            if (warned && !swapped && fixedAge >= looseAt - RinneganBossValues.indraSwapBefore + RinneganBossValues.indraSwapWarning)
             {
                 swapped = true;
                 if (NetworkServer.active) SwapRock();
@@ -135,7 +135,7 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.Boss
             }
             // When no rock blocks a foe, nothing is marked and SwapRock does nothing.
             if (!marked) return;
-            RgVfx.Warn(RgVfx.Shape.Circle, marked.transform.position, Vector3.forward, 5f, 0.8f, RgVfx.violet);
+            RgVfx.Warn(RgVfx.Shape.Circle, marked.transform.position, Vector3.forward, 5f, RinneganBossValues.indraSwapWarning, RgVfx.violet);
             if (SasukeAssets.swapEffect) EffectManager.SpawnEffect(SasukeAssets.swapEffect,
                 new EffectData { origin = marked.transform.position + Vector3.up * 3f, scale = 4f }, true);
         }
@@ -169,8 +169,8 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.Boss
             // With no partner, the marked rock just moves.
             marked.End();
             if (brought) brought.End();
-            RgRock.Spawn(false, RgStrike.Ground(there, 6f, 20f), 30f, 5);
-            if (brought) RgRock.Spawn(false, RgStrike.Ground(from, 6f, 20f), 30f, 5);
+            RgRock.Spawn(false, RgStrike.Ground(there, 6f, 20f), RinneganBossValues.rockLife, 5);
+            if (brought) RgRock.Spawn(false, RgStrike.Ground(from, 6f, 20f), RinneganBossValues.rockLife, 5);
             marked = null;
         }
 
@@ -198,7 +198,7 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.Boss
             // Only bodies the Exposed check passes for the bow are hit. The struck set collects
             // them for the burst effects and the log count.
             RgStrike.Hit(characterBody, body => RgStrike.InCircle(heart, reach, body, 25f, 10f)
-                && RgStrike.Exposed(from, body), 8f,
+                && RgStrike.Exposed(from, body), RinneganBossValues.indraDamage,
                 RgStrike.Away(from, 2000f, 800f),
                 DamageTypeCombo.GenericSpecial, 1f, struck, null);
             foreach (HealthComponent hit in struck)

@@ -37,7 +37,7 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.Boss
             if (count <= 0)
             {
                 // 3 rocks at or below half health, otherwise 2.
-                count = Life <= 0.5f ? 3 : 2;
+                count = Life <= 0.5f ? RinneganBossValues.rocksCountLow : RinneganBossValues.rocksCount;
             }
             fell = new bool[count];
             landed = new bool[count];
@@ -47,7 +47,7 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.Boss
 
             PlayCrossfade("Gesture, Override", "ChibakuCast", "ThrowBomb.playbackRate", 1.6f, 0.08f);
             // The flare lasts until the last rock lands: 0.9 + drop + 0.3 per rock.
-            RinneganEye.Flare(gameObject, 0.9f + drop + count * 0.3f);
+            RinneganEye.Flare(gameObject, RinneganBossValues.rocksRise + drop + count * RinneganBossValues.rocksEvery);
             Util.PlaySound(SasukeSounds.chibakuCast, gameObject);
             Say(SasukeVoiceLines.ChibakuTensei, 1f, false);
 
@@ -87,12 +87,12 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.Boss
 
                 // Rock i rises for exactly its throw time, so it hangs at its top the moment it
                 // falls.
-                RgVfx.Fly(RgVfx.Look.Rock, start, tops[index], 0.9f + index * 0.3f, 7f, 4f);
+                RgVfx.Fly(RgVfx.Look.Rock, start, tops[index], RinneganBossValues.rocksRise + index * RinneganBossValues.rocksEvery, 7f, 4f);
                 if (aims[index])
                 {
                     // The ring follows the target and lasts until that rock lands.
                     RgVfx.Warn(RgVfx.Shape.Circle, aims[index].footPosition, Vector3.forward,
-                               6f, 0.9f + index * 0.3f + drop, RgVfx.violet, 0f, aims[index].gameObject, drop);
+                               RinneganBossValues.rocksRadius, RinneganBossValues.rocksRise + index * RinneganBossValues.rocksEvery + drop, RgVfx.violet, 0f, aims[index].gameObject, drop);
                 }
             }
         }
@@ -105,7 +105,7 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.Boss
             for (int index = 0; index < count; index++)
             {
                 // Rocks fall 0.3 s apart: 0.9, 1.2 and 1.5 s for three.
-                float throwAt = 0.9f + index * 0.3f;
+                float throwAt = RinneganBossValues.rocksRise + index * RinneganBossValues.rocksEvery;
                 if (!fell[index] && fixedAge >= throwAt)
                 {
                     fell[index] = true;
@@ -129,17 +129,17 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.Boss
                     Util.PlaySound(SasukeSounds.susanooHit, gameObject);
                     if (NetworkServer.active)
                     {
-                        RgStrike.Blast(characterBody, points[index], 6f, 4.5f, 1200f, 600f, DamageTypeCombo.GenericSecondary, 1f);
+                        RgStrike.Blast(characterBody, points[index], RinneganBossValues.rocksRadius, RinneganBossValues.rocksDamage, 1200f, 600f, DamageTypeCombo.GenericSecondary, 1f);
                         Fx(SasukeAssets.chibakuCrushEffect, points[index], 6f, true);
                         RgStrike.Shake(points[index], 2f, 0.3f, 50f);
-                        RgRock.Spawn(false, points[index], 30f, 4);
+                        RgRock.Spawn(false, points[index], RinneganBossValues.rockLife, RinneganBossValues.rocksMost);
                     }
                 }
             }
 
             // Ends 0.5 s after the last rock lands. Example: 3 rocks and 0.45 drop give 0.9 + 0.6
             // + 0.45 + 0.5 = 2.45 s.
-            if (isAuthority && fixedAge >= 0.9f + (count - 1) * 0.3f + drop + 0.5f)
+            if (isAuthority && fixedAge >= RinneganBossValues.rocksRise + (count - 1) * RinneganBossValues.rocksEvery + drop + 0.5f)
             {
                 outer.SetNextState(new RgBossRest { duration = 1.5f });
             }

@@ -32,7 +32,7 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.Boss
                 if (NetworkServer.active)
                 {
                     // The ring lasts 0.8 s, matching the swap, and follows the target.
-                    RgVfx.Warn(RgVfx.Shape.Circle, aim.footPosition, Vector3.forward, 7f, 0.8f, RgVfx.violet, 0f, aim.gameObject, 0.2f);
+                    RgVfx.Warn(RgVfx.Shape.Circle, aim.footPosition, Vector3.forward, 7f, RinneganBossValues.swapWarning, RgVfx.violet, 0f, aim.gameObject, 0.2f);
                 }
             }
         }
@@ -44,7 +44,7 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.Boss
 
             CharacterBody aim = TargetBody;
 
-            if (!swapped && fixedAge >= 0.8f)
+            if (!swapped && fixedAge >= RinneganBossValues.swapWarning)
             {
                 swapped = true;
                 Swapped(characterBody.footPosition, 3f);
@@ -72,7 +72,7 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.Boss
                     Vector3 forward = Forward;
                     RgStrike.Hit(characterBody,
                         body => RgStrike.InSector(apex, forward, 9f, 80f, body, 6f),
-                        3.5f, body => forward * 1600f + Vector3.up * 500f,
+                        RinneganBossValues.swapDamage, body => forward * 1600f + Vector3.up * 500f,
                         RoR2.DamageTypeCombo.GenericUtility, 1f, null, SasukeAssets.hitSparkEffect);
                 }
             }
