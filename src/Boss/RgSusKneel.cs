@@ -28,7 +28,7 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.Boss {
 
         public override void Update() {
             base.Update();
-            if (!held && age >= 0.6f) {
+            if (!held && age >= RinneganBossValues.kneelDown) {
                 held = true;
                 Animator animator = GetModelAnimator();
                 if (animator) {
@@ -38,9 +38,9 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.Boss {
                 }
             }
             // With kneelTime at 5, the rise begins at 4.3 s and takes the last 0.7 s.
-            if (!rising && age >= RinneganBossValues.kneelTime - 0.7f) {
+            if (!rising && age >= RinneganBossValues.kneelTime - RinneganBossValues.kneelUp) {
                 rising = true;
-                Release(0.7f);
+                Release(RinneganBossValues.kneelUp);
             }
         }
 

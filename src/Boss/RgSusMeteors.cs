@@ -28,7 +28,7 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.Boss
         public override void OnEnter()
         {
             base.OnEnter();
-            warned = new bool[9]; landed = new bool[9]; points = new Vector3[9]; aims = new CharacterBody[9];
+            warned = new bool[RinneganBossValues.meteorsCount]; landed = new bool[RinneganBossValues.meteorsCount]; points = new Vector3[RinneganBossValues.meteorsCount]; aims = new CharacterBody[RinneganBossValues.meteorsCount];
             Play("SusSpread", 3.45f, 0.1f, "SusCast");
             Util.PlaySound(SasukeSounds.chibakuCast, gameObject);
             Say(SasukeVoiceLines.ChibakuTensei);
@@ -38,17 +38,17 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.Boss
             var foes = RgStrike.Foes(Team);
             // Dealt round-robin: with two foes the first gets rocks 0, 2, 4, 6 and 8. With none,
             // every aim is null and the rocks fall 30 in front of him.
-            for (var i = 0; i < 9; i++) aims[i] = foes.Count > 0 ? foes[i % foes.Count] : null;
+            for (var i = 0; i < RinneganBossValues.meteorsCount; i++) aims[i] = foes.Count > 0 ? foes[i % foes.Count] : null;
         }
         public override void FixedUpdate()
         {
             base.FixedUpdate();
             Hold();
-            for (var i = 0; i < 9; i++)
+            for (var i = 0; i < RinneganBossValues.meteorsCount; i++)
             {
                 // Warnings at 0, 0.25 and on up to 2.0 s. Each lands 1.2 s later, the last at 3.2
                 // s, before the kneel at 3.7 s.
-                var at = i * 0.25f;    // one every quarter second
+                var at = i * RinneganBossValues.meteorsEvery;    // one every quarter second
                 if (!warned[i] && fixedAge >= at)
                 {
                     warned[i] = true;
@@ -59,25 +59,25 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.Boss
                         // degrees, plus or minus 15, between 12 and 28 out.
                         var around = i == 0 && aims[i]
                             ? Vector3.zero
-                            : UnityEngine.Quaternion.AngleAxis(i * 360f / 9f + UnityEngine.Random.Range(-15f, 15f), Vector3.up) * Vector3.forward * UnityEngine.Random.Range(12f, 28f);    // the first is put ON them, the rest spread
+                            : UnityEngine.Quaternion.AngleAxis(i * 360f / RinneganBossValues.meteorsCount + UnityEngine.Random.Range(-15f, 15f), Vector3.up) * Vector3.forward * UnityEngine.Random.Range(12f, 28f);    // the first is put ON them, the rest spread
                         points[i] = RgSusRush.SusInPool(onto + around);   // pinned to the island, so none falls over the rim
-                        RgVfx.Warn(RgVfx.Shape.Circle, points[i], Vector3.forward, 6f, 1.2f, RgVfx.red);
+                        RgVfx.Warn(RgVfx.Shape.Circle, points[i], Vector3.forward, RinneganBossValues.meteorsRadius, RinneganBossValues.meteorsWarning, RgVfx.red);
                         // starts high and off to the side, so the fall reads
                         var high = points[i] + Vector3.up * 70f + Quaternion.AngleAxis(UnityEngine.Random.Range(0f, 360f), Vector3.up) * Vector3.forward * 25f;
                         // The 1.2 s flight matches the warning and the landing delay.
-                        RgVfx.Fly(RgVfx.Look.Rock, high, points[i] + Vector3.up * 2f, 1.2f, 6.4f, 0f);
+                        RgVfx.Fly(RgVfx.Look.Rock, high, points[i] + Vector3.up * 2f, RinneganBossValues.meteorsWarning, 6.4f, 0f);
                     }
                 }
                 // warned is set on every peer, so clients still play the landing sound on time.
-                if (warned[i] && !landed[i] && fixedAge >= at + 1.2f)
+                if (warned[i] && !landed[i] && fixedAge >= at + RinneganBossValues.meteorsWarning)
                 {
                     landed[i] = true;
                     Util.PlaySound(SasukeSounds.susanooHit, gameObject);
                     if (NetworkServer.active)
                     {
-                        RgStrike.Blast(characterBody, points[i], 6f, 4.5f, 1500f, 700f, DamageTypeCombo.GenericSpecial);
+                        RgStrike.Blast(characterBody, points[i], RinneganBossValues.meteorsRadius, RinneganBossValues.meteorsDamage, 1500f, 700f, DamageTypeCombo.GenericSpecial);
                         if (PerfectSusanoo.PerfectContent.meteorCrashEffect) EffectManager.SpawnEffect(PerfectSusanoo.PerfectContent.meteorCrashEffect, new EffectData { origin = points[i], scale = 6f }, true);
-                        RgRock.Spawn(true, points[i], 45f, 9);
+                        RgRock.Spawn(true, points[i], RinneganBossValues.isleLife, RinneganBossValues.islesMost);
                     }
                 }
             }

@@ -30,13 +30,13 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.Boss
             Util.PlaySound(SasukeSounds.bladeCrackle, gameObject);
             // The 1.2 s warning ends on the strike tick. The 45 length and 90 spread must stay in
             // step with the InSector call, or the warning will not show the real hit area.
-            if (NetworkServer.active) RgVfx.Warn(RgVfx.Shape.Sector, characterBody.footPosition, Forward, 45f, 1.2f, RgVfx.violet, 90f);
+            if (NetworkServer.active) RgVfx.Warn(RgVfx.Shape.Sector, characterBody.footPosition, Forward, RinneganBossValues.lowRadius, RinneganBossValues.lowWindup, RgVfx.violet, RinneganBossValues.lowHalfAngle);
         }
         public override void FixedUpdate()
         {
             base.FixedUpdate();
             Hold();
-            if (!struck && base.fixedAge >= 1.2f)
+            if (!struck && base.fixedAge >= RinneganBossValues.lowWindup)
             {
                 struck = true;
                 Util.PlaySound(SasukeSounds.susanooSwing, gameObject);
@@ -47,15 +47,15 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.Boss
                     // Only bodies whose feet are less than 2 above the ground below them count, so
                     // anyone jumping clears the sweep. The sector apex is raised 2 off his feet.
                     RgStrike.Hit(characterBody,
-                        body => RgStrike.InSector(apex + Vector3.up * 2f, fwd, 45f, 90f, body, 12f)
-                             && body.footPosition.y - RgStrike.Ground(body.footPosition, 0.5f, 12f).y < 2f,
-                        5f, body => fwd * 2000f + Vector3.up * 400f, DamageTypeCombo.GenericPrimary, 1f, null, SasukeAssets.hitSparkEffect);
+                        body => RgStrike.InSector(apex + Vector3.up * 2f, fwd, RinneganBossValues.lowRadius, RinneganBossValues.lowHalfAngle, body, 12f)
+                             && body.footPosition.y - RgStrike.Ground(body.footPosition, 0.5f, 12f).y < RinneganBossValues.lowHeight,
+                        RinneganBossValues.lowDamage, body => fwd * 2000f + Vector3.up * 400f, DamageTypeCombo.GenericPrimary, 1f, null, SasukeAssets.hitSparkEffect);
                     // Five effects spread evenly over the sector: i / 4 gives -90, -45, 0, 45 and
                     // 90 degrees, each at 0.6 of the 45 range, which is 27 out.
                     for (var i = 0; i < 5; i++)
                     {
                         var deg = Mathf.Lerp(-90f, 90f, i / 4f);
-                        var p = RgStrike.Ground(apex + Quaternion.AngleAxis(deg, Vector3.up) * fwd * 45f * 0.6f, 6f, 12f);
+                        var p = RgStrike.Ground(apex + Quaternion.AngleAxis(deg, Vector3.up) * fwd * RinneganBossValues.lowRadius * 0.6f, 6f, 12f);
                         Fx(SasukeAssets.susanooSweepEffect, p + Vector3.up * 2f, 6f, true);
                     }
                     RgStrike.Shake(apex, 2f, 0.3f, 80f);
@@ -84,13 +84,13 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.Boss
         {
             base.FixedUpdate();
             Hold();
-            if (!sent && base.fixedAge >= 1f)
+            if (!sent && base.fixedAge >= RinneganBossValues.waveWindup)
             {
                 sent = true;
                 Util.PlaySound(SasukeSounds.susanooSwing, gameObject);
                 // The wave starts 6 ahead of his feet, not at them.
                 var from = characterBody.footPosition + Forward * 6f;
-                PerfectSusanoo.AmaterasuWave.Begin(gameObject, from, Forward, true, NetworkServer.active, damageStat * 4.5f, RollCrit());
+                PerfectSusanoo.AmaterasuWave.Begin(gameObject, from, Forward, true, NetworkServer.active, damageStat * RinneganBossValues.waveDamage, RollCrit());
                 RgStrike.Shake(from, 2f, 0.3f, 60f);
             }
             // Leaves 0.9 s after the wave goes out.
@@ -122,9 +122,9 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.Boss
             Util.PlaySound(SasukeSounds.bladeCrackle, gameObject);
             from = characterBody.footPosition;
             // the warning is where he goes, not where you stand
-            length = 70f;
+            length = RinneganBossValues.rushLength;
             // The 1 s warning covers the 1 s wind-up before he commits.
-            if (NetworkServer.active) RgVfx.Warn(RgVfx.Shape.Strip, from, Forward, length, 1f, RgVfx.storm, 14f);
+            if (NetworkServer.active) RgVfx.Warn(RgVfx.Shape.Strip, from, Forward, length, RinneganBossValues.rushCrouch, RgVfx.storm, 14f);
         }
 
         /// <summary>
@@ -150,7 +150,7 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.Boss
             if (!rushing)
             {
                 Hold();
-                if (fixedAge >= 1f)
+                if (fixedAge >= RinneganBossValues.rushCrouch)
                 {
                     rushing = true; rushAt = fixedAge;
                     // Taken again at commit, so the path starts where he actually stands.
@@ -159,7 +159,7 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.Boss
                     // warned.
                     to = SusInPool(from + Forward * length);
                     // The clip speed assumes the full 70 at 45 per second, about 1.56 s.
-                    Play("SusDash", length / 45f, 0.05f, "SusCast");
+                    Play("SusDash", length / RinneganBossValues.rushSpeed, 0.05f, "SusCast");
                     Util.PlaySound(SasukeSounds.chidoriDash, gameObject);
                     if (isAuthority && characterMotor) characterMotor.Motor.ForceUnground(0.2f);   // the hop, so he clears what is under him
                 }
@@ -170,13 +170,13 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.Boss
                 // Travel time is the real distance at 45 per second, for example 70 takes about
                 // 1.56 s. The 0.1 floor keeps the division sane when the clamp leaves from and to
                 // together.
-                var t = Mathf.Clamp01((fixedAge - rushAt) / Mathf.Max(0.1f, Vector3.Distance(from, to) / 45f));
+                var t = Mathf.Clamp01((fixedAge - rushAt) / Mathf.Max(0.1f, Vector3.Distance(from, to) / RinneganBossValues.rushSpeed));
                 PlaceFeet(Vector3.Lerp(from, to, t));
                 if (NetworkServer.active)
                 {
                     var here = characterBody.footPosition;
-                    RgStrike.Hit(characterBody, body => RgStrike.InCircle(here, 7f, body, 20f, 6f),
-                        4f, RgStrike.Away(here, 2000f, 800f), DamageTypeCombo.GenericUtility, 1f, struck, SasukeAssets.hitSparkEffect);
+                    RgStrike.Hit(characterBody, body => RgStrike.InCircle(here, RinneganBossValues.rushHalfWidth, body, 20f, 6f),
+                        RinneganBossValues.rushDamage, RgStrike.Away(here, 2000f, 800f), DamageTypeCombo.GenericUtility, 1f, struck, SasukeAssets.hitSparkEffect);
                 }
                 // Control is handed back at arrival, before the bolts.
                 if (t >= 1f) { done = true; doneAt = fixedAge; Release(); }
@@ -184,7 +184,7 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.Boss
             }
             Hold();
             // Bolts fall 0.4 s after arrival.
-            if (!bolted && fixedAge - doneAt >= 0.4f)
+            if (!bolted && fixedAge - doneAt >= RinneganBossValues.rushBoltDelay)
             {
                 bolted = true;
                 // i runs 0 to 6 inclusive: seven bolts covering both ends of the path.
@@ -195,7 +195,7 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.Boss
                     var f0 = from; var way = to - from;
                     // The dash set is not passed here, so someone hit by the dash can still be hit
                     // by the bolts.
-                    RgStrike.Hit(characterBody, body => RgStrike.InStrip(f0, way, way.magnitude, 7f, body, 6f), 1.5f, null, DamageTypeCombo.GenericUtility, 0.5f);
+                    RgStrike.Hit(characterBody, body => RgStrike.InStrip(f0, way, way.magnitude, RinneganBossValues.rushHalfWidth, body, 6f), RinneganBossValues.rushBoltDamage, null, DamageTypeCombo.GenericUtility, 0.5f);
                 }
             }
             // Leaves 1 s after arrival.
@@ -223,7 +223,7 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.Boss
             Say(SasukeVoiceLines.Finisher, 0.8f, false);
             // the line is telegraphed for the whole cast
             start = feet; way = Forward;
-            if (NetworkServer.active) RgVfx.Warn(RgVfx.Shape.Strip, start, way, 60f, 2.2f, RgVfx.violet, 8f);
+            if (NetworkServer.active) RgVfx.Warn(RgVfx.Shape.Strip, start, way, RinneganBossValues.greatLength, 2.2f, RgVfx.violet, 8f);
             // The short unground lets the lift off the floor start.
             if (isAuthority && characterMotor) characterMotor.Motor.ForceUnground(0.2f);
         }
@@ -232,7 +232,7 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.Boss
         {
             base.FixedUpdate();
             // 1.0 up, held, 0.4 down
-            if (fixedAge < 1f) PlaceFeet(feet + Vector3.up * 10f * Mathf.SmoothStep(0f, 1f, fixedAge / 1f));
+            if (fixedAge < RinneganBossValues.greatRise) PlaceFeet(feet + Vector3.up * 10f * Mathf.SmoothStep(0f, 1f, fixedAge / RinneganBossValues.greatRise));
             else PlaceFeet(feet + Vector3.up * 10f * Mathf.Clamp01(1f - (fixedAge - 1f - 1.2f) / 0.4f));
             // The cut lands at 2.2 s, the tick the 0.4 s descent begins. He is back on his feet at
             // 2.6 s.
@@ -244,11 +244,11 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.Boss
                 Util.PlaySound(SasukeSounds.susanooHit, gameObject);
                 // i starts at 1: slam effects at 10, 20 and so on up to 60 along the line, none at
                 // his feet.
-                for (var i = 1; i <= 6; i++) Fx(SasukeAssets.susanooSlamEffect, RgStrike.Ground(start + way * 60f * i / 6f, 8f, 20f), 6f, false);
-                RgStrike.Shake(start + way * 60f * 0.5f, 4f, 0.5f, 120f);
+                for (var i = 1; i <= 6; i++) Fx(SasukeAssets.susanooSlamEffect, RgStrike.Ground(start + way * RinneganBossValues.greatLength * i / 6f, 8f, 20f), 6f, false);
+                RgStrike.Shake(start + way * RinneganBossValues.greatLength * 0.5f, 4f, 0.5f, 120f);
                 if (NetworkServer.active)
-                    RgStrike.Hit(characterBody, body => RgStrike.InStrip(start, way, 60f, 4f, body, 10f),
-                        8f, body => way * 2500f + Vector3.up * 1000f, DamageTypeCombo.GenericSpecial, 1f, null, SasukeAssets.hitSparkEffect);
+                    RgStrike.Hit(characterBody, body => RgStrike.InStrip(start, way, RinneganBossValues.greatLength, RinneganBossValues.greatHalfWidth, body, 10f),
+                        RinneganBossValues.greatDamage, body => way * 2500f + Vector3.up * 1000f, DamageTypeCombo.GenericSpecial, 1f, null, SasukeAssets.hitSparkEffect);
             }
             // From 2.8 s, 0.2 s after he touches down, KneelAfter is called on every tick.
             if (fixedAge >= 0.8f + 2f) KneelAfter();
@@ -289,7 +289,7 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.Boss
                 // A window of one and a half ticks always holds at least one tick, so the hold
                 // clip is not skipped.
                 if (fixedAge >= 0.4f && fixedAge < 0.4f + Time.fixedDeltaTime * 1.5f) Play("SusChidoriHold", 0.6f, 0.1f, "SusCast");
-                if (fixedAge >= 1f) Ram(aim);
+                if (fixedAge >= RinneganBossValues.chidoriSusGather) Ram(aim);
                 return;
             }
             if (!landed)
@@ -313,7 +313,7 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.Boss
             var dir = RgStrike.Flat(at - characterBody.footPosition); dir = dir.sqrMagnitude > 1f ? dir.normalized : Forward;
             // stopped short of the target
             to = RgSusRush.SusInPool(at - dir * 10f);     // and on the island
-            way = KizunaLeap.Plan(characterBody.footPosition, to, /*speed*/ 45f, /*settle*/ 0.4f, /*landed*/ 1.6f, 3f);
+            way = KizunaLeap.Plan(characterBody.footPosition, to, /*speed*/ RinneganBossValues.chidoriSusSpeed, /*settle*/ 0.4f, /*landed*/ 1.6f, 3f);
             Face(at);
             // The clip outlasts the leap by 0.3 s.
             Play("SusChidoriRelease", way.Duration + 0.3f, 0.05f, "SusDash");
@@ -337,9 +337,9 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.Boss
             // inner hit, not both.
             var struck = new HashSet<HealthComponent>();
             // the first close and small, the second wide
-            RgStrike.Hit(characterBody, body => RgStrike.InCircle(burstAt, 5f, body, 12f, 4f), 6f,
+            RgStrike.Hit(characterBody, body => RgStrike.InCircle(burstAt, 5f, body, 12f, 4f), RinneganBossValues.chidoriSusDamage,
                          RgStrike.Away(burstAt, 2500f, 900f), DamageTypeCombo.GenericSecondary, 1f, struck, SasukeAssets.hitSparkEffect);
-            RgStrike.Hit(characterBody, body => RgStrike.InCircle(burstAt, 9f, body, 12f, 4f), 4f,
+            RgStrike.Hit(characterBody, body => RgStrike.InCircle(burstAt, RinneganBossValues.chidoriSusBurstRadius, body, 12f, 4f), RinneganBossValues.chidoriSusBurstDamage,
                          RgStrike.Away(burstAt, 1800f, 700f), DamageTypeCombo.GenericSecondary, 1f, struck);
         }
         /// <summary>

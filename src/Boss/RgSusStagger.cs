@@ -18,8 +18,8 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.Boss {
         public override void FixedUpdate() {
             base.FixedUpdate();
             Hold();
-            // Only the authority moves the state on. The 1 s matches staggerTime.
-            if (isAuthority && fixedAge >= 1f) {
+            // Only the authority moves the state on.
+            if (isAuthority && fixedAge >= RinneganBossValues.staggerTime) {
                 outer.SetNextStateToMain();
             }
         }

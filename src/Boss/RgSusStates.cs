@@ -73,7 +73,7 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.Boss
                 // the swing goes to where you WERE, not where you are now.
                 if (victim) Turn(victim.footPosition, 40f * Time.fixedDeltaTime);
                 // The swing lands at 0.9 s and the state ends at 1.5 s.
-                if (fixedAge >= 0.9f)
+                if (fixedAge >= RinneganBossValues.slashWindup)
                 {
                     struck = true;
                     Util.PlaySound(SasukeSounds.susanooSwing, gameObject);
@@ -85,17 +85,17 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.Boss
                         // about 14.3 m ahead.
                         if (RgStrike.Hit(characterBody, body => RgStrike.InSector(
                             apex + Vector3.up * 2f, forward,
-                            26f, 70f,
+                            RinneganBossValues.slashRadius, RinneganBossValues.slashHalfAngle,
                             body, 16f),
-                            4f,
-                            body => forward * 2600f + Vector3.up * 700f,
+                            RinneganBossValues.slashDamage,
+                            body => forward * RinneganBossValues.slashForce + Vector3.up * 700f,
                             DamageTypeCombo.GenericPrimary, 1f, null, SasukeAssets.hitSparkEffect) > 0
                             && SasukeAssets.susanooHitSound)
                         {
                             EffectManager.SimpleSoundEffect(SasukeAssets.susanooHitSound.index, apex, true);
                         }
                         Fx(SasukeAssets.susanooSweepEffect,
-                            RgStrike.Ground(apex + forward * 26f * 0.55f, 6f, 12f), 10f, true);
+                            RgStrike.Ground(apex + forward * RinneganBossValues.slashRadius * 0.55f, 6f, 12f), 10f, true);
                         RgStrike.Shake(apex, 1.5f, 0.3f, 60f);
                     }
                 }

@@ -41,7 +41,7 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.Boss {
                 Bounds? mesh = MeshBounds(arrow);
                 if (mesh.HasValue && mesh.Value.size.z > 0.01f) {
                     // For example, a mesh 4 m long gives ×5.
-                    arrowScale = 20f / mesh.Value.size.z;
+                    arrowScale = RinneganBossValues.takeArrowLength / mesh.Value.size.z;
                 }
                 arrow.transform.localScale *= arrowScale;
                 // The arrow was spawned at the origin without rotation, so the bounds centre is
@@ -61,7 +61,7 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.Boss {
             }
             if (NetworkServer.active) {
                 // Shown along his aim until it locks; the locked strip is warned of then.
-                RgVfx.Warn(RgVfx.Shape.Strip, characterBody.footPosition, Forward, 90f, RinneganBossValues.takeDraw - lockBefore, RgVfx.red, 8f, null, 0f);
+                RgVfx.Warn(RgVfx.Shape.Strip, characterBody.footPosition, Forward, RinneganBossValues.takeLength, RinneganBossValues.takeDraw - lockBefore, RgVfx.red, 8f, null, 0f);
             }
         }
 
@@ -113,7 +113,7 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.Boss {
                     locked = true;
                     start = characterBody.footPosition;
                     way = Forward;
-                    if (NetworkServer.active) RgVfx.Warn(RgVfx.Shape.Strip, start, way, 90f, lockBefore, RgVfx.red, 8f, null, 0f);
+                    if (NetworkServer.active) RgVfx.Warn(RgVfx.Shape.Strip, start, way, RinneganBossValues.takeLength, lockBefore, RgVfx.red, 8f, null, 0f);
                 }
             }
             // loosed keeps the shot to a single firing.
@@ -136,23 +136,23 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.Boss {
                 Object.Destroy(arrow);
             }
             arrow = null;
-            Vector3 end = start + way * 90f;
+            Vector3 end = start + way * RinneganBossValues.takeLength;
             Vector3 drawn = Chest;
             LightningBolt.Create(drawn, end + Vector3.up * 2f, 1.4f, 0.6f, true, true);
             LightningBolt.Create(drawn, end + Vector3.up * 2f, 0.6f, 0.7f, true, false);
             if (NetworkServer.active) {
-                RgVfx.Fly(RgVfx.Look.Arrow, drawn + way * 20f * 0.5f, end + Vector3.up * 2f,
+                RgVfx.Fly(RgVfx.Look.Arrow, drawn + way * RinneganBossValues.takeArrowLength * 0.5f, end + Vector3.up * 2f,
                     0.3f, arrowScale, 0f);
             }
             // Starting i at 1 puts a burst every 11.25 m, with the first 11.25 m out and the last
             // at the 90 m end.
             for (int i = 1; i <= 8; i++) {
-                Fx(SasukeAssets.arrowBurstEffect, RgStrike.Ground(start + way * 90f * i / 8f, 8f, 20f) + Vector3.up, 6f, false);
+                Fx(SasukeAssets.arrowBurstEffect, RgStrike.Ground(start + way * RinneganBossValues.takeLength * i / 8f, 8f, 20f) + Vector3.up, 6f, false);
             }
             Util.PlaySound(SasukeSounds.arrowLoose, gameObject);
             Util.PlaySound(SasukeSounds.arrowBurst, gameObject);
             // The shake is centred at the strip's midpoint, 45 m out.
-            RgStrike.Shake(start + way * 90f * .5f, 4f, 0.6f, 150f);
+            RgStrike.Shake(start + way * RinneganBossValues.takeLength * .5f, 4f, 0.6f, 150f);
             if (!NetworkServer.active) {
                 return;
             }
@@ -161,9 +161,9 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.Boss {
             Vector3 hitStart = start;
             Vector3 hitWay = way;
             System.Collections.Generic.HashSet<HealthComponent> first = new System.Collections.Generic.HashSet<HealthComponent>();
-            RgStrike.Hit(characterBody, body => RgStrike.InStrip(hitStart, hitWay, 90f, 4f, body, 10f)
+            RgStrike.Hit(characterBody, body => RgStrike.InStrip(hitStart, hitWay, RinneganBossValues.takeLength, RinneganBossValues.takeHalfWidth, body, 10f)
                         && RgStrike.Exposed(origin, body),
-                8f, body => hitWay * 2500f + Vector3.up * 900f, DamageTypeCombo.GenericSecondary, 1f, first, SasukeAssets.hitSparkEffect);
+                RinneganBossValues.takeDamage, body => hitWay * 2500f + Vector3.up * 900f, DamageTypeCombo.GenericSecondary, 1f, first, SasukeAssets.hitSparkEffect);
             // The set holds each health component once, so each one burns once.
             foreach (HealthComponent hc in first) {
                 if (hc && hc.body) {

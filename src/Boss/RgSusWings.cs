@@ -31,7 +31,7 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.Boss
                 // Cleared in Burst and again in OnExit, so an interruption cannot leave the buff
                 // on.
                 RinneganBoss.Set(characterBody, RinneganBoss.wrappedBuff, true);
-                RgVfx.Warn(RgVfx.Shape.Circle, characterBody.footPosition, Forward, 20f, 3f, RgVfx.storm);
+                RgVfx.Warn(RgVfx.Shape.Circle, characterBody.footPosition, Forward, RinneganBossValues.wingsRadius, RinneganBossValues.wingsClosed, RgVfx.storm);
             }
         }
         public override void FixedUpdate()
@@ -44,10 +44,10 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.Boss
                 lit = true;
                 var arena = KizunaArena.current;
                 if (NetworkServer.active && arena != null && arena.poolRadius > 0f)
-                    RgVfx.Warn(RgVfx.Shape.Circle, arena.pool, Vector3.forward, arena.poolRadius, 1.2f, RgVfx.storm);
+                    RgVfx.Warn(RgVfx.Shape.Circle, arena.pool, Vector3.forward, arena.poolRadius, RinneganBossValues.wingsWaterWarning, RgVfx.storm);
                 Util.PlaySound(SasukeSounds.chidoriDash, gameObject);
             }
-            if (!burst && fixedAge >= 3f)
+            if (!burst && fixedAge >= RinneganBossValues.wingsClosed)
             {
                 burst = true;
                 Burst();
@@ -61,7 +61,7 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.Boss
             var at = characterBody.footPosition;
             Fx(SasukeAssets.blackChidoriBurstEffect, Chest, 12f, false);   // he breaks out of the wings outward - the burst is him
             // the lightning comes from the sky, in a ring around him
-            for (var i = 0; i < 8; i++) PerfectSusanoo.PerfectFx.SkyBolt(RgStrike.Ground(at + Quaternion.AngleAxis(45f * i, Vector3.up) * Vector3.forward * 20f * 0.7f, 6f, 12f), 35f, 1.2f);
+            for (var i = 0; i < 8; i++) PerfectSusanoo.PerfectFx.SkyBolt(RgStrike.Ground(at + Quaternion.AngleAxis(45f * i, Vector3.up) * Vector3.forward * RinneganBossValues.wingsRadius * 0.7f, 6f, 12f), 35f, 1.2f);
             Util.PlaySound(SasukeSounds.chidoriBlast, gameObject);
             Util.PlaySound(SasukeSounds.arrowBurst, gameObject);
             RgStrike.Shake(at, 4f, 0.6f, 150f);
@@ -69,7 +69,7 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.Boss
             // server.
             if (!NetworkServer.active) return;
             RinneganBoss.Set(characterBody, RinneganBoss.wrappedBuff, false);
-            RgStrike.Blast(characterBody, at, 20f, 4f, 2500f, 900f, DamageTypeCombo.GenericSpecial);
+            RgStrike.Blast(characterBody, at, RinneganBossValues.wingsRadius, RinneganBossValues.wingsDamage, 2500f, 900f, DamageTypeCombo.GenericSpecial);
             // the water erupts under those standing in the pool (not on a rock) and slows them for 3 seconds
             var arena = KizunaArena.current;
             // Without a pool only the central blast applies.
@@ -79,10 +79,10 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.Boss
             // 1.5 of the ground.
             RgStrike.Hit(characterBody, body => arena.InPool(body.footPosition, 2f) && !RgStrike.OnRock(body)
                                              && body.footPosition.y - RgStrike.Ground(body.footPosition, 0.5f, 12f).y < 1.5f,
-                         3.5f, null, DamageTypeCombo.GenericSpecial, 0.5f, struck, SasukeAssets.chidoriBurstEffect);
+                         RinneganBossValues.waterDamage, null, DamageTypeCombo.GenericSpecial, 0.5f, struck, SasukeAssets.chidoriBurstEffect);
             // The set filled by Hit decides who is slowed. The checks skip entries whose object or
             // body is gone.
-            foreach (var h in struck) if (h && h.body) h.body.AddTimedBuff(RoR2Content.Buffs.Slow50, 3f);
+            foreach (var h in struck) if (h && h.body) h.body.AddTimedBuff(RoR2Content.Buffs.Slow50, RinneganBossValues.waterSlow);
             Log.Info($"the Rinnegan rival's wings: the water struck {struck.Count}");
         }
         public override void OnExit()

@@ -103,10 +103,6 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.Boss {
         public const float gemShare = 0.04f;
         public const float gemRadius = 3f;
 
-        /// <summary>
-        /// RgSusStagger ends at 1 s through a literal of its own, so it equals this value only
-        /// while both say 1.
-        /// </summary>
         public const float staggerTime = 1f;
 
         /// <summary>
@@ -120,10 +116,6 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.Boss {
         /// </summary>
         public const string kneelState = "SusExit";
 
-        /// <summary>
-        /// RgSusKneel writes 0.6 for the hold and 0.7 for the rise as literals, which are the same
-        /// numbers as kneelDown and kneelUp.
-        /// </summary>
         public const float kneelDown = 0.6f;
         public const float kneelDownShare = 0.3f;
         public const float kneelUp = 0.7f;
@@ -198,10 +190,6 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.Boss {
         /// 1 locks on the first tick. RgSusTake starts KneelAfter at 4.8 s whatever this is.
         /// </summary>
         public const float takeDraw = 4f;
-        /// <summary>
-        /// RgSusTake writes its strip length of 90, half-width of 4, damage of 8 and arrow length
-        /// of 20 as literals, the same numbers as these four.
-        /// </summary>
         public const float takeLength = 90f;
         public const float takeHalfWidth = 4f;
         public const float takeDamage = 8f;
