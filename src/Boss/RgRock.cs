@@ -25,7 +25,7 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.Boss
         public static IReadOnlyList<RgRock> All { get { rocks.RemoveAll(each => !each); return rocks; } }
 
         public bool isle;
-        public float across = 7f;
+        public float across = coverAcross;
         private float bornAt;
         private float life;
 
