@@ -24,10 +24,10 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.Components
         {
             var model = bodyObject ? bodyObject.GetComponent<ModelLocator>() : null;
             // The origin of the model transform is what `feet` is measured against.
-            var transform = model ? model.modelTransform : null;
+            var modelTransform = model ? model.modelTransform : null;
             var instance = Create(bodyObject, rim, fill, lifetime);
-            if (instance && transform)
-                instance.transform.position += feet - transform.position;
+            if (instance && modelTransform)
+                instance.transform.position += feet - modelTransform.position;
         }
 
         public static void Spawn(GameObject bodyObject, Color rim, Color fill, float lifetime)
@@ -38,9 +38,9 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.Components
         static Afterimage Create(GameObject bodyObject, Color rim, Color fill, float lifetime)
         {
             var model = bodyObject ? bodyObject.GetComponent<ModelLocator>() : null;
-            var transform = model ? model.modelTransform : null;
+            var modelTransform = model ? model.modelTransform : null;
             // Returns null with no model or no ghost material; SpawnAt checks for that.
-            if (!transform || !SasukeAssets.ghostMaterial) return null;
+            if (!modelTransform || !SasukeAssets.ghostMaterial) return null;
 
             var instance = new GameObject("SasukeRinneganAfterimage").AddComponent<Afterimage>();
             instance.rim = rim;
@@ -49,7 +49,7 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.Components
             instance.block = new MaterialPropertyBlock();
 
             // Every visible mesh of the pose, except eyes and marks.
-            foreach (var skinned in transform.GetComponentsInChildren<SkinnedMeshRenderer>())
+            foreach (var skinned in modelTransform.GetComponentsInChildren<SkinnedMeshRenderer>())
             {
                 var part = skinned.transform;
                 // Disabled or inactive renderers would bake an invisible part, so they are

@@ -79,14 +79,14 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.Components
                 return 0;
             }
             // The count is taken before Release empties both sets.
-            int held = field.held.Count + field.slowed.Count;
+            int caught = field.held.Count + field.slowed.Count;
             field.Release();
             // Destroy takes effect at the end of the step; disabled now, the field scans no more.
             field.enabled = false;
             // Destroy triggers OnDestroy, which calls Release again. On empty sets that only
             // re-syncs the count, which is already unchanged.
             Destroy(field);
-            return held;
+            return caught;
         }
 
         private void Release()

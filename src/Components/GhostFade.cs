@@ -114,11 +114,11 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.Components
             block.SetColor(rimId, rim);
             if (m.HasProperty(colorId))
             {
-                Color k = m.GetColor(colorId);
+                Color baseColor = m.GetColor(colorId);
                 // Example: a body colour of (1, 0.8, 0.6) becomes (0.45, 0.36, 0.27), with its
                 // alpha kept.
-                Color darkened = k * bodyDarken;
-                darkened.a = k.a;
+                Color darkened = baseColor * bodyDarken;
+                darkened.a = baseColor.a;
                 block.SetColor(colorId, darkened);
             }
         }

@@ -142,10 +142,10 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.Components
                 {
                     // The hand-back starts from the entrance heading, then the
                     // blend's start is set back to where the shot stood.
-                    CameraState debugState = rig.currentCameraState;
-                    // CameraState is a struct, so framed is a copy and debugState keeps the last
+                    CameraState shotState = rig.currentCameraState;
+                    // CameraState is a struct, so framed is a copy and shotState keeps the last
                     // shot pose.
-                    CameraState framed = debugState;
+                    CameraState framed = shotState;
                     framed.rotation = Quaternion.LookRotation(forward);
                     rig.currentCameraState = framed;
                     rig.SetOverrideCam(null, blend);
@@ -154,11 +154,11 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.Components
                         // Sets the blend's start back to the shot pose, so the hand-back glides
                         // from where the camera stood; without the field it starts from the
                         // heading pose.
-                        lerpCameraState.SetValue(rig, debugState);
+                        lerpCameraState.SetValue(rig, shotState);
                     }
                     // The current state is put back to the shot pose so that frame does not jump
                     // to the heading.
-                    rig.currentCameraState = debugState;
+                    rig.currentCameraState = shotState;
                 }
                 rig = null;
             }

@@ -15,9 +15,9 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.Components
         void Start()
         {
             // The length can travel along in the effect itself.
-            var data = GetComponent<EffectComponent>();
+            var effect = GetComponent<EffectComponent>();
             // Only a positive genericFloat overrides the default duration.
-            if (data && data.effectData != null && data.effectData.genericFloat > 0f) duration = data.effectData.genericFloat;
+            if (effect && effect.effectData != null && effect.effectData.genericFloat > 0f) duration = effect.effectData.genericFloat;
         }
 
         void Update()

@@ -25,8 +25,8 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.Components
 
         public static SasukeCast Get(GameObject body)
         {
-            SasukeCast noise = body.GetComponent<SasukeCast>();
-            return noise ? noise : body.AddComponent<SasukeCast>();
+            SasukeCast cast = body.GetComponent<SasukeCast>();
+            return cast ? cast : body.AddComponent<SasukeCast>();
         }
 
         // Clears the previous cast and puts a fresh copy of the prefab on the

@@ -58,10 +58,10 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.Components
 
         private void LateUpdate()
         {
-            float age = Time.time;
+            float now = Time.time;
             // The ribs stay through the fade-out tail, so they are destroyed 0.3 s after until,
             // not at until.
-            bool on = age < until + fadeOut;
+            bool on = now < until + fadeOut;
 
             if (on && !ribs && SasukeAssets.susanooRibsPrefab)
             {
@@ -83,7 +83,7 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.Components
 
             // Example: shown at t=10 for 2 s, so until=12. At t=10.06 the fade is 0.06/0.12 = 0.5.
             // At t=12.15 it is (12.3-12.15)/0.3 = 0.5.
-            float fade = Mathf.Clamp01((age - shownAt) / fadeIn) * Mathf.Clamp01((until + fadeOut - age) / fadeOut);
+            float fade = Mathf.Clamp01((now - shownAt) / fadeIn) * Mathf.Clamp01((until + fadeOut - now) / fadeOut);
             Camera cam = Camera.main;
             if (cam)
             {
