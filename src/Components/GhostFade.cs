@@ -49,8 +49,7 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.Components
         private void Start()
         {
             EffectComponent ec = GetComponent<EffectComponent>();
-            // 1u is the same value as OniEdge.flag.
-            oni = ec && ec.effectData != null && ec.effectData.genericUInt == 1u;
+            oni = ec && ec.effectData != null && ec.effectData.genericUInt == OniEdge.flag;
         }
 
         private void Update()
@@ -138,7 +137,7 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.Components
         {
             EffectComponent ec = GetComponent<EffectComponent>();
             // This reads effectData in Start for the same reason as GhostFade.Start.
-            oni = ec && ec.effectData != null && ec.effectData.genericUInt == 1u;
+            oni = ec && ec.effectData != null && ec.effectData.genericUInt == OniEdge.flag;
             if (!oni)
             {
                 enabled = false;          // inert off the Oni path: the base style owns the material

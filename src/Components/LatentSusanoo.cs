@@ -180,7 +180,7 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.Components {
         void Show(Pending blow) {
             var rot = Quaternion.LookRotation(blow.toward);
             // The effects' genericUInt carries whether the fury state is on.
-            uint held = SasukeKizuna.OniFury(body) ? 1u : 0u;
+            uint oni = SasukeKizuna.OniFury(body) ? OniEdge.flag : 0u;
             switch (blow.blow) {
                 case Blow.Sweep:
                     if (SasukeAssets.susanooArmEffect) {
@@ -188,18 +188,18 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.Components {
                         Vector3 feet = blow.point - blow.toward * 4f;
                         feet.y = Mathf.Min(feet.y, body.footPosition.y + 3f);
                         EffectManager.SpawnEffect(SasukeAssets.susanooArmEffect,
-                            new EffectData { origin = feet, rotation = rot, scale = 1f, genericUInt = held }, true);
+                            new EffectData { origin = feet, rotation = rot, scale = 1f, genericUInt = oni }, true);
                     }
                     break;
                 case Blow.Slam:
                     if (SasukeAssets.susanooSlamEffect)
                         EffectManager.SpawnEffect(SasukeAssets.susanooSlamEffect,
-                            new EffectData { origin = Ground(blow.point), rotation = rot, scale = 1f, genericUInt = held }, true);
+                            new EffectData { origin = Ground(blow.point), rotation = rot, scale = 1f, genericUInt = oni }, true);
                     break;
                 default: // rolled 8 degrees so the strike cuts across instead of arriving flat
                     if (SasukeAssets.susanooSweepEffect)
                         EffectManager.SpawnEffect(SasukeAssets.susanooSweepEffect,
-                            new EffectData { origin = body.corePosition, rotation = rot * Quaternion.Euler(0f, 0f, -8f), scale = 13f, genericUInt = held }, true);
+                            new EffectData { origin = body.corePosition, rotation = rot * Quaternion.Euler(0f, 0f, -8f), scale = 13f, genericUInt = oni }, true);
                     break;
             }
         }
@@ -238,15 +238,15 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.Components {
             SasukeDamage.MarkArm(attack);
             // The landed hook runs only when at least one target was hit.
             if (attack.Fire().hitCount > 0) SasukeKizuna.SusanooBlowLanded(body, attack.position);
-            uint held = SasukeKizuna.OniFury(body) ? 1u : 0u;
+            uint oni = SasukeKizuna.OniFury(body) ? OniEdge.flag : 0u;
             // The slam's contact at the same ground point its hitbox uses; the sweep gets a smaller one.
             if (blow.blow == Blow.Slam) {
                 if (SasukeAssets.susanooImpactEffect)
                     EffectManager.SpawnEffect(SasukeAssets.susanooImpactEffect,
-                        new EffectData { origin = attack.position, scale = 6.5f, genericUInt = held }, true);
+                        new EffectData { origin = attack.position, scale = 6.5f, genericUInt = oni }, true);
             } else if (blow.blow == Blow.Sweep && SasukeAssets.susanooImpactEffect) {
                 EffectManager.SpawnEffect(SasukeAssets.susanooImpactEffect,
-                    new EffectData { origin = attack.position, scale = 2.7f, genericUInt = held }, true);
+                    new EffectData { origin = attack.position, scale = 2.7f, genericUInt = oni }, true);
             }
             // One contact sound per blow.
             if (SasukeAssets.susanooHitSound) EffectManager.SimpleSoundEffect(SasukeAssets.susanooHitSound.index, attack.position, true);
