@@ -77,7 +77,7 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.Components {
             float born = float.IsNaN(s.frozenAt) ? Time.fixedTime : s.frozenAt;
             // Adds manifestations without running a string. Each one expires 15 s after it is
             // born.
-            for (int i = 0; i < points; i++) s.expiries.Enqueue(born + 15f);
+            for (int i = 0; i < points; i++) s.expiries.Enqueue(born + SasukeStaticValues.manifestationLifetime);
             s.Sync();
         }
         #endregion
@@ -95,13 +95,13 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.Components {
         /// Counts every manifestation now held. The blows in a string use the count taken when the
         /// string began.
         /// </summary>
-        public static float Bonus(CharacterBody body) => 1f + Manifestations(body) * 0.08f;
+        public static float Bonus(CharacterBody body) => 1f + Manifestations(body) * SasukeStaticValues.manifestationBonus;
         #endregion
 
         void TryBegin() {
             // Needs six tomoe, no string running or lingering, and a hit within freshHit.
-            if (tomoe < 6f || Time.fixedTime < busyUntil || Time.fixedTime - lastHitAt > freshHit) return;
-            tomoe -= 6f;
+            if (tomoe < SasukeStaticValues.tomoeCount || Time.fixedTime < busyUntil || Time.fixedTime - lastHitAt > freshHit) return;
+            tomoe -= SasukeStaticValues.tomoeCount;
             Begin(lastPoint);
         }
 
@@ -110,16 +110,16 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.Components {
             // Taken before this string's own manifestation is queued, so a string never boosts
             // itself.
             int held = expiries.Count;
-            blows.Add(new Pending { blow = Blow.Sweep, showAt = t0,            landAt = t0 + 0.22f, point = point, held = held });
-            blows.Add(new Pending { blow = Blow.Slam,  showAt = t0 + 0.36f,    landAt = t0 + 0.36f + 0.30f, point = point, held = held });
+            blows.Add(new Pending { blow = Blow.Sweep, showAt = t0,            landAt = t0 + SasukeStaticValues.armDelay, point = point, held = held });
+            blows.Add(new Pending { blow = Blow.Slam,  showAt = t0 + 0.36f,    landAt = t0 + 0.36f + SasukeStaticValues.slamDelay, point = point, held = held });
             // From t0: sweep lands at 0.22, slam at 0.66, blade at 0.82.
-            blows.Add(new Pending { blow = Blow.Blade, showAt = t0 + 0.72f,    landAt = t0 + 0.72f + 0.10f, point = point, held = held });
+            blows.Add(new Pending { blow = Blow.Blade, showAt = t0 + 0.72f,    landAt = t0 + 0.72f + SasukeStaticValues.bladeDelay, point = point, held = held });
             // Busy until 1.07 s after the start.
-            busyUntil = t0 + 0.72f + 0.10f + linger;
+            busyUntil = t0 + 0.72f + SasukeStaticValues.bladeDelay + linger;
             // Lasts the whole string plus linger. SusanooPresence shows the veil while it holds.
             if (SasukeBuffs.susanooBuff) body.AddTimedBuff(SasukeBuffs.susanooBuff, busyUntil - t0);
             // While the charge is frozen, it counts from the freeze, as a grant does.
-            expiries.Enqueue((float.IsNaN(frozenAt) ? t0 : frozenAt) + 15f);
+            expiries.Enqueue((float.IsNaN(frozenAt) ? t0 : frozenAt) + SasukeStaticValues.manifestationLifetime);
             // Records the held count including the manifestation this string just added.
             SusanooStats.Count(held + 1);
         }
@@ -166,7 +166,7 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.Components {
             }
             // Tomoe banked while a string ran get another chance once it clears. Sync writes only
             // real changes.
-            if (blows.Count == 0 && tomoe >= 6f) { TryBegin(); changed = true; }
+            if (blows.Count == 0 && tomoe >= SasukeStaticValues.tomoeCount) { TryBegin(); changed = true; }
             if (changed) Sync();
         }
 
@@ -211,27 +211,27 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.Components {
         void Land(Pending blow) {
             // 8% per manifestation held at the start. With 5 held a sweep deals 1.2 * 1.4 = 1.68
             // times body damage.
-            float bonus = 1f + blow.held * 0.08f;
+            float bonus = 1f + blow.held * SasukeStaticValues.manifestationBonus;
             var attack = new BlastAttack {
                 attacker = gameObject, inflictor = gameObject, teamIndex = body.teamComponent ? body.teamComponent.teamIndex : TeamIndex.None,
                 attackerFiltering = AttackerFiltering.NeverHitSelf, falloffModel = BlastAttack.FalloffModel.None,
-                crit = body.RollCrit(), damageType = DamageType.Generic, procCoefficient = 1f
+                crit = body.RollCrit(), damageType = DamageType.Generic, procCoefficient = SasukeStaticValues.susanooProcCoefficient
             };
             switch (blow.blow) {
                 case Blow.Sweep:
-                    attack.position = blow.point; attack.radius = 6f; attack.baseDamage = 1.2f * bonus * body.damage; attack.baseForce = 500f;
+                    attack.position = blow.point; attack.radius = SasukeStaticValues.armRadius; attack.baseDamage = SasukeStaticValues.armDamageCoefficient * bonus * body.damage; attack.baseForce = 500f;
                     // Cross(up, toward) points to the strike's right, so the push throws targets
                     // left with a small lift.
                     attack.bonusForce = Vector3.Cross(Vector3.up, blow.toward) * -500f + Vector3.up * 150f;
                     break;
                 case Blow.Slam:
-                    attack.position = Ground(blow.point); attack.radius = 6.5f; attack.baseDamage = 2f * bonus * body.damage; attack.baseForce = 700f;
+                    attack.position = Ground(blow.point); attack.radius = SasukeStaticValues.slamRadius; attack.baseDamage = SasukeStaticValues.slamDamageCoefficient * bonus * body.damage; attack.baseForce = 700f;
                     attack.bonusForce = Vector3.up * 500f;
                     attack.damageType.damageType |= DamageType.Stun1s;
                     break;
                 default:
                     // 6.5 units out rather than at the point, so targets close in front of the body are still hit.
-                    attack.position = body.corePosition + blow.toward * 6.5f; attack.radius = 7.5f; attack.baseDamage = 1.6f * bonus * body.damage; attack.baseForce = 400f;
+                    attack.position = body.corePosition + blow.toward * 6.5f; attack.radius = 7.5f; attack.baseDamage = SasukeStaticValues.bladeDamageCoefficient * bonus * body.damage; attack.baseForce = 400f;
                     attack.bonusForce = blow.toward * 500f + Vector3.up * 150f; attack.losType = BlastAttack.LoSType.None;
                     break;
             }
@@ -251,7 +251,7 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.Components {
             // One contact sound per blow.
             if (SasukeAssets.susanooHitSound) EffectManager.SimpleSoundEffect(SasukeAssets.susanooHitSound.index, attack.position, true);
             // Every blow that fires feeds the gauge by 1, whether or not it hits.
-            OgiGauge.Add(body, 1f);
+            OgiGauge.Add(body, SasukeStaticValues.gaugePerSusanooBlow);
         }
 
         #region sync
