@@ -10,8 +10,8 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.Components
     // the burn damage type, and shows the Amaterasu buff while it lasts.
     public class AmaterasuBurn : MonoBehaviour
     {
-        private const float burnTick = 0.5f;
-        private const float burnFor = 6f;
+        private const float burnTick = SasukeStaticValues.amaterasuTickInterval;
+        private const float burnFor = SasukeStaticValues.amaterasuDuration;
         private const float tickCoefficient = 0.4f;
 
         private CharacterBody victim;

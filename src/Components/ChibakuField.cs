@@ -109,7 +109,7 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.Components
         private void SyncCaught()
         {
             // Release clears the sets before syncing, so the stack drops to 0 when the field ends.
-            int count = Mathf.Min(held.Count + slowed.Count, 5);
+            int count = Mathf.Min(held.Count + slowed.Count, SasukeStaticValues.chibakuBallMostEnemies);
             // Unchanged counts are not re-sent each tick.
             if (count == shownCaught || !body || !SasukeBuffs.chibakuCaughtBuff || !NetworkServer.active)
             {
@@ -216,7 +216,7 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.Components
                 {
                     attacker = gameObject,
                     inflictor = gameObject,
-                    damage = 1f * body.damage,
+                    damage = SasukeStaticValues.chibakuPullDamageCoefficient * body.damage,
                     crit = body.RollCrit(),
                     position = enemy.corePosition,
                     force = Vector3.zero,

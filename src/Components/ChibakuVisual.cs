@@ -49,7 +49,7 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.Components
         public static float RockSize(int caught)
         {
             // The size is 4.5 with no catches and 11.5 at five or more.
-            return 4.5f + 1.4f * Mathf.Clamp(caught, 0, 5);
+            return SasukeStaticValues.chibakuBallEmpty + SasukeStaticValues.chibakuBallPerEnemy * Mathf.Clamp(caught, 0, SasukeStaticValues.chibakuBallMostEnemies);
         }
 
         void Update()

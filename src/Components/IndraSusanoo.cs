@@ -91,7 +91,7 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.Components {
             if (!cameraParams || !cameraParams.cameraParams || cameraDrawn) return;
             CharacterCameraParamsData data = cameraParams.cameraParams.data;
             // Keeps the body's own camera data and moves only the ideal position, back and up.
-            data.idealLocalCameraPos = new Vector3(5f, 3.5f, -18f);
+            data.idealLocalCameraPos = new Vector3(SasukeStaticValues.indraCameraSide, SasukeStaticValues.indraCameraHeight, SasukeStaticValues.indraCameraDepth);
             cameraHandle = cameraParams.AddParamsOverride(
                 new CameraTargetParams.CameraParamsOverrideRequest { cameraParamsData = data, priority = 0.7f }, 0.35f);
             cameraDrawn = true;
@@ -141,7 +141,7 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.Components {
             // Halfway through the rise, (1 - 0.5)^2 = 0.25, so at scale 1 the feet are 0.875 below
             // and 2.6 behind.
             susanoo.transform.SetPositionAndRotation(
-                body.footPosition - flat * 2.6f * scale - Vector3.up * riseNow, Quaternion.LookRotation(flat) * Quaternion.Euler(tilt, 0f, 0f));
+                body.footPosition - flat * SasukeStaticValues.indraBehind * scale - Vector3.up * riseNow, Quaternion.LookRotation(flat) * Quaternion.Euler(tilt, 0f, 0f));
         }
 
         // Every renderer but particles and lines fades together through the shader's intensity property.

@@ -50,7 +50,7 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.Components {
             int gauge = OgiController.Gauge(body);
             // Fires on crossing 50 upwards, not on staying above it. It is muted for the first 5 s
             // so a gauge carried over at spawn stays quiet, and it waits 30 s between lines.
-            if (now - born > settleTime && lastGauge < 50 && gauge >= 50 && now - lastReady > readyCooldown) {
+            if (now - born > settleTime && lastGauge < SasukeStaticValues.castThreshold && gauge >= SasukeStaticValues.castThreshold && now - lastReady > readyCooldown) {
                 lastReady = now;
                 StormVoice.Say(gameObject, SasukeVoiceLines.OgiReady, 1f, false);
             }
