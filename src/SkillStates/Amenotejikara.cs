@@ -67,7 +67,7 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.SkillStates
 		{
 			// Only the authority spawns the flash, and SpawnEffect is called with transmit set, so
 			// peers are not left to spawn their own copy.
-			if ((bool)SasukeAssets.swapEffect && base.isAuthority)
+			if (SasukeAssets.swapEffect && base.isAuthority)
 			{
 				EffectManager.SpawnEffect(SasukeAssets.swapEffect, new EffectData
 				{
@@ -85,7 +85,7 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.SkillStates
 			// and no enemy means a plain blink toward the aim point.
 			CharacterBody characterBody = Find(aimRay);
 			Vector3 facing;
-			if ((bool)characterBody && Movable(characterBody))
+			if (characterBody && Movable(characterBody))
 			{
 				kind = Kind.Swap;
 				targetId = characterBody.netId;
@@ -95,7 +95,7 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.SkillStates
 				// enemy ends up.
 				facing = origin - destination;
 			}
-			else if ((bool)characterBody)
+			else if (characterBody)
 			{
 				kind = Kind.Beside;
 				targetId = characterBody.netId;
@@ -137,9 +137,9 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.SkillStates
 			}
 			// Velocity is read before the teleport because TeleportBody may change it; the
 			// non-blink branches then restore it.
-			Vector3 velocity = ((bool)base.characterMotor) ? base.characterMotor.velocity : Vector3.zero;
+			Vector3 velocity = base.characterMotor ? base.characterMotor.velocity : Vector3.zero;
 			TeleportHelper.TeleportBody(base.characterBody, destination);
-			if ((bool)base.characterMotor)
+			if (base.characterMotor)
 			{
 				if (kind == Kind.Blink)
 				{
@@ -172,7 +172,7 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.SkillStates
 				LaunchFlight.Begin(base.characterBody, true);
 			}
 			facing.y = 0f;
-			if ((bool)base.characterDirection && facing.sqrMagnitude > 0.01f)
+			if (base.characterDirection && facing.sqrMagnitude > 0.01f)
 			{
 				base.characterDirection.forward = facing.normalized;
 			}
@@ -193,7 +193,7 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.SkillStates
 			{
 				return false;
 			}
-			return (bool)enemy.characterMotor || (bool)((Component)enemy).GetComponent<RigidbodyMotor>();
+			return enemy.characterMotor || enemy.GetComponent<RigidbodyMotor>();
 		}
 
 		private void ServerSide()
@@ -202,15 +202,15 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.SkillStates
 			CharacterBody characterBody = (targetObject ? targetObject.GetComponent<CharacterBody>() : null);
 			// The target is found again by net id on the server, and the swap is skipped when it
 			// has died or despawned in the meantime.
-			if (kind == Kind.Swap && (bool)characterBody && (bool)characterBody.healthComponent && characterBody.healthComponent.alive)
+			if (kind == Kind.Swap && characterBody && characterBody.healthComponent && characterBody.healthComponent.alive)
 			{
 				TeleportHelper.TeleportBody(characterBody, origin);
-				if ((bool)characterBody.characterMotor)
+				if (characterBody.characterMotor)
 				{
 					characterBody.characterMotor.velocity = Vector3.zero;
 				}
-				SetStateOnHurt component = ((Component)characterBody).GetComponent<SetStateOnHurt>();
-				if ((bool)component && component.canBeStunned)
+				SetStateOnHurt component = characterBody.GetComponent<SetStateOnHurt>();
+				if (component && component.canBeStunned)
 				{
 					component.SetStun(1f);
 				}
@@ -224,9 +224,9 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.SkillStates
 			// Holds the blast for at least two frames after the teleport (FixedUpdate also waits
 			// for 0.05s), so it goes off after the swap has settled.
 			stakesFrame = Time.frameCount + 2;
-			if ((bool)SasukeAssets.entonStakesEffect)
+			if (SasukeAssets.entonStakesEffect)
 			{
-				bool alive = (bool)characterBody && (bool)characterBody.healthComponent && characterBody.healthComponent.alive;
+				bool alive = characterBody && characterBody.healthComponent && characterBody.healthComponent.alive;
 				// After a swap the enemy stands at our old origin, so the stakes go there.
 				Vector3 spot = ((kind == Kind.Swap) ? origin : (alive ? characterBody.footPosition : discharge));
 				if (Physics.Raycast(spot + Vector3.up, Vector3.down, out var hitInfo, 12f, LayerIndex.world.mask, QueryTriggerInteraction.Ignore))
@@ -277,7 +277,7 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.SkillStates
 			{
 				Stakes();
 			}
-			if (base.isAuthority && kind == Kind.Blink && (bool)base.characterMotor && glide.sqrMagnitude > 0.01f)
+			if (base.isAuthority && kind == Kind.Blink && base.characterMotor && glide.sqrMagnitude > 0.01f)
 			{
 				// Holds the horizontal glide for the whole blink but lets gravity keep acting on
 				// the vertical speed.

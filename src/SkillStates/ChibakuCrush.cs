@@ -19,7 +19,7 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.SkillStates
 		{
 			base.OnEnter();
 			ChibakuVisual chibakuVisual = ChibakuVisual.Of(base.gameObject);
-			if ((bool)chibakuVisual)
+			if (chibakuVisual)
 			{
 				chibakuVisual.Clear();
 			}
@@ -32,7 +32,7 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.SkillStates
 			}, 0.45f, 44f, true);
 			// The effect is transmitted by the authority only; the sound and camera shake run
 			// locally on every peer.
-			if (base.isAuthority && (bool)SasukeAssets.chibakuCrushEffect)
+			if (base.isAuthority && SasukeAssets.chibakuCrushEffect)
 			{
 				EffectManager.SpawnEffect(SasukeAssets.chibakuCrushEffect, new EffectData
 				{

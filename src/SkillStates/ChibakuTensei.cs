@@ -24,7 +24,7 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.SkillStates
 		public static bool Going(GameObject bodyObject, out Vector3 core)
 		{
 			EntityStateMachine entityStateMachine = (bodyObject ? EntityStateMachine.FindByCustomName(bodyObject, "Tensei") : null);
-			ChibakuTensei chibakuTensei = (((Object)(object)entityStateMachine != null) ? (entityStateMachine.state as ChibakuTensei) : null);
+			ChibakuTensei chibakuTensei = ((entityStateMachine != null) ? (entityStateMachine.state as ChibakuTensei) : null);
 			core = ((chibakuTensei != null) ? chibakuTensei.core : new Vector3());
 			return chibakuTensei != null;
 		}
@@ -32,7 +32,7 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.SkillStates
 		public static void LetGo(GameObject bodyObject)
 		{
 			EntityStateMachine entityStateMachine = (bodyObject ? EntityStateMachine.FindByCustomName(bodyObject, "Tensei") : null);
-			if ((bool)entityStateMachine && (object)entityStateMachine.state is ChibakuTensei)
+			if (entityStateMachine && entityStateMachine.state is ChibakuTensei)
 			{
 				entityStateMachine.SetNextStateToMain();
 			}
@@ -46,7 +46,7 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.SkillStates
 				Ray aimRay = GetAimRay();
 				CharacterBody characterBody = Targets.UnderCrosshair(base.gameObject, GetTeam(), aimRay, 60f, 10f);
 				Vector3 ground = Targets.AimPoint(base.gameObject, aimRay, 60f);
-				if ((bool)characterBody)
+				if (characterBody)
 				{
 					// The core is anchored to the floor under a targeted enemy; when there is no
 					// floor within 40 units, the enemy's feet are used.
@@ -61,7 +61,7 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.SkillStates
 				}
 				core = ground + Vector3.up * height;
 				// Raised so that an airborne target is never above the core.
-				if ((bool)characterBody && characterBody.corePosition.y > core.y)
+				if (characterBody && characterBody.corePosition.y > core.y)
 				{
 					core.y = characterBody.corePosition.y;
 				}
@@ -77,7 +77,7 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.SkillStates
 			RinneganEye.Flare(base.gameObject, 1.2f);
 			Util.PlaySound(SasukeSounds.chibakuCast, base.gameObject);
 			StormVoice.Say(base.gameObject, SasukeVoiceLines.ChibakuTensei, 1f, true);
-			if (base.isAuthority && (bool)SasukeAssets.chibakuPullEffect)
+			if (base.isAuthority && SasukeAssets.chibakuPullEffect)
 			{
 				EffectManager.SpawnEffect(SasukeAssets.chibakuPullEffect, new EffectData
 				{
@@ -96,7 +96,7 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.SkillStates
 			}
 			// Pressing the skill again crushes early, but only after 0.6s so the initial press
 			// does not count; otherwise the crush fires at 3s.
-			if ((base.fixedAge >= 0.6f && (bool)base.inputBank && base.inputBank.skill4.justPressed) || base.fixedAge >= 3f)
+			if ((base.fixedAge >= 0.6f && base.inputBank && base.inputBank.skill4.justPressed) || base.fixedAge >= 3f)
 			{
 				outer.SetNextState(new ChibakuCrush
 				{
@@ -124,7 +124,7 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.SkillStates
 					ChibakuField.End(base.characterBody);
 				}
 				ChibakuVisual chibakuVisual = ChibakuVisual.Of(base.gameObject);
-				if ((bool)chibakuVisual)
+				if (chibakuVisual)
 				{
 					chibakuVisual.Clear();
 				}

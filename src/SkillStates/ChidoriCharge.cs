@@ -107,7 +107,7 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.SkillStates
 	{
 		public static void Claim(EntityStates.BaseSkillState state)
 		{
-			if (state.isAuthority && (bool)state.inputBank && state.inputBank.skill2.down)
+			if (state.isAuthority && state.inputBank && state.inputBank.skill2.down)
 			{
 				// Claims the held press so the key does not start the skill again once this state
 				// ends.
@@ -118,12 +118,12 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.SkillStates
 		public static void Steady(EntityStates.BaseSkillState state)
 		{
 			CharacterDirection characterDirection = state.characterDirection;
-			if ((bool)characterDirection)
+			if (characterDirection)
 			{
 				characterDirection.moveVector = (state.inputBank ? state.inputBank.aimDirection : characterDirection.forward);
 			}
 			CharacterMotor characterMotor = state.characterMotor;
-			if (state.isAuthority && (bool)characterMotor)
+			if (state.isAuthority && characterMotor)
 			{
 				Vector3 velocity = characterMotor.velocity;
 				// Damps horizontal speed by 20% each tick and caps falling speed at 1 while
