@@ -83,37 +83,37 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.SkillStates
 			Ray aimRay = GetAimRay();
 			// Three outcomes: a movable enemy swaps places, an immovable one puts us beside it,
 			// and no enemy means a plain blink toward the aim point.
-			CharacterBody characterBody = Find(aimRay);
+			CharacterBody target = Find(aimRay);
 			Vector3 facing;
-			if (characterBody && Movable(characterBody))
+			if (target && Movable(target))
 			{
 				kind = Kind.Swap;
-				targetId = characterBody.netId;
-				destination = Placement.Fit(base.characterBody, characterBody.footPosition, characterBody.corePosition);
+				targetId = target.netId;
+				destination = Placement.Fit(base.characterBody, target.footPosition, target.corePosition);
 				discharge = base.characterBody.corePosition;
 				// Facing is set to look back at where we came from, which is where the swapped
 				// enemy ends up.
 				facing = origin - destination;
 			}
-			else if (characterBody)
+			else if (target)
 			{
 				kind = Kind.Beside;
-				targetId = characterBody.netId;
-				Vector3 away = origin - characterBody.footPosition;
+				targetId = target.netId;
+				Vector3 away = origin - target.footPosition;
 				away.y = 0f;
 				// When we stand almost on top of the target, the horizontal offset is too short to
 				// normalize, so the back of the aim ray is used.
 				away = ((away.sqrMagnitude > 0.01f) ? away.normalized : (-aimRay.direction));
 				// Lands 3 units past the target's radius on our side; for example, radius 1 places
 				// us 4 units from its core.
-				Vector3 beside = characterBody.corePosition + away * (characterBody.radius + 3f);
+				Vector3 beside = target.corePosition + away * (target.radius + 3f);
 				if (Physics.Raycast(beside + Vector3.up, Vector3.down, out var hitInfo, 8f, LayerIndex.world.mask, QueryTriggerInteraction.Ignore))
 				{
 					beside = hitInfo.point;
 				}
-				destination = Placement.Fit(base.characterBody, beside, characterBody.corePosition);
-				discharge = characterBody.corePosition;
-				facing = characterBody.corePosition - destination;
+				destination = Placement.Fit(base.characterBody, beside, target.corePosition);
+				discharge = target.corePosition;
+				facing = target.corePosition - destination;
 			}
 			else
 			{
@@ -199,20 +199,20 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.SkillStates
 		private void ServerSide()
 		{
 			GameObject targetObject = ((targetId != NetworkInstanceId.Invalid) ? Util.FindNetworkObject(targetId) : null);
-			CharacterBody characterBody = (targetObject ? targetObject.GetComponent<CharacterBody>() : null);
+			CharacterBody target = (targetObject ? targetObject.GetComponent<CharacterBody>() : null);
 			// The target is found again by net id on the server, and the swap is skipped when it
 			// has died or despawned in the meantime.
-			if (kind == Kind.Swap && characterBody && characterBody.healthComponent && characterBody.healthComponent.alive)
+			if (kind == Kind.Swap && target && target.healthComponent && target.healthComponent.alive)
 			{
-				TeleportHelper.TeleportBody(characterBody, origin);
-				if (characterBody.characterMotor)
+				TeleportHelper.TeleportBody(target, origin);
+				if (target.characterMotor)
 				{
-					characterBody.characterMotor.velocity = Vector3.zero;
+					target.characterMotor.velocity = Vector3.zero;
 				}
-				SetStateOnHurt component = characterBody.GetComponent<SetStateOnHurt>();
-				if (component && component.canBeStunned)
+				SetStateOnHurt setStateOnHurt = target.GetComponent<SetStateOnHurt>();
+				if (setStateOnHurt && setStateOnHurt.canBeStunned)
 				{
-					component.SetStun(1f);
+					setStateOnHurt.SetStun(1f);
 				}
 			}
 			// A blink has no target, so there is neither a stakes effect nor a blast.
@@ -226,16 +226,16 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.SkillStates
 			stakesFrame = Time.frameCount + 2;
 			if (SasukeAssets.entonStakesEffect)
 			{
-				bool alive = characterBody && characterBody.healthComponent && characterBody.healthComponent.alive;
+				bool alive = target && target.healthComponent && target.healthComponent.alive;
 				// After a swap the enemy stands at our old origin, so the stakes go there.
-				Vector3 spot = ((kind == Kind.Swap) ? origin : (alive ? characterBody.footPosition : discharge));
+				Vector3 spot = ((kind == Kind.Swap) ? origin : (alive ? target.footPosition : discharge));
 				if (Physics.Raycast(spot + Vector3.up, Vector3.down, out var hitInfo, 12f, LayerIndex.world.mask, QueryTriggerInteraction.Ignore))
 				{
 					spot = hitInfo.point;
 				}
 				// Sized from the target's height; for example, a core 1.5 above the feet gives
 				// 1.5*2+1 = 4, and the result is clamped to the range 3 to 9.
-				float scale = (alive ? (Mathf.Max(characterBody.corePosition.y - characterBody.footPosition.y, characterBody.radius) * 2f + 1f) : 3f);
+				float scale = (alive ? (Mathf.Max(target.corePosition.y - target.footPosition.y, target.radius) * 2f + 1f) : 3f);
 				EffectManager.SpawnEffect(SasukeAssets.entonStakesEffect, new EffectData
 				{
 					origin = spot,

@@ -44,13 +44,13 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.SkillStates
 			if (base.isAuthority)
 			{
 				Ray aimRay = GetAimRay();
-				CharacterBody characterBody = Targets.UnderCrosshair(base.gameObject, GetTeam(), aimRay, 60f, 10f);
+				CharacterBody target = Targets.UnderCrosshair(base.gameObject, GetTeam(), aimRay, 60f, 10f);
 				Vector3 ground = Targets.AimPoint(base.gameObject, aimRay, 60f);
-				if (characterBody)
+				if (target)
 				{
 					// The core is anchored to the floor under a targeted enemy; when there is no
 					// floor within 40 units, the enemy's feet are used.
-					ground = ((!Physics.Raycast(characterBody.corePosition, Vector3.down, out var floorHit, 40f, LayerIndex.world.mask, QueryTriggerInteraction.Ignore)) ? characterBody.footPosition : floorHit.point);
+					ground = ((!Physics.Raycast(target.corePosition, Vector3.down, out var floorHit, 40f, LayerIndex.world.mask, QueryTriggerInteraction.Ignore)) ? target.footPosition : floorHit.point);
 				}
 				float height = 9f;
 				if (Physics.Raycast(ground + Vector3.up * 0.5f, Vector3.up, out var ceilingHit, height + 3f, LayerIndex.world.mask, QueryTriggerInteraction.Ignore))
@@ -61,9 +61,9 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.SkillStates
 				}
 				core = ground + Vector3.up * height;
 				// Raised so that an airborne target is never above the core.
-				if (characterBody && characterBody.corePosition.y > core.y)
+				if (target && target.corePosition.y > core.y)
 				{
-					core.y = characterBody.corePosition.y;
+					core.y = target.corePosition.y;
 				}
 			}
 			// The pull field is server-only, while the visual runs on every peer using the core
