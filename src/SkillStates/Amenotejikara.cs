@@ -156,7 +156,7 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.SkillStates
 					heading = ((heading.sqrMagnitude > 0.001f) ? heading.normalized : aimRay.direction);
 					// The glide never slows us below our current speed, and it is at least 1.15
 					// times sprint speed.
-					glide = heading * Mathf.Max(velocity.magnitude, sprintSpeed * 1.15f);
+					glide = heading * Mathf.Max(velocity.magnitude, sprintSpeed * blinkMomentum);
 					base.characterMotor.velocity = glide;
 					// Unground only for clear upward aims, so the motor does not snap the body
 					// back onto the floor.
@@ -273,7 +273,7 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.SkillStates
 		public override void FixedUpdate()
 		{
 			base.FixedUpdate();
-			if (NetworkServer.active && stakesPending && base.fixedAge >= 0.05f && Time.frameCount >= stakesFrame)
+			if (NetworkServer.active && stakesPending && base.fixedAge >= stakesDelay && Time.frameCount >= stakesFrame)
 			{
 				Stakes();
 			}
@@ -284,7 +284,7 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.SkillStates
 				base.characterMotor.velocity = new Vector3(glide.x, base.characterMotor.velocity.y, glide.z);
 			}
 			// A blink lasts 0.22s to cover the glide; the other kinds end after 0.12s.
-			if (base.isAuthority && base.fixedAge >= ((kind == Kind.Blink) ? 0.22f : 0.12f))
+			if (base.isAuthority && base.fixedAge >= ((kind == Kind.Blink) ? glideTime : duration))
 			{
 				outer.SetNextStateToMain();
 			}

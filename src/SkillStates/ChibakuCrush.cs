@@ -72,7 +72,7 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.SkillStates
 		public override void FixedUpdate()
 		{
 			base.FixedUpdate();
-			if (base.isAuthority && base.fixedAge >= 0.45f)
+			if (base.isAuthority && base.fixedAge >= duration)
 			{
 				outer.SetNextStateToMain();
 			}
