@@ -248,9 +248,8 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.SkillStates
 		private void Stakes()
 		{
 			stakesPending = false;
-			DamageTypeCombo genericUtility = DamageTypeCombo.GenericUtility;
-			ref DamageType damageType = ref genericUtility.damageType;
-			damageType |= DamageType.Stun1s;
+			DamageTypeCombo damageType = DamageTypeCombo.GenericUtility;
+			damageType.damageType |= DamageType.Stun1s;
 			BlastAttack blastAttack = new BlastAttack
 			{
 				attacker = base.gameObject,
@@ -263,7 +262,7 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.SkillStates
 				baseDamage = 2.5f * base.characterBody.damage,
 				baseForce = 0f,
 				crit = base.characterBody.RollCrit(),
-				damageType = genericUtility,
+				damageType = damageType,
 				procCoefficient = 1f
 			};
 			SasukeDamage.MarkAmaterasu(blastAttack);

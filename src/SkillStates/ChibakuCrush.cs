@@ -45,9 +45,8 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.SkillStates
 			{
 				return;
 			}
-			DamageTypeCombo genericSpecial = DamageTypeCombo.GenericSpecial;
-			ref DamageType damageType = ref genericSpecial.damageType;
-			damageType |= DamageType.Stun1s;
+			DamageTypeCombo damageType = DamageTypeCombo.GenericSpecial;
+			damageType.damageType |= DamageType.Stun1s;
 			new BlastAttack
 			{
 				attacker = base.gameObject,
@@ -61,7 +60,7 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.SkillStates
 				baseForce = 1500f,
 				bonusForce = Vector3.down * 1200f,
 				crit = base.characterBody.RollCrit(),
-				damageType = genericSpecial,
+				damageType = damageType,
 				procCoefficient = 1f,
 				losType = BlastAttack.LoSType.None
 			}.Fire();
