@@ -259,7 +259,7 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.SkillStates
         {
             // Keeps a tenth of the speed so the body doesn't carry its dash momentum past the
             // burst.
-            if (characterMotor) characterMotor.velocity *= liftOff;
+            if (characterMotor) characterMotor.velocity *= 0.1f;
             var damageType = DamageTypeCombo.GenericSecondary | DamageType.Stun1s;
             var burst = new BlastAttack
             {
@@ -318,7 +318,7 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.SkillStates
             trail.transform.SetParent(null, true);
             TrailRenderer trailRenderer = trail.GetComponent<TrailRenderer>();
             if (trailRenderer) trailRenderer.emitting = false;
-            Object.Destroy(trail, trailRenderer ? trailRenderer.time + liftOff : 0.5f);
+            Object.Destroy(trail, trailRenderer ? trailRenderer.time + 0.1f : 0.5f);
             trail = null;
         }
 

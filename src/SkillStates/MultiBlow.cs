@@ -571,7 +571,7 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.SkillStates
                 forward.y = 0f;
                 // Adding a horizontal weight of 0.45 to straight down gives a steep dive of about
                 // 24° from vertical.
-                direction = (forward.normalized * landDuration + Vector3.down).normalized;
+                direction = (forward.normalized * 0.45f + Vector3.down).normalized;
 
                 // Authority ends any running combo before the dive.
                 SkillCancel.CancelCombo(base.gameObject);
@@ -699,7 +699,7 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.SkillStates
         public override void OnExit()
         {
             // Clears the dive animation when the state ends before landing.
-            if (!landed) PlayCrossfade("FullBody, Override", "BufferEmpty", minimumRecover);
+            if (!landed) PlayCrossfade("FullBody, Override", "BufferEmpty", 0.15f);
             BladeTrail.Stop(base.gameObject);
             BladeTrail.Hold(base.gameObject, 0.1f);
             base.OnExit();

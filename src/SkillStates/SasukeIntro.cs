@@ -391,14 +391,14 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.SkillStates
                 {
                     EffectManager.SpawnEffect(SasukeAssets.chidoriBurstEffect, new EffectData
                     {
-                        origin = feet + Vector3.up * arriveLead,
+                        origin = feet + Vector3.up * 0.2f,
                         scale = 1.4f,
                     }, false);
                 }
                 ShakeEmitter.CreateSimpleShakeEmitter(
                     feet,
                     new Wave { amplitude = 1.5f, frequency = 24f, cycleOffset = 0f },
-                    arriveLead,
+                    0.2f,
                     20f,
                     true);
             }
@@ -512,7 +512,7 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.SkillStates
             {
                 EffectManager.SpawnEffect(SasukeAssets.susanooImpactEffect, new EffectData
                 {
-                    origin = stand + Vector3.up * arriveLead,
+                    origin = stand + Vector3.up * 0.2f,
                     scale = 7f,
                 }, false);
             }
@@ -543,7 +543,7 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.SkillStates
             }
             if (susanooAnimator)
             {
-                susanooAnimator.CrossFadeInFixedTime("Fold", arriveLead);
+                susanooAnimator.CrossFadeInFixedTime("Fold", 0.2f);
             }
             SceneryFade.Begin(susanoo, seconds);
             // It is handed to the fade and dropped here, so MoveSusanoo no longer moves it.
@@ -617,7 +617,7 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.SkillStates
             {
                 characterBody.RemoveBuff(RoR2.RoR2Content.Buffs.HiddenInvincibility);
             }
-            PlayCrossfade("FullBody, Override", "BufferEmpty", arriveLead);
+            PlayCrossfade("FullBody, Override", "BufferEmpty", 0.2f);
             base.OnExit();
         }
 

@@ -212,7 +212,7 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.SkillStates
             float speed = velocity.magnitude;
             if (speed > 5f) return "SusFly";
             // Under 1.5 m/s horizontally, standby if the model has that state.
-            return speed < remoteFallMargin && HasState(modelAnimator, "SusStandby") ? "SusStandby" : "SusHover";
+            return speed < 1.5f && HasState(modelAnimator, "SusStandby") ? "SusStandby" : "SusHover";
         }
 
         public override void Update()
@@ -480,7 +480,7 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.SkillStates
 
             Vector3 origin = characterBody.footPosition + Vector3.up * height;
             // Reach is the capsule radius plus 0.6; a 0.5 radius gives a 1.1 m ray.
-            float range = characterMotor.capsuleRadius + maxWallNormalUp;
+            float range = characterMotor.capsuleRadius + 0.6f;
             return Physics.Raycast(origin, direction.normalized, out hit, range,
                    RoR2.LayerIndex.world.mask, QueryTriggerInteraction.Ignore)
                 && Mathf.Abs(hit.normal.y) < maxWallNormalUp;
