@@ -379,7 +379,7 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.SkillStates
             if (!arriving && t >= groundAt - arriveLead)
             {
                 arriving = true;
-                PlayCrossfade("FullBody, Override", "Arrive", "Roll.playbackRate", 0.6f, 0.05f);
+                PlayCrossfade("FullBody, Override", "Arrive", "Roll.playbackRate", arriveDuration, 0.05f);
             }
 
             if (!grounded && t >= groundAt)

@@ -284,11 +284,11 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.SkillStates
                 // carried on past the top with the jump held: the flick straight off the wall. Re-find
                 // the wall lower down along the same into-wall direction - the chest cast loses sight
                 // of it the instant the body reaches the top - and throw the momentum up and over.
-                if (wants && sprinting && FindWall(0.35f, into, out hit))
+                if (wants && sprinting && FindWall(shinHeight, into, out hit))
                 {
                     // At least 9 m/s upward however slow the body is.
                     float speed = Mathf.Max(9f, ClimbSpeed());
-                    characterMotor.velocity = (Vector3.up * speed) + (into * characterBody.moveSpeed * 0.5f);
+                    characterMotor.velocity = (Vector3.up * speed) + (into * characterBody.moveSpeed * ledgeForwardCoefficient);
                 }
             }
         }
@@ -537,7 +537,7 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.SkillStates
         private void UpdateWallAnimation()
         {
             Animator animator = modelAnimator;
-            bool moving = wallVelocity.magnitude > 0.5f;
+            bool moving = wallVelocity.magnitude > stillSpeed;
             string state = null;
             if (climbing)
             {
