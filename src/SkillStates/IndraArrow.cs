@@ -50,9 +50,9 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.SkillStates
             Vector3 at;
             // Aiming within 12 degrees of an active Chibaku Tensei sends the arrow to the sphere
             // instead of to the aim.
-            bool named = ChibakuTensei.Going(gameObject, out at) && Vector3.Angle(aim.direction, at - aim.origin) <= 12f;
-            Vector3 to = named ? at : Landing(aim);
-            outer.SetNextState(new IndraLoose { power = power, to = to, sphere = named });
+            bool atSphere = ChibakuTensei.Going(gameObject, out at) && Vector3.Angle(aim.direction, at - aim.origin) <= 12f;
+            Vector3 to = atSphere ? at : Landing(aim);
+            outer.SetNextState(new IndraLoose { power = power, to = to, sphere = atSphere });
         }
 
         private Vector3 Landing(Ray aim)

@@ -87,7 +87,7 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.SkillStates
             float burstDamage = Mathf.Lerp(9f, 36f, power) * (sphere ? 1.2f : 1f) * (1f + LatentSusanoo.Manifestations(characterBody) * 0.08f) * characterBody.damage;
             bool crit = characterBody.RollCrit();
             // The line volley deals half the burst damage and shares its crit roll.
-            int first = Line(burstDamage * 0.5f, crit, radius);
+            int hits = Line(burstDamage * 0.5f, crit, radius);
             var damageType = DamageTypeCombo.Generic | DamageType.Stun1s;
             var burst = new BlastAttack
             {
@@ -109,11 +109,11 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.SkillStates
             SasukeDamage.MarkOgi(burst);
             // The count is line hits plus blast hits; the line skips anything within the blast
             // radius, so nothing is counted twice.
-            first += burst.Fire().hitCount;
+            hits += burst.Fire().hitCount;
 
             // The held count is taken only when the arrow went to the sphere.
             int held = sphere ? ChibakuField.End(characterBody) : 0;
-            OgiStats.Count(power, held, first);
+            OgiStats.Count(power, held, hits);
         }
 
         // Everything between the string and the landing is in the way, and
