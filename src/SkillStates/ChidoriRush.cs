@@ -121,7 +121,7 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.SkillStates
         private void StepTo(CharacterBody target)
         {
             Vector3 me = characterBody.footPosition;
-            Vector3 along = characterBody.corePosition - me;
+            Vector3 footToCore = characterBody.corePosition - me;
             Vector3 gap = target.corePosition - characterBody.corePosition;
             // Lands four units beyond the target's radius; a target already within one more unit
             // than that is dashed at from where the body stands.
@@ -131,12 +131,12 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.SkillStates
                 steppedFrom = me;
                 // Subtracting the foot-to-core offset turns the wanted core position into the foot
                 // position the teleport expects.
-                me = Placement.Fit(characterBody, target.corePosition - gap.normalized * offset - along, target.corePosition);
+                me = Placement.Fit(characterBody, target.corePosition - gap.normalized * offset - footToCore, target.corePosition);
                 TeleportHelper.TeleportBody(characterBody, me);
                 stepped = true;
                 // The gap is measured again from the new core, so the dash aims from where the
                 // body landed.
-                gap = target.corePosition - (me + along);
+                gap = target.corePosition - (me + footToCore);
 
                 if (SasukeAssets.swapEffect)
                 {
