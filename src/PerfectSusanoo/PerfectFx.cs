@@ -102,7 +102,7 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.PerfectSusanoo
             // Sorting by angle puts the target nearest the crosshair first.
             BullseyeSearch search = new BullseyeSearch
             {
-                teamMaskFilter = TeamMask.GetEnemyTeams(((EntityState)state).GetTeam()),
+                teamMaskFilter = TeamMask.GetEnemyTeams(state.GetTeam()),
                 filterByLoS = true,
                 searchOrigin = aim.origin,
                 searchDirection = aim.direction,
@@ -112,7 +112,7 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.PerfectSusanoo
             };
             search.RefreshCandidates();
             // Removes the caster's own body from the results.
-            search.FilterOutGameObject(((EntityState)state).outer.gameObject);
+            search.FilterOutGameObject(state.outer.gameObject);
 
             // The first living target, or null when none is in range, in sight and within the
             // angle.
