@@ -21,7 +21,7 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.PerfectSusanoo
             }
 
             // SusEnter, played over the state's 1.1 seconds.
-            PlayAnimation("FullBody, Override", "SusEnter", "Roll.playbackRate", 1.1f, 0f);
+            PlayAnimation("FullBody, Override", "SusEnter", "Roll.playbackRate", PerfectStaticValues.enterDuration, 0f);
 
             Util.PlaySound(SasukeSounds.susanooRise, gameObject);
             StormVoice.Say(gameObject, SasukeVoiceLines.Susanoo, 1f, true);
@@ -41,7 +41,7 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.PerfectSusanoo
         public override void FixedUpdate()
         {
             base.FixedUpdate();
-            if (fixedAge >= 1.1f && isAuthority)
+            if (fixedAge >= PerfectStaticValues.enterDuration && isAuthority)
             {
                 // 1.1 seconds matches the length given to the SusEnter animation.
                 outer.SetNextStateToMain();

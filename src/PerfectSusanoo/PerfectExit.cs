@@ -38,7 +38,7 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.PerfectSusanoo
         {
             base.FixedUpdate();
             // The exit holds for 0.45 seconds before returning to the main state.
-            if (fixedAge >= 0.45f && isAuthority)
+            if (fixedAge >= PerfectStaticValues.exitDuration && isAuthority)
             {
                 outer.SetNextStateToMain();
             }
