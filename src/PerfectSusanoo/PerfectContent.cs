@@ -94,8 +94,8 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.PerfectSusanoo
                 formBuff = formBuff,
                 gaugeBuff = ogi.gaugeBuff,
                 gaugeMax = ogi.gaugeMax,
-                enterThreshold = 25f,
-                drainPerSecond = 5.0f,
+                enterThreshold = PerfectStaticValues.enterThreshold,
+                drainPerSecond = PerfectStaticValues.drainPerSecond,
                 key = ogi.key,
                 primary = slashes,
                 secondary = takemikazuchi,
@@ -105,18 +105,18 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.PerfectSusanoo
                 normalRenderers = new string[0],
                 animatorParameter = "Susanoo",
                 modelScale = 1.0f,
-                cameraPosition = new Vector3(0f, 1.6f, -16f),
-                cameraPivotOffset = 3.4f,
+                cameraPosition = new Vector3(0f, PerfectStaticValues.cameraHeight, PerfectStaticValues.cameraDepth),
+                cameraPivotOffset = PerfectStaticValues.cameraPivot,
                 nameToken = "QUANENIA_SASUKERINNEGAN_PERFECT_NAME",
                 descriptionToken = "QUANENIA_SASUKERINNEGAN_PERFECT_DESCRIPTION",
                 icon = icon,
                 color = violet,
                 enterState = () => new PerfectEnter(),
                 exitState = () => new PerfectExit(),
-                onServerRanDry = body => body.AddTimedBuff(exhaustedBuff, 8f),
+                onServerRanDry = body => body.AddTimedBuff(exhaustedBuff, PerfectStaticValues.exhaustedDuration),
                 // Whatever is left in the gauge on leaving the form is banked as latent Susanoo.
                 onServerLeftover = (body, left) => LatentSusanoo.Grant(
-                    body, Mathf.FloorToInt(left / 0.1f)),
+                    body, Mathf.FloorToInt(left / PerfectStaticValues.leftoverPerPoint)),
             };
             FormController.Register(definition);
             bodyPrefab.AddComponent<FormController>();
@@ -153,12 +153,12 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.PerfectSusanoo
 
             // Armor reduces damage by armor/(100 + armor), so 60 armor cuts incoming damage by
             // 60/160, which is 37.5%.
-            args.armorAdd += 60f;
+            args.armorAdd += PerfectStaticValues.armor;
             // This adds to the other speed bonuses rather than multiplying them. The damage bonus
             // below grows by 3% per manifestation, so 10 manifestations add 30%.
-            args.moveSpeedMultAdd += 0.20f;
+            args.moveSpeedMultAdd += PerfectStaticValues.moveSpeedBonus;
             // Rinnegan's Susanoo: each unlocked manifestation adds to the beating inside.
-            args.damageMultAdd += 0.03f * LatentSusanoo.Manifestations(sender);
+            args.damageMultAdd += PerfectStaticValues.manifestationBonus * LatentSusanoo.Manifestations(sender);
 
             // Held from the start of the charge until the Chidori leaves the hand, bringing
             // movement down to 45%.
@@ -166,7 +166,7 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.PerfectSusanoo
             {
                 // RecalculateStatsAPI divides move speed by (1 + reduction). Adding 1/0.45 - 1 ≈
                 // 1.222 divides it by about 2.222, which leaves 45% of the speed.
-                args.moveSpeedReductionMultAdd += 1f / 0.45f - 1f;
+                args.moveSpeedReductionMultAdd += 1f / PerfectStaticValues.takeMoveShare - 1f;
             }
         }
 
@@ -200,7 +200,7 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.PerfectSusanoo
                 activationState = new SerializableEntityStateType(typeof(PerfectChidoriGather)),
                 activationStateMachineName = "Weapon",
                 interruptPriority = InterruptPriority.Skill,
-                baseRechargeInterval = 7f,
+                baseRechargeInterval = PerfectStaticValues.takeCooldown,
                 baseMaxStock = 1,
                 rechargeStock = 1,
                 requiredStock = 1,
@@ -222,8 +222,8 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.PerfectSusanoo
                 activationState = new SerializableEntityStateType(typeof(PerfectRush)),
                 activationStateMachineName = "Body",
                 interruptPriority = InterruptPriority.PrioritySkill,
-                baseRechargeInterval = 5f,
-                baseMaxStock = 2,
+                baseRechargeInterval = PerfectStaticValues.rushCooldown,
+                baseMaxStock = PerfectStaticValues.rushCharges,
                 rechargeStock = 1,
                 requiredStock = 1,
                 stockToConsume = 1,
@@ -243,7 +243,7 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.PerfectSusanoo
                 activationState = new SerializableEntityStateType(typeof(PerfectMeteorCast)),
                 activationStateMachineName = "Weapon",
                 interruptPriority = InterruptPriority.PrioritySkill,
-                baseRechargeInterval = 14f,
+                baseRechargeInterval = PerfectStaticValues.meteorCooldown,
                 baseMaxStock = 1,
                 rechargeStock = 1,
                 requiredStock = 1,
@@ -344,7 +344,7 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.PerfectSusanoo
             if (flight)
             {
                 // At 70 per second over a 5-second life, a meteor travels up to 350 units.
-                flight.desiredForwardSpeed = 70f;
+                flight.desiredForwardSpeed = PerfectStaticValues.meteorSpeed;
                 flight.lifetime = 5f;
                 // Speed keeps being applied along the projectile's forward after firing, so
                 // turning the projectile turns its flight.
