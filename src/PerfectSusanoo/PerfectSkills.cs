@@ -75,7 +75,7 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.PerfectSusanoo
                         damage = PerfectStaticValues.slashDamage[Step][Mathf.Min(i, PerfectStaticValues.slashDamage[Step].Length - 1)] * damageStat,
                         procCoefficient = 1f,
                         hitEffectPrefab = SasukeAssets.hitSparkEffect,
-                        pushAwayForce = 1400f,
+                        pushAwayForce = PerfectStaticValues.slashPushForce,
                         forceVector = Vector3.up * 300f,
                         hitBoxGroup = FindHitBoxGroup("PerfectSlashGroup"),
                         isCrit = crit,
@@ -170,7 +170,7 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.PerfectSusanoo
             int called = 0;
             foreach (HurtBox box in struck)
             {
-                if (called >= 3) return;
+                if (called >= PerfectStaticValues.slashBoltsMax) return;
                 if (!box || !box.healthComponent || !bolted.Add(box.healthComponent) || !box.healthComponent.body) continue;
                 called++;
                 Vector3 at = box.healthComponent.body.corePosition;
@@ -185,7 +185,7 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.PerfectSusanoo
                     position = at,
                     radius = 2.5f,
                     falloffModel = BlastAttack.FalloffModel.None,
-                    baseDamage = damageStat * 0.9f,
+                    baseDamage = damageStat * PerfectStaticValues.slashBoltDamage,
                     crit = crit,
                     damageType = DamageTypeCombo.GenericPrimary,
                     procCoefficient = 0.5f,
@@ -203,7 +203,7 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.PerfectSusanoo
             // one unit above the feet, i.e. about 4 below them.
             bool ground = characterMotor && (characterMotor.isGrounded || Physics.Raycast(characterBody.footPosition + Vector3.up, Vector3.down, 5f, LayerIndex.world.mask, QueryTriggerInteraction.Ignore));
             Util.PlaySound(SasukeSounds.chidoriBlast, gameObject);
-            AmaterasuWave.Begin(gameObject, ground ? characterBody.footPosition : PerfectFx.Chest(this), ray.direction, ground, isAuthority, damageStat * 4.5f, crit);
+            AmaterasuWave.Begin(gameObject, ground ? characterBody.footPosition : PerfectFx.Chest(this), ray.direction, ground, isAuthority, damageStat * PerfectStaticValues.waveDamage, crit);
         }
 
         /// <summary>
@@ -266,7 +266,7 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.PerfectSusanoo
         {
             // The wave moves 70 units a second and stops at 40 in total; the last step is cut
             // short so run lands on 40. At a 0.02 fixed step that is 1.4 per tick, about 29 ticks.
-            float tick = Mathf.Min(70f * Time.fixedDeltaTime, 40f - run);
+            float tick = Mathf.Min(PerfectStaticValues.waveSpeed * Time.fixedDeltaTime, PerfectStaticValues.waveRange - run);
             Vector3 next = point + direction * tick;
 
             // The probe runs from 4 above the next point to 6 below it; with no world hit the wave
@@ -423,13 +423,13 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.PerfectSusanoo
             // Grows at 4 per second: from 0 to 0.7 takes 0.175 s.
             shown = Mathf.MoveTowards(shown, size, Time.deltaTime * 4f);
             if (hand) transform.position = hand.position; // it rides with the hand as it moves
-            transform.localScale = Vector3.one * 5.5f * shown;
+            transform.localScale = Vector3.one * PerfectStaticValues.takeChidoriScale * shown;
 
             if (Time.time >= arcAt)
             {
                 arcAt = Time.time + UnityEngine.Random.Range(0.05f, 0.1f);
                 Vector3 from = transform.position;
-                float radius = 5.5f * shown;
+                float radius = PerfectStaticValues.takeChidoriScale * shown;
                 LightningBolt.Create(from + UnityEngine.Random.insideUnitSphere * 0.3f,
                     from + UnityEngine.Random.onUnitSphere * radius * UnityEngine.Random.Range(0.5f, 1f), 0.3f + 0.25f * shown, 0.12f, false, true);
                 if (UnityEngine.Random.value < 0.3f)
@@ -477,7 +477,7 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.PerfectSusanoo
             StartAimMode(0.5f);
 
             // Charge is 0 until 0.4 s and 1 at 1.6 s, e.g. 0.5 at 1.0 s.
-            charge = Mathf.Clamp01((fixedAge - 0.4f) / 1.2f);
+            charge = Mathf.Clamp01((fixedAge - PerfectStaticValues.takeGatherMin) / 1.2f);
             if (chidori) chidori.Grow(charge);
             if (!holding && fixedAge >= 0.7f)
             {
@@ -491,7 +491,7 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.PerfectSusanoo
             bool released = !IsKeyDownAuthority();
             // At least 0.4 s of holding; at 1.6 s, full charge, the dash starts even with the key
             // down.
-            if (fixedAge >= 0.4f && (released || fixedAge >= 1.6f))
+            if (fixedAge >= PerfectStaticValues.takeGatherMin && (released || fixedAge >= 1.6f))
             {
                 outer.SetNextState(new PerfectChidoriRush { charge = charge });
             }
@@ -539,7 +539,7 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.PerfectSusanoo
             if (isAuthority)
             {
                 Ray ray = GetAimRay();
-                HurtBox target = PerfectFx.Aimed(this, ray, 60f, 9f);
+                HurtBox target = PerfectFx.Aimed(this, ray, PerfectStaticValues.takeSeekRange, PerfectStaticValues.takeSeekAngle);
                 Vector3 chest = characterBody.corePosition;
                 if (target)
                 {
@@ -555,7 +555,7 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.PerfectSusanoo
                     // Nothing aimed at: run out along the aim.
                     direction = ray.direction.normalized;
                     // Charge 0 runs 24, full charge 38, half 31.
-                    distance = Mathf.Lerp(24f, 38f, charge);
+                    distance = Mathf.Lerp(PerfectStaticValues.takeRushMin, PerfectStaticValues.takeRushMax, charge);
                 }
                 if (isGrounded && direction.y < 0f) direction = PerfectFx.Level(direction, transform.forward); // no diving into the ground
                 if (characterMotor && direction.y > 0.1f) characterMotor.Motor.ForceUnground(0.1f); // or a launch would stick to the ground
@@ -565,17 +565,17 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.PerfectSusanoo
                     attacker = gameObject,
                     inflictor = gameObject,
                     teamIndex = GetTeam(),
-                    damage = 3f * damageStat, // the strike's blast does the big number
+                    damage = PerfectStaticValues.takeRushDamage * damageStat, // the strike's blast does the big number
                     procCoefficient = 1f,
                     hitEffectPrefab = SasukeAssets.hitSparkEffect,
                     pushAwayForce = 600f,
                     hitBoxGroup = FindHitBoxGroup("PerfectRushGroup"),
                     isCrit = RollCrit(),
-                    impactSound = SasukeAssets.bladeLightningHitSound ? SasukeAssets.bladeLightningHitSound.index : unchecked((NetworkSoundEventIndex)(-1)),
+                    impactSound = SasukeAssets.bladeLightningHitSound ? SasukeAssets.bladeLightningHitSound.index : NetworkSoundEventIndex.Invalid,
                 };
                 SasukeDamage.MarkPerfect(attack);
                 SasukeDamage.MarkAmaterasu(attack);
-                SasukeRinneganMod.Survivors.SasukeRinnegan.Components.LaunchFlight.Begin(characterBody, true);
+                LaunchFlight.Begin(characterBody, true);
             }
             // Server only; OnExit removes it.
             if (NetworkServer.active) characterBody.AddBuff(RoR2.RoR2Content.Buffs.HiddenInvincibility);
@@ -610,11 +610,11 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.PerfectSusanoo
             if (inputBank && inputBank.skill2.down) inputBank.skill2.hasPressBeenClaimed = true; // held key must not start another dash
 
             // Distance per fixed step at 85 units a second, e.g. 1.7 at a 0.02 step.
-            float tick = 85f * Time.fixedDeltaTime;
+            float tick = PerfectStaticValues.takeRushSpeed * Time.fixedDeltaTime;
             if (characterMotor)
             {
                 characterMotor.moveDirection = Vector3.zero; // velocity is the whole of the movement
-                characterMotor.velocity = direction * 85f;
+                characterMotor.velocity = direction * PerfectStaticValues.takeRushSpeed;
             }
 
             // The same attack is fired throughout the dash, so it hits each target once.
@@ -625,7 +625,7 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.PerfectSusanoo
                 && (!characterMotor || !characterMotor.isGrounded || hit.normal.y <= 0.7f || direction.y < -0.05f); // a grounded run along the floor is no contact
             // The timeout is the planned travel time plus 0.15 s, e.g. 31 units give about 0.51 s;
             // a distance of 0 ends on the first tick.
-            if (contact || travelled >= distance || fixedAge >= distance / 85f + 0.15f)
+            if (contact || travelled >= distance || fixedAge >= distance / PerfectStaticValues.takeRushSpeed + 0.15f)
             {
                 striking = true;
                 outer.SetNextState(new PerfectChidoriStrike { charge = charge });
@@ -679,7 +679,7 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.PerfectSusanoo
         public override void OnEnter()
         {
             base.OnEnter();
-            PlayCrossfade("FullBody, Override", "SusChidoriRelease", "Roll.playbackRate", 0.85f, 0.05f);
+            PlayCrossfade("FullBody, Override", "SusChidoriRelease", "Roll.playbackRate", PerfectStaticValues.takeStrikeDuration, 0.05f);
             StormVoice.Say(gameObject, SasukeVoiceLines.Finisher, 0.35f, false);
             // Gliding downward into it must not carry on
             if (isAuthority && characterMotor) characterMotor.velocity = new Vector3(0f, Mathf.Max(0f, characterMotor.velocity.y), 0f);
@@ -689,12 +689,12 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.PerfectSusanoo
         {
             base.FixedUpdate();
             // The blast lands at 30% of the 0.85 s release, 0.255 s in.
-            if (!struck && fixedAge >= 0.85f * 0.3f)
+            if (!struck && fixedAge >= PerfectStaticValues.takeStrikeDuration * PerfectStaticValues.takeStrikeAt)
             {
                 struck = true;
                 Strike();
             }
-            if (fixedAge >= 0.85f && isAuthority) outer.SetNextStateToMain();
+            if (fixedAge >= PerfectStaticValues.takeStrikeDuration && isAuthority) outer.SetNextStateToMain();
         }
 
         private void Strike()
@@ -703,7 +703,7 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.PerfectSusanoo
             Vector3 forward = characterDirection ? characterDirection.forward : transform.forward;
             Vector3 at = hand ? hand.position : PerfectFx.Chest(this) + forward * 4f;
             // Charge 0 gives a radius of 9 and full charge 13, e.g. 11 at half.
-            float radius = Mathf.Lerp(9f, 13f, charge);
+            float radius = Mathf.Lerp(PerfectStaticValues.takeBlastRadiusMin, PerfectStaticValues.takeBlastRadiusMax, charge);
 
             HandChidori.PutOut(gameObject); // the sphere goes out on the blast
 
@@ -733,7 +733,7 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.PerfectSusanoo
                 position = at,
                 radius = radius,
                 falloffModel = BlastAttack.FalloffModel.None,
-                baseDamage = damageStat * Mathf.Lerp(8f, 16f, charge), // the detonation, not the sweep
+                baseDamage = damageStat * Mathf.Lerp(PerfectStaticValues.takeBlastDamageMin, PerfectStaticValues.takeBlastDamageMax, charge), // the detonation, not the sweep
                 crit = RollCrit(),
                 damageType = new DamageTypeCombo(DamageType.Stun1s, DamageTypeExtended.Generic, DamageSource.Secondary),
                 procCoefficient = 1f,
@@ -766,6 +766,6 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.PerfectSusanoo
         /// <summary>
         /// Free to be interrupted only after the blast and 0.51 s in.
         /// </summary>
-        public override InterruptPriority GetMinimumInterruptPriority() => struck && fixedAge >= 0.85f * 0.6f ? InterruptPriority.Any : InterruptPriority.PrioritySkill;
+        public override InterruptPriority GetMinimumInterruptPriority() => struck && fixedAge >= PerfectStaticValues.takeStrikeDuration * 0.6f ? InterruptPriority.Any : InterruptPriority.PrioritySkill;
     }
 }
