@@ -52,7 +52,7 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.PerfectSusanoo {
                     attacker = this.gameObject,
                     inflictor = this.gameObject,
                     teamIndex = this.GetTeam(),
-                    damage = 3.5f * this.damageStat,
+                    damage = PerfectStaticValues.rushDamage * this.damageStat,
                     procCoefficient = 1f,
                     hitEffectPrefab = SasukeAssets.hitSparkEffect,
                     pushAwayForce = 900f,
@@ -121,7 +121,7 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.PerfectSusanoo {
             if (this.attack != null && this.attack.Fire(this.struck)) {
                 this.Bolts();
             }
-            if (this.fixedAge >= 0.4f) {
+            if (this.fixedAge >= PerfectStaticValues.rushDuration) {
                 this.outer.SetNextStateToMain();
             }
         }
@@ -146,7 +146,7 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.PerfectSusanoo {
                     position = at,
                     radius = 2.5f,
                     falloffModel = BlastAttack.FalloffModel.None,
-                    baseDamage = this.damageStat * 1f,
+                    baseDamage = this.damageStat * PerfectStaticValues.rushBoltDamage,
                     crit = this.attack.isCrit,
                     damageType = new DamageTypeCombo(DamageType.Generic, DamageTypeExtended.Generic, DamageSource.Utility),
                     procCoefficient = 0.5f,
@@ -218,7 +218,7 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.PerfectSusanoo {
                 this.spread = true;
                 this.PlayCrossfade("FullBody, Override", "SusSpread", "Roll.playbackRate", 0.6f, 0.1f);
             }
-            if (this.fixedAge >= 0.9f && this.isAuthority) {
+            if (this.fixedAge >= PerfectStaticValues.meteorCast && this.isAuthority) {
                 this.outer.SetNextStateToMain();
             }
         }
@@ -316,7 +316,7 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.PerfectSusanoo {
             Vector3 side = Vector3.Cross(Vector3.up, forward) * UnityEngine.Random.Range(-8f, 8f);
             // Example: aimed at the origin facing +z, the rock starts between (−8, 60, −18) and
             // (8, 60, −18). That is about 62.6 m out, just under a second at 70 m/s.
-            Vector3 spawn = aimed - forward * 18f + side
+            Vector3 spawn = aimed - forward * PerfectStaticValues.meteorBack + side
                 + Vector3.up * PerfectStaticValues.meteorHeight;
 
             if (victim && victim.healthComponent) {
@@ -333,7 +333,7 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.PerfectSusanoo {
                 rotation = Util.QuaternionSafeLookRotation(aimed - spawn),
                 owner = this.body.gameObject,
                 damage = this.body.damage * PerfectStaticValues.meteorDamage,
-                force = 11f,
+                force = PerfectStaticValues.meteorRadius,
                 crit = this.body.RollCrit(),
                 target = victim ? victim.gameObject : null,
                 speedOverride = PerfectStaticValues.meteorSpeed,
