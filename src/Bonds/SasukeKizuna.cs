@@ -58,7 +58,7 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.Bonds
             Kizuna.On("NarutoSixPaths.Ogi", OnSixPathsOgi);
 
             // one manifestation per Kirin, plus one for every four bolts
-            Kizuna.On("SasukeShippuden.Kirin", signal => Manifest(signal.source, 1 + Mathf.FloorToInt(signal.value / kirinBoltsPerManifestation)));
+            Kizuna.On("SasukeShippuden.Kirin", signal => Manifest(signal.source, manifestationsPerKirin + Mathf.FloorToInt(signal.value / kirinBoltsPerManifestation)));
             Kizuna.On("NarutoShippuden.Rasengan", signal => Manifest(signal.source, 1));
             Kizuna.On("NarutoSage.ArtHit", signal => Manifest(signal.source, manifestationsPerSageArt));
 
@@ -157,19 +157,19 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.Bonds
         {
             // Without swapEffect no charge effect exists and null is returned.
             if (!SasukeAssets.swapEffect) return null;
-            var obj = PrefabAPI.InstantiateClone(SasukeAssets.swapEffect, "KizunaChargeSasukeRinnegan", false);
-            var effect = obj.GetComponent<EffectComponent>();
+            var clone = PrefabAPI.InstantiateClone(SasukeAssets.swapEffect, "KizunaChargeSasukeRinnegan", false);
+            var effect = clone.GetComponent<EffectComponent>();
             // The effect follows the body's transform without snapping to its position. EffectData
             // scale is ignored so the fixed 1.6 scale holds.
             effect.parentToReferencedTransform = true;
             effect.positionAtReferencedTransform = false;
             effect.applyScale = false;
-            obj.transform.localScale = Vector3.one * 1.6f;
-            var timer = obj.GetComponent<DestroyOnTimer>();
+            clone.transform.localScale = Vector3.one * 1.6f;
+            var timer = clone.GetComponent<DestroyOnTimer>();
             // Without a DestroyOnTimer the clone keeps its own lifetime.
             if (timer) timer.duration = 1.2f;
-            Modules.Content.CreateAndAddEffectDef(obj);
-            return obj;
+            Modules.Content.CreateAndAddEffectDef(clone);
+            return clone;
         }
 
         static void Manifest(CharacterBody partner, int points)
@@ -199,9 +199,9 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.Bonds
                     // Points under 1 m are skipped, which also keeps the division below away from
                     // zero length.
                     if (range > kunaiRange || range < 1f) continue;
-                    float angle = Vector3.Dot(to / range, aim.direction);
-                    if (angle <= best) continue;
-                    best = angle;
+                    float cosine = Vector3.Dot(to / range, aim.direction);
+                    if (cosine <= best) continue;
+                    best = cosine;
                     kunai = point;
                     minato = maybe;
                 }
@@ -239,10 +239,10 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.Bonds
             // only foes count
             if (report.attackerTeamIndex == report.victimTeamIndex) return;
             // value is 1 when the hit came from the utility skill slot, otherwise 0.
-            bool body = (report.damageInfo.damageType.damageSource & DamageSource.Utility) != 0;
+            bool fromUtility = (report.damageInfo.damageType.damageSource & DamageSource.Utility) != 0;
             Kizuna.Raise("SasukeRinnegan.AmaterasuHit",
                 new Kizuna.Signal { source = report.attackerBody, other = report.victimBody,
-                    point = report.victimBody.corePosition, value = body ? 1f : 0f });
+                    point = report.victimBody.corePosition, value = fromUtility ? 1f : 0f });
         }
     }
 }
