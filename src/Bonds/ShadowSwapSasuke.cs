@@ -82,10 +82,10 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.Bonds
             charging = true;
             PlayCrossfade("FullBody, Override", "ChidoriDash", 0.03f);
             Util.PlaySound(SasukeSounds.chidoriDash, gameObject);
-            var eyeOrigin = FindModelChild("Chest");
-            if (eyeOrigin && SasukeAssets.blackDashTrailPrefab)
+            var chest = FindModelChild("Chest");
+            if (chest && SasukeAssets.blackDashTrailPrefab)
             {
-                trail = Object.Instantiate(SasukeAssets.blackDashTrailPrefab, eyeOrigin);
+                trail = Object.Instantiate(SasukeAssets.blackDashTrailPrefab, chest);
                 trail.transform.localPosition = Vector3.zero;
             }
         }

@@ -72,10 +72,10 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.Bonds
                 combo["explode"] - combo["dive"] + 0.4f, false);
             Util.PlaySound(SasukeSounds.chidoriDash, gameObject);
             Modules.StormVoice.Say(gameObject, SasukeVoiceLines.Dive, 1f, true);
-            var eyeOrigin = FindModelChild("Chest");
-            if (eyeOrigin && SasukeAssets.blackDashTrailPrefab)
+            var chest = FindModelChild("Chest");
+            if (chest && SasukeAssets.blackDashTrailPrefab)
             {
-                trail = Object.Instantiate(SasukeAssets.blackDashTrailPrefab, eyeOrigin);
+                trail = Object.Instantiate(SasukeAssets.blackDashTrailPrefab, chest);
                 trail.transform.localPosition = Vector3.zero;
             }
         }
