@@ -206,9 +206,9 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.Bonds
             {
                 // The crackle runs 20% faster than the gathering, one bolt every 0.104 seconds.
                 nextGather = fixedAge + gatherInterval * 0.8f;
-                Vector3 mili = Heart + UnityEngine.Random.insideUnitSphere * 3.5f;
+                Vector3 from = Heart + UnityEngine.Random.insideUnitSphere * 3.5f;
                 Vector3 mark = Heart + UnityEngine.Random.onUnitSphere * 5f;
-                LightningBolt.Create(mili, mark, 0.35f, 0.16f, true, UnityEngine.Random.value < 0.4f);
+                LightningBolt.Create(from, mark, 0.35f, 0.16f, true, UnityEngine.Random.value < 0.4f);
             }
 
             if (Passed("burst")) Last();
@@ -246,10 +246,10 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.Bonds
             // steep tilt. The angle is clamped to -10..25 degrees, and a positive X rotation
             // pitches him down toward the foe. For example, 9 of shoulder height over level ground
             // and 20 away give atan2(7.5, 20), about 20.6 degrees.
-            float sine = Mathf.Max(6f, Vector3.Distance(
+            float horizontal = Mathf.Max(6f, Vector3.Distance(
                 new Vector3(susanooSpot.x, 0f, susanooSpot.z), new Vector3(target.x, 0f, target.z)));
             float aim = Mathf.Clamp(
-                Mathf.Atan2(shoulders + susanooSpot.y - target.y - flightHeight, sine) * Mathf.Rad2Deg, -10f, 25f);
+                Mathf.Atan2(shoulders + susanooSpot.y - target.y - flightHeight, horizontal) * Mathf.Rad2Deg, -10f, 25f);
 
             susanoo = UnityEngine.Object.Instantiate(
                 SasukeAssets.indraSusanooPrefab,
@@ -348,21 +348,21 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.Bonds
         // from it, a shake, and the strike at the point.
         private void Pierce()
         {
-            float at = combo["shurikenRadius"];
+            float radius = combo["shurikenRadius"];
 
-            Spawn(SasukeAssets.arrowBurstEffect, Heart, at * 0.7f);
+            Spawn(SasukeAssets.arrowBurstEffect, Heart, radius * 0.7f);
 
             for (int i = 0; i < 4; i++)
             {
                 // The four strokes go out at 45, 135, 225 and 315 degrees around the forward
                 // direction.
                 Quaternion turn = Quaternion.Euler(0f, 90f * i + 45f, 0f);
-                LightningBolt.Create(Heart, Heart + turn * forward * at * 0.8f,
+                LightningBolt.Create(Heart, Heart + turn * forward * radius * 0.8f,
                     0.5f, pullLength, true, i % 2 == 0);
             }
 
             Shake(target, 3.5f, pullLength, combo.radius * 4f);
-            Strike(Heart, at, combo["arrowDamage"], 800f, 1f, true, false);
+            Strike(Heart, radius, combo["arrowDamage"], 800f, 1f, true, false);
         }
 
         // The burst: the final strike, a blast at the point, and bolts coming down
@@ -378,8 +378,8 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.Bonds
             {
                 // Six bolts land at 60 degree steps, starting 15 degrees off forward, at 60% of
                 // the combo radius.
-                Vector3 el = target + Quaternion.Euler(0f, 60f * i + 15f, 0f) * forward * (combo.radius * 0.6f);
-                Vector3 ground = Kizuna.Ground(el, riseFrom / 2f, 8f);
+                Vector3 spot = target + Quaternion.Euler(0f, 60f * i + 15f, 0f) * forward * (combo.radius * 0.6f);
+                Vector3 ground = Kizuna.Ground(spot, riseFrom / 2f, 8f);
                 LightningBolt.Create(ground + Vector3.up * 40f + UnityEngine.Random.insideUnitSphere * 5f, ground, 0.6f, 0.45f, true, i % 2 == 0);
             }
 
