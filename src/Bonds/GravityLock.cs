@@ -42,7 +42,7 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan.Bonds
                 // Bosses, champions and bodies with no motor are never moved. They get the gravity
                 // buff instead, and the point stays at their core.
                 movable = !enemy.isBoss && !enemy.isChampion && (enemy.characterMotor || enemy.GetComponent<RigidbodyMotor>());
-                point = enemy.corePosition + Vector3.up * (movable ? 2.5f : 0f);
+                point = enemy.corePosition + Vector3.up * (movable ? RinneganGift.lift : 0f);
                 enemy.AddBuff(RinneganGift.lockedBuff);
                 if (!movable) enemy.AddBuff(SasukeBuffs.gravityBuff);
                 if (SasukeAssets.chibakuPullEffect) EffectManager.SpawnEffect(SasukeAssets.chibakuPullEffect, new EffectData { origin = point, scale = 4f }, true);
