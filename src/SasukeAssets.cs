@@ -47,9 +47,9 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan
         public static Material kirinMaterial;
         public static Material ghostMaterial;
 
-        public static NetworkSounds kusanagiHitSound;
-        public static NetworkSounds bladeLightningHitSound;
-        public static NetworkSounds susanooHitSound;
+        public static NetworkSoundEventDef kusanagiHitSound;
+        public static NetworkSoundEventDef bladeLightningHitSound;
+        public static NetworkSoundEventDef susanooHitSound;
 
         internal static AssetBundle bundle;
 
@@ -61,9 +61,9 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan
         {
             bundle = assetBundle;
 
-            kusanagiHitSound = Content.CreateAndAddNetworkSounds(SasukeSounds.kusanagiHit);
-            bladeLightningHitSound = Content.CreateAndAddNetworkSounds(SasukeSounds.bladeLightningHit);
-            susanooHitSound = Content.CreateAndAddNetworkSounds(SasukeSounds.susanooHit);
+            kusanagiHitSound = Content.CreateAndAddNetworkSoundEventDef(SasukeSounds.kusanagiHit);
+            bladeLightningHitSound = Content.CreateAndAddNetworkSoundEventDef(SasukeSounds.bladeLightningHit);
+            susanooHitSound = Content.CreateAndAddNetworkSoundEventDef(SasukeSounds.susanooHit);
 
             // Materials must load before the effects, since AddArcs reads arcMaterial,
             // darkArcMaterial and blackArcMaterial.

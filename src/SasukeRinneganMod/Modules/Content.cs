@@ -92,17 +92,15 @@ namespace SasukeRinneganMod.Modules
             return unlockableDef;
         }
 
-        public static NetworkSounds CreateAndAddNetworkSounds(string eventName)
+        // A sound event the server plays for everyone: read its index once the catalog is built.
+        public static NetworkSoundEventDef CreateAndAddNetworkSoundEventDef(string eventName)
         {
-            NetworkSounds sound = ScriptableObject.CreateInstance<NetworkSounds>();
+            NetworkSoundEventDef sound = ScriptableObject.CreateInstance<NetworkSoundEventDef>();
             sound.name = eventName;
             sound.eventName = eventName;
 
-            if (First(sound)) pack.networkSoundEventDefs.Add(new[] { (NetworkSoundEventDef)sound });
+            if (First(sound)) pack.networkSoundEventDefs.Add(new[] { sound });
             return sound;
         }
     }
-
-    // A sound event the server plays for everyone: read its index once the catalog is built.
-    public class NetworkSounds : NetworkSoundEventDef { }
 }
