@@ -191,9 +191,9 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan
 
             // Scale the whole model up a touch; the same scale goes on the lobby display so the menu shows
             // him at his in-game size.
-            characterModelObject.transform.localScale = Vector3.one * 1.17f;
+            characterModelObject.transform.localScale = Vector3.one * SasukeStaticValues.modelScale;
             // The display prefab may be missing, so every use of it is null-checked.
-            if (displayPrefab) displayPrefab.transform.localScale = Vector3.one * 1.17f;
+            if (displayPrefab) displayPrefab.transform.localScale = Vector3.one * SasukeStaticValues.modelScale;
 
             // Wwise soundbanks this character needs.
             Modules.StormVoice.Init("SasukeRinnegan_Voices.bnk", "SasukeRinnegan_Sfx.bnk");
@@ -380,8 +380,8 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan
                 interruptPriority = InterruptPriority.Skill,
 
                 // Two charges on a 5s cooldown.
-                baseRechargeInterval = 5f,
-                baseMaxStock = 2,
+                baseRechargeInterval = SasukeStaticValues.chidoriCooldown,
+                baseMaxStock = SasukeStaticValues.chidoriCharges,
                 rechargeStock = 1,
                 requiredStock = 1,
                 stockToConsume = 1,
@@ -416,8 +416,8 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan
                 interruptPriority = InterruptPriority.Skill,
 
                 // Two charges on a 6s cooldown.
-                baseRechargeInterval = 6f,
-                baseMaxStock = 2,
+                baseRechargeInterval = SasukeStaticValues.swapCooldown,
+                baseMaxStock = SasukeStaticValues.swapCharges,
                 rechargeStock = 1,
                 requiredStock = 1,
                 stockToConsume = 1,
@@ -451,7 +451,7 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan
                 activationStateMachineName = "Tensei",
                 interruptPriority = InterruptPriority.Skill,
 
-                baseRechargeInterval = 12f,
+                baseRechargeInterval = SasukeStaticValues.chibakuCooldown,
                 baseMaxStock = 1,
                 rechargeStock = 1,
                 requiredStock = 1,
@@ -488,8 +488,8 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan
             {
                 bodyName = bodyName,
                 gaugeBuff = gauge,
-                gaugeMax = 100f,
-                castThreshold = 50f, //half the gauge is enough to cast
+                gaugeMax = SasukeStaticValues.gaugeMax,
+                castThreshold = SasukeStaticValues.castThreshold, //half the gauge is enough to cast
 
                 key = Modules.Config.BindAndOptions(
                     "Ogi", "Ogi cast key", new BepInEx.Configuration.KeyboardShortcut(KeyCode.X),
@@ -514,7 +514,7 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan
             Modules.PipHud.Register(new Modules.PipHud.Source
             {
                 bodyName = bodyName,
-                pips = 6,
+                pips = SasukeStaticValues.tomoeCount,
                 filled = body => SasukeBuffs.tomoeBuff ? body.GetBuffCount(SasukeBuffs.tomoeBuff) : 0,
                 points = LatentSusanoo.Manifestations,
                 color = new Color(0.7f, 0.5f, 1f)
@@ -559,9 +559,9 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan
         {
             // The reductions add up. A foe that is both slowed and under gravity gets 0.18 + 1.5 =
             // 1.68 added to the reduction.
-            if (sender.HasBuff(SasukeBuffs.slowedBuff)) args.moveSpeedReductionMultAdd += 0.18f;
-            if (sender.HasBuff(SasukeBuffs.indraBuff)) args.armorAdd += 100f;
-            if (sender.HasBuff(SasukeBuffs.gravityBuff)) args.moveSpeedReductionMultAdd += 1.5f;
+            if (sender.HasBuff(SasukeBuffs.slowedBuff)) args.moveSpeedReductionMultAdd += SasukeStaticValues.kusanagiMoveSlow;
+            if (sender.HasBuff(SasukeBuffs.indraBuff)) args.armorAdd += SasukeStaticValues.indraArmor;
+            if (sender.HasBuff(SasukeBuffs.gravityBuff)) args.moveSpeedReductionMultAdd += SasukeStaticValues.chibakuSlow;
         }
 
         // A direct hit from one of his skills: no damage over time, a real proc coefficient, not the arm's
@@ -609,7 +609,7 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan
                 LatentSusanoo.Fill(attacker, damageInfo.procCoefficient, report.victimBody.corePosition);
                 // The gauge gains half the proc coefficient per skill hit. At proc 1.0 each hit
                 // adds 0.5, so reaching the 50 cast threshold from empty takes 100 such hits.
-                OgiGauge.Add(attacker, 0.5f * damageInfo.procCoefficient);
+                OgiGauge.Add(attacker, SasukeStaticValues.gaugePerHit * damageInfo.procCoefficient);
             }
             else if (ItemHit(damageInfo) && !RinneganKizunaPart.Going(attacker))
             {
@@ -625,8 +625,8 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan
 
             //a primary hit with the smash's force that kills the target re-applies a stronger push
             if (!report.victim.alive && (damageInfo.damageType.damageSource & DamageSource.Primary) != 0
-                && Mathf.Abs(damageInfo.force.magnitude - 800f) < 1f)
-                report.victim.TakeDamageForce(damageInfo.force.normalized * 2000f, true, false);
+                && Mathf.Abs(damageInfo.force.magnitude - SasukeStaticValues.kusanagiFinisherForce) < 1f)
+                report.victim.TakeDamageForce(damageInfo.force.normalized * SasukeStaticValues.kusanagiFinisherKillForce, true, false);
         }
 
         // Kills by Sasuke charge the Ogi: more for champions and bosses, less for elites, least for the rest.
@@ -639,8 +639,8 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan
             var victim = report.victimBody;
             // A missing victim body falls through to the lowest value, 3. A kill on a champion or
             // boss adds 25, so two such kills reach the 50 cast threshold.
-            float cost = victim && (victim.isChampion || victim.isBoss) ? 25f
-                : victim && victim.isElite ? 10f : 3f;
+            float cost = victim && (victim.isChampion || victim.isBoss) ? SasukeStaticValues.gaugePerBossKill
+                : victim && victim.isElite ? SasukeStaticValues.gaugePerEliteKill : SasukeStaticValues.gaugePerKill;
             // Any kill by him adds to the gauge; unlike hits, this isn't blocked while the kizuna
             // part is going.
             OgiGauge.Add(report.attackerBody, cost);
