@@ -34,9 +34,8 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan {
         public const float climbWallDistance = 0.6f;
         public const float climbLedgeBoost = 9f;
         /// <summary>
-        /// The seven combo coefficients from jab to finisher are copied into
-        /// SasukeTokens.comboBlows, which gives the range shown in the Kusanagi text. Changing one
-        /// here without changing the copy leaves the text stale.
+        /// The seven combo coefficients from jab to finisher are listed in
+        /// SasukeTokens.comboBlows, which gives the range shown in the Kusanagi text.
         /// </summary>
         public const float jabDamageCoefficient = 0.8f;
         public const float cutDamageCoefficient = 0.85f;

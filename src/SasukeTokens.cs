@@ -14,11 +14,13 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan {
         /// </summary>
         private static readonly string[] spanishLanguages = { "es-419", "es-ES" };
         /// <summary>
-        /// This is a copy of the jab, cut, sweep, swing, turnCut, spinCut and finisher
+        /// The jab, cut, sweep, swing, turnCut, spinCut and finisher
         /// coefficients, kept in that order. Only Min and Max are read from it, giving 0.8 and 3.3,
         /// which show as "80%" to "330%".
         /// </summary>
-        private static readonly float[] comboBlows = { 0.8f, 0.85f, 1f, 1.2f, 1.9f, 0.8f, 3.3f };
+        private static readonly float[] comboBlows = { SasukeStaticValues.jabDamageCoefficient, SasukeStaticValues.cutDamageCoefficient,
+            SasukeStaticValues.sweepDamageCoefficient, SasukeStaticValues.swingDamageCoefficient, SasukeStaticValues.turnCutDamageCoefficient,
+            SasukeStaticValues.spinCutDamageCoefficient, SasukeStaticValues.finisherDamageCoefficient };
 
         /// <summary>
         /// Formats a coefficient as a whole percentage without a sign, e.g. 1.25 gives "125" and
