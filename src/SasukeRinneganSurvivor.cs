@@ -256,16 +256,16 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan
         public void AddHitboxes()
         {
             // A forward hitbox for the combo swings, a wider cleaving box, and one for the Chidori.
-            const float grand = 1.4f;  //the sword boxes reach a step further than the Chidori's.
+            const float swordScale = 1.4f;  //the sword boxes reach a step further than the Chidori's.
 
             SasukeRinneganMod.Modules.Prefabs.SetupHitBoxGroup(characterModelObject, "KusanagiGroup", new[]
             {
-                CreateHitboxTransform("KusanagiHitbox", new Vector3(0f, 1.1f, 1.3f * grand), new Vector3(2.4f, 2.4f, 2.6f) * grand),
+                CreateHitboxTransform("KusanagiHitbox", new Vector3(0f, 1.1f, 1.3f * swordScale), new Vector3(2.4f, 2.4f, 2.6f) * swordScale),
             });
 
             SasukeRinneganMod.Modules.Prefabs.SetupHitBoxGroup(characterModelObject, "KusanagiWideGroup", new[]
             {
-                CreateHitboxTransform("KusanagiWideHitbox", new Vector3(0f, 1.2f, 1.5f * grand), new Vector3(4f, 3.2f, 3.4f) * grand),
+                CreateHitboxTransform("KusanagiWideHitbox", new Vector3(0f, 1.2f, 1.5f * swordScale), new Vector3(4f, 3.2f, 3.4f) * swordScale),
             });
 
             SasukeRinneganMod.Modules.Prefabs.SetupHitBoxGroup(characterModelObject, "ChidoriGroup", new[]
@@ -639,11 +639,11 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan
             var victim = report.victimBody;
             // A missing victim body falls through to the lowest value, 3. A kill on a champion or
             // boss adds 25, so two such kills reach the 50 cast threshold.
-            float cost = victim && (victim.isChampion || victim.isBoss) ? SasukeStaticValues.gaugePerBossKill
+            float gain = victim && (victim.isChampion || victim.isBoss) ? SasukeStaticValues.gaugePerBossKill
                 : victim && victim.isElite ? SasukeStaticValues.gaugePerEliteKill : SasukeStaticValues.gaugePerKill;
             // Any kill by him adds to the gauge; unlike hits, this isn't blocked while the kizuna
             // part is going.
-            OgiGauge.Add(report.attackerBody, cost);
+            OgiGauge.Add(report.attackerBody, gain);
         }
     }
 }

@@ -29,14 +29,14 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan
             // included. The Final Fight skin below does the reverse. Each skin must hide the
             // other's parts, or both sets would show at once.
             SkinDef defaultSkin = SasukeRinneganMod.Modules.Skins.CreateSkinDef("DEFAULT_SKIN",
-                defaultIcon, model.baseRendererInfos, model.gameObject, Names(children, own), Names(children, finalFight, finalFightMarks),
+                defaultIcon, model.baseRendererInfos, model.gameObject, Parts(children, own), Parts(children, finalFight, finalFightMarks),
                 null);
 
             string finalName = "QUANENIA_SASUKERINNEGAN_SKIN_FINAL_NAME";
             Sprite finalIcon = SasukeRinneganMod.Modules.Skins.CreateSkinIcon(new Color(0.15f, 0.17f, 0.27f), new Color(0.63f, 0.63f, 0.72f), new Color(0.18f, 0.19f, 0.32f), new Color(0.96f, 0.86f, 0.8f));
             // Only this skin carries an unlockable, created under the same name token as the skin.
             SkinDef finalSkin = SasukeRinneganMod.Modules.Skins.CreateSkinDef(finalName,
-                finalIcon, model.baseRendererInfos, model.gameObject, Names(children, finalFight, finalFightMarks), Names(children, own),
+                finalIcon, model.baseRendererInfos, model.gameObject, Parts(children, finalFight, finalFightMarks), Parts(children, own),
                 SasukeMastery.Unlockable(finalName, finalIcon));
 
             skins = new SkinDef[] { defaultSkin, finalSkin };
@@ -58,19 +58,19 @@ namespace SasukeRinneganMod.Survivors.SasukeRinnegan
         /// Names that are not found are logged and skipped, so the result can be shorter than the
         /// input, or empty.
         /// </summary>
-        private static GameObject[] Names(ChildLocator children, params string[][] names)
+        private static GameObject[] Parts(ChildLocator children, params string[][] names)
         {
-            var gos = new List<GameObject>();
+            var parts = new List<GameObject>();
             foreach (var group in names)
             {
                 foreach (var name in group)
                 {
                     Transform t = children.FindChild(name);
-                    if (t) gos.Add(t.gameObject);
+                    if (t) parts.Add(t.gameObject);
                     else Log.Error($"skins: his model has no {name}");
                 }
             }
-            return gos.ToArray();
+            return parts.ToArray();
         }
     }
 }
